@@ -1,0 +1,79 @@
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using iTextSharp.text.pdf;
+using iTextSharp.text.pdf.parser;
+
+namespace iTextSharp.text.pdf
+{
+    public static class ItextExtensions
+    {
+        public static PdfObject Get(this PdfObject obj, string key)
+        {
+            // The key is a slash-separated path such as "SMask" or "A/B"; each step must resolve
+            // to a dictionary or the cast throws.
+            foreach (var k in new List<string>(key.Split('/')))
+            {
+                // A missing entry at any step ends the walk with null rather than an exception.
+                if (obj == null)
+                    return null;
+
+                obj = ((PdfDictionary)obj).GetDirectObject(new PdfName(k));
+            }
+
+            return obj;
+        }
+
+        public static Bitmap ToBitmap(this PdfObject po)
+        {
+            using (var ms = new MemoryStream(new PdfImageObject((PRStream) po).GetImageAsBytes()))
+            using (var img = new Bitmap(ms))
+            {
+                // Cloning to 32bpp ARGB gives a bitmap independent of the stream and with an alpha
+                // channel to fill.
+                var bitmap = img.Clone(new System.Drawing.Rectangle(0, 0, img.Width, img.Height), System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+
+                var smask = po.Get("SMask");
+                if (smask != null)
+                {
+                    var alphaBytes = ToBitmap(smask).GetPixelBytes(System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                    var rgbBytes = bitmap.GetPixelBytes(System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                    // In 32bpp ARGB memory order is B,G,R,A, so byte i+3 is alpha and the mask's
+                    // byte i is its blue value, grey for a soft mask; the mask must be at least as
+                    // large as the image.
+                    for (var i = 0; i < rgbBytes.Length; i += 4)
+                    {
+                        rgbBytes[i + 3] = alphaBytes[i];
+                    }
+
+                    bitmap.SetPixelBytes(rgbBytes, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                }
+                return bitmap;
+            }
+        }
+
+        /// <summary>
+        /// Renders a single page as an image by importing it into a new
+        /// one-page PDF document and rasterizing that document.
+        /// </summary>
+        public static System.Drawing.Image GetPageImage(this PdfReader readerIn, int pageNumber, int dpi = 300)
+        {
+            using (var ms = new MemoryStream())
+            using (var doc = new Document())
+            using (var copy = PdfWriter.GetInstance(doc, ms))
+            {
+                doc.Open();
+
+                // Imported page numbers are 1-based, matching the single page then rendered as
+                // page 1.
+                var page = copy.GetImportedPage(readerIn, pageNumber);
+                copy.DirectContent.AddTemplate(page, 0, 0);
+                // Closing the document finishes writing the PDF into the stream before its bytes
+                // are taken.
+                doc.Close();
+
+                return Torbenix.RenmeVia.Utils.Pdf.General.CreatePageImage(ms.ToArray(), 1, dpi);
+            }
+        }
+    }
+}
