@@ -67,6 +67,9 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
                 case SigningDeviceType.Dynamic:
                     LOGGER.Info("No signing device controller used.");
                     break;
+                case SigningDeviceType.Wintab:
+                    SigningDevice = new WintabController(this);
+                    break;
                 default:
                     LOGGER.Error($"Signing device type {type} is not supported!");
                     break;

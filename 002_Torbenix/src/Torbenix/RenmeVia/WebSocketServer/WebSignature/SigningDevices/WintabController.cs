@@ -248,6 +248,7 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature.SigningDevices
         {
             LOGGER.Debug("Empty Connect method called.");
             CloseCurrentContext();
+            _clientAliveCheckTimer?.Start();
             return new CommandResponse(true, "Successfully connected.");
         }
 
