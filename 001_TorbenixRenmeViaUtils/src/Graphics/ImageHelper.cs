@@ -105,7 +105,7 @@ namespace Torbenix.RenmeVia.Utils.Graphics
                 for (var j = 0; j < imageBitmap.Height; ++j)
                 {
                     currentPixelColor = imageBitmap.GetPixel(i, j);
-                    if (currentPixelColor == previousPixelColor) continue;
+                    if (currentPixelColor.ToArgb() == previousPixelColor.ToArgb()) continue;
 
                     previousPixelColor = currentPixelColor;
                     if (++colorChangesCount <= colorChangesCountThreshold) continue;
