@@ -81,8 +81,9 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                 using (MemoryStream outStream = new MemoryStream())
                 {
                     // Append mode with PDF/A preserved adds the changes as an incremental update
-                    // after the original bytes.
-                    using (PdfStamper stamper = GetStamper(reader, outStream, true))
+                    // after the original bytes; flattening is not possible in append mode, so it
+                    // rewrites the whole file.
+                    using (PdfStamper stamper = GetStamper(reader, outStream, true, !partialFormFlatting))
                     {
                         // With partial flattening, FormFlattening must be on. Only the fields
                         // named in PartialFormFlattening below are flattened; all others remain.

@@ -81,7 +81,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.Models.Parsing
 
                                 // Get the page content
                                 var cb = pdfStamper.GetUnderContent(position.page);
-                                var helvetica = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.Cp1252, false);
+                                var helvetica = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1252, false);
 
                                 // Start new text object
                                 cb.SaveState();
