@@ -47,37 +47,19 @@ namespace iTextSharp.text.pdf.parser
         void RenderImage(ImageRenderInfo renderInfo);
     }
 
-    public class Vector
-    {
-        public const int I1 = 0;
-        public const int I2 = 1;
-
-        private readonly float[] values;
-
-        internal Vector(float x, float y)
-        {
-            values = new[] { x, y, 1f };
-        }
-
-        public float this[int index] => values[index];
-    }
-
     public class LineSegment
     {
-        private readonly Vector start;
-        private readonly Vector end;
+        private readonly float x1, y1, x2, y2;
 
-        internal LineSegment(Vector start, Vector end)
+        internal LineSegment(float x1, float y1, float x2, float y2)
         {
-            this.start = start;
-            this.end = end;
+            this.x1 = x1;
+            this.y1 = y1;
+            this.x2 = x2;
+            this.y2 = y2;
         }
 
-        public RectangleJ GetBoundingRectange()
-        {
-            float x = Math.Min(start[Vector.I1], end[Vector.I1]), y = Math.Min(start[Vector.I2], end[Vector.I2]);
-            return new RectangleJ(x, y, Math.Max(start[Vector.I1], end[Vector.I1]) - x, Math.Max(start[Vector.I2], end[Vector.I2]) - y);
-        }
+        public RectangleJ GetBoundingRectange() => new RectangleJ(Math.Min(x1, x2), Math.Min(y1, y2), Math.Abs(x2 - x1), Math.Abs(y2 - y1));
     }
 
     /// <summary>One word of a page's text, with its box in user space.</summary>
@@ -96,7 +78,7 @@ namespace iTextSharp.text.pdf.parser
 
         public LineSegment GetDescentLine() => Line((float)word.BoundingBox.Bottom);
 
-        private LineSegment Line(float y) => new LineSegment(new Vector((float)word.BoundingBox.Left, y), new Vector((float)word.BoundingBox.Right, y));
+        private LineSegment Line(float y) => new LineSegment((float)word.BoundingBox.Left, y, (float)word.BoundingBox.Right, y);
     }
 
     public class Matrix
@@ -217,18 +199,12 @@ namespace iTextSharp.text.pdf.parser
                 for (int x = 0; x < width; x++)
                 {
                     int o = (y * width + x) * 4;
-                    byte[] rgb = new byte[3];
                     for (int c = 0; c < 3; c++)
                     {
-                        int sample = components == 3 ? c : 0;
-                        int index = y * stride;
-                        int value = bits == 8 ? samples[index + x * components + sample] : (samples[index + x * bits / 8] >> (8 - bits - x * bits % 8)) & ((1 << bits) - 1);
-                        rgb[c] = palette != null ? palette[value * 3 + c] : bits == 8 ? (byte)value : (byte)(value * 255 / ((1 << bits) - 1));
+                        int value = Sample(samples, y * stride, x * components + (components == 3 ? c : 0), bits);
+                        argb[o + 2 - c] = palette != null ? palette[value * 3 + c] : (byte)(value * 255 / ((1 << bits) - 1)); // B, G, R order
                     }
 
-                    argb[o] = rgb[2];
-                    argb[o + 1] = rgb[1];
-                    argb[o + 2] = rgb[0];
                     argb[o + 3] = 255;
                 }
             }
@@ -247,5 +223,9 @@ namespace iTextSharp.text.pdf.parser
                 return png.ToArray();
             }
         }
+
+        // The index-th sample of a row; samples under 8 bits are packed from the high bit on.
+        private static int Sample(byte[] samples, int rowStart, int index, int bits) =>
+            bits == 8 ? samples[rowStart + index] : (samples[rowStart + index * bits / 8] >> (8 - bits - index * bits % 8)) & ((1 << bits) - 1);
     }
 }

@@ -19,8 +19,6 @@ namespace iTextSharp.text.pdf
             O = o;
         }
 
-        public bool IsDictionary() => O.IsDictionary();
-
         public override string ToString() => O.ToString();
 
         internal static PdfObject Wrap(L.PdfObject o)
