@@ -66,11 +66,13 @@ namespace Torbenix.Tests
             return _messages.TryTake(out var message, timeoutMilliseconds) ? message : null;
         }
 
-        /// <summary>Sends a command and returns its CommandResponse.</summary>
+        /// <summary>Sends a command and returns its CommandResponse (messages that come before it are passed over).</summary>
         public JObject Command(string command, string data = null)
         {
             Send("Command", command, data);
-            return Receive();
+            JObject message;
+            while ((message = Receive()) != null && (string)message["Type"] != "CommandResponse") { }
+            return message;
         }
 
         public void Dispose() => _socket.Close();
