@@ -76,7 +76,6 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.QuoVadis
             request.Method = Method.Post;
             // Both the client and the user token are returned as plain strings and are never
             // refreshed here; once they expire, the Get*Token method has to be called again.
-            request.AddHeader("content-type", "multipart/form-data");
             request.AddHeader("authorization", $"Bearer {_clientToken}");
             request.AddFile("file", document, "file.pdf", "application/pdf");
 
