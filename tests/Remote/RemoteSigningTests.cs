@@ -63,7 +63,7 @@ namespace Torbenix.Tests.Remote
                         signatureRectangle = new RegisterDocumentModel.SignatureRectangle { page = 1, x = 20, y = 20, w = 200, h = 60 }
                     }
                 });
-                var upload = client.UploadDocument(SigningServices.MinimalPdf(), document.documentId);
+                var upload = client.UploadDocument(Pdf.Pdfs.Text("Contract"), document.documentId);
                 var hashes = new List<string> { upload.hash };
 
                 var wrongOtp = ((int.Parse(otp) + 1) % 1000000).ToString("D6");
