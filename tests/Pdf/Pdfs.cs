@@ -149,7 +149,7 @@ namespace Torbenix.Tests.Pdf
 
         private static string Stream(string dict, string data) => $"<< {dict} /Length {data.Length} >>\nstream\n{data}\nendstream";
 
-        private static byte[] Raw(params string[] objects)
+        internal static byte[] Raw(params string[] objects)
         {
             var pdf = new StringBuilder("%PDF-1.7\n");
             var offsets = new List<int>();

@@ -10,10 +10,11 @@ namespace Torbenix.Tests.Server
 {
     public class ServerTests
     {
-        internal static WebSignatureSocketServer StartServer(SigningDeviceType type, out int port)
+        internal static WebSignatureSocketServer StartServer(SigningDeviceType type, out int port, Action<WebSignatureSocketServerConfiguration> configure = null)
         {
             port = TestSocketClient.FreePort();
             var configuration = new WebSignatureSocketServerConfiguration { WebSocketPort = (ushort)port, SigningDeviceType = type };
+            configure?.Invoke(configuration);
             return new WebSignatureSocketServer(configuration);
         }
 

@@ -835,7 +835,7 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
                 }
             }
 
-            protected bool ShowImageOnSignPad(byte[] imageBinary, Size? imagePixels, bool bRotateItFirst = false, string strImageFileName = null)
+            protected bool ShowImageOnSignPad(byte[] imageBinary, Size? imagePixels = null, bool bRotateItFirst = false, string strImageFileName = null)
             {
                 if (SignPad == null)
                 {

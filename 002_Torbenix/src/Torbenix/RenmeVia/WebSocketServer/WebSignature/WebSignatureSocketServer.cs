@@ -70,6 +70,11 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
                 case SigningDeviceType.Wintab:
                     SigningDevice = new WintabController(this);
                     break;
+                case SigningDeviceType.SignaturePad:
+                    SigningDevice = Configuration.SignaturePadSettings.ExtendedPadController
+                        ? new ExtendedWacomStuController(this)
+                        : new WacomStuController(this);
+                    break;
                 default:
                     LOGGER.Error($"Signing device type {type} is not supported!");
                     break;

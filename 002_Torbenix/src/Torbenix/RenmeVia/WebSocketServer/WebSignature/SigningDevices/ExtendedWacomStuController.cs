@@ -72,6 +72,8 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature.SigningDevices
             // The button offsets depend on SignPadCapability, which is only read after the base
             // connect has run.
             CommandResponse response = base.HandleConnectRequest();
+            if (!response.Success)
+                return response;
             // Undo sits in the middle third: its left edge is one button width plus half the space
             // left after three buttons. Example: screen 800 wide, buttons 200 wide gives 200 +
             // (800 - 600) / 2 = 300, so undo starts at 300 and commit at 600.
