@@ -48,6 +48,7 @@ namespace iTextSharp.text.pdf
         public static readonly PdfName ANNOTS = C(L.PdfName.Annots);
         public static readonly PdfName AP = C(L.PdfName.Ap);
         public static readonly PdfName CONTENTS = C(L.PdfName.Contents);
+        public static readonly PdfName ETSI_CADES_DETACHED = C(L.PdfName.EtsiCadesDetached);
         public static readonly PdfName FT = C(L.PdfName.Ft);
         public static readonly PdfName IMAGE = C(L.PdfName.Image);
         public static readonly PdfName MARKED = C(L.PdfName.Marked);

@@ -128,6 +128,10 @@ namespace iTextSharp.text.pdf
 
         public List<string> GetSignatureNames() => A.GetSignatureNames().ToList();
 
+        public bool SignatureCoversWholeDocument(string name) => A.SignatureCoversWholeDocument(name);
+
+        public security.PdfPKCS7 VerifySignature(string name) => new security.PdfPKCS7(A.VerifySignature(name));
+
         public PdfDictionary GetSignatureDictionary(string name) => (PdfDictionary)PdfObject.Wrap(A.GetSignatureDictionary(name));
 
         // LGPL gives the positions as groups of five numbers: page, llx, lly, urx, ury.

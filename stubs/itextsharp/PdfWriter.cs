@@ -318,7 +318,14 @@ namespace iTextSharp.text.pdf
             A = appearance;
         }
 
-        public string Reason => A.Reason;
+        private Image graphic;
+        private RenderingMode mode;
+
+        public string Reason
+        {
+            get => A.Reason;
+            set => A.Reason = value;
+        }
 
         public string Location => A.Location;
 
@@ -327,6 +334,50 @@ namespace iTextSharp.text.pdf
         public DateTime SignDate => A.SignDate;
 
         public PdfDictionary CryptoDictionary { set => A.CryptoDictionary = value.D; }
+
+        // The certificate named in the appearance's text (LGPLv2.Core keeps it in the chain set with SetCrypto).
+        public Org.BouncyCastle.X509.X509Certificate Certificate
+        {
+            set => A.SetCrypto(null, new[] { security.Bc.ToBc2(value) }, null, A.Filter ?? L.PdfSignatureAppearance.SelfSigned);
+        }
+
+        public ISignatureEvent SignatureEvent { set => A.SignatureEvent = value == null ? null : new SignatureEventOf(value); }
+
+        // LGPLv2.Core has no graphic-only mode: there the graphic is the background image of an empty description.
+        public Image SignatureGraphic
+        {
+            set
+            {
+                graphic = value;
+                ApplyGraphic();
+            }
+        }
+
+        public RenderingMode SignatureRenderingMode
+        {
+            set
+            {
+                mode = value;
+                ApplyGraphic();
+            }
+        }
+
+        public void SetVisibleSignature(Rectangle pageRect, int page, string fieldName) => A.SetVisibleSignature(pageRect.R, page, fieldName);
+
+        private void ApplyGraphic()
+        {
+            if (mode == RenderingMode.GRAPHIC)
+            {
+                A.Render = L.PdfSignatureAppearance.SignatureRender.Description;
+                A.Image = graphic?.I;
+                A.Layer2Text = string.Empty;
+            }
+            else
+            {
+                A.Render = (L.PdfSignatureAppearance.SignatureRender)(int)mode;
+                A.SignatureGraphic = graphic?.I;
+            }
+        }
 
         public void PreClose(Dictionary<PdfName, int> exclusionSizes)
         {
@@ -344,6 +395,26 @@ namespace iTextSharp.text.pdf
         public interface ISignatureEvent
         {
             void GetSignatureDictionary(PdfDictionary sig);
+        }
+
+        public enum RenderingMode
+        {
+            DESCRIPTION,
+            NAME_AND_DESCRIPTION,
+            GRAPHIC_AND_DESCRIPTION,
+            GRAPHIC
+        }
+
+        private class SignatureEventOf : L.PdfSignatureAppearance.ISignatureEvent
+        {
+            private readonly ISignatureEvent signatureEvent;
+
+            public SignatureEventOf(ISignatureEvent signatureEvent)
+            {
+                this.signatureEvent = signatureEvent;
+            }
+
+            public void GetSignatureDictionary(L.PdfDictionary sig) => signatureEvent.GetSignatureDictionary(new PdfDictionary(sig));
         }
     }
 

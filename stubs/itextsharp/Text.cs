@@ -16,6 +16,10 @@ namespace iTextSharp.text
             R = r;
         }
 
+        public Rectangle(float urx, float ury) : this(new LT.Rectangle(urx, ury))
+        {
+        }
+
         public Rectangle(float llx, float lly, float urx, float ury) : this(new LT.Rectangle(llx, lly, urx, ury))
         {
         }
@@ -101,6 +105,15 @@ namespace iTextSharp.text
         }
 
         public static Image GetInstance(byte[] imgb) => new Image(LT.Image.GetInstance(imgb));
+
+        public static Image GetInstance(System.Drawing.Image image, System.Drawing.Imaging.ImageFormat format)
+        {
+            using (MemoryStream bytes = new MemoryStream())
+            {
+                image.Save(bytes, format);
+                return GetInstance(bytes.ToArray());
+            }
+        }
 
         public float Width => I.Width;
 
