@@ -30,12 +30,13 @@ public class Pki
         Ca = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5));
     }
 
-    public X509Certificate2 Issue(string dn, AsymmetricAlgorithm key, X509KeyUsageFlags usage = Signing, string eku = null) => Issue(new X500DistinguishedName(dn), key, usage, eku);
+    public X509Certificate2 Issue(string dn, AsymmetricAlgorithm key, X509KeyUsageFlags usage = Signing, string eku = null, params X509Extension[] extensions) => Issue(new X500DistinguishedName(dn), key, usage, eku, extensions);
 
-    public X509Certificate2 Issue(X500DistinguishedName dn, AsymmetricAlgorithm key, X509KeyUsageFlags usage = Signing, string eku = null)
+    public X509Certificate2 Issue(X500DistinguishedName dn, AsymmetricAlgorithm key, X509KeyUsageFlags usage = Signing, string eku = null, params X509Extension[] extensions)
     {
         var request = new CertificateRequest(dn, new PublicKey(key), HashAlgorithmName.SHA256);
         request.CertificateExtensions.Add(new X509KeyUsageExtension(usage, true));
+        foreach (var extension in extensions) request.CertificateExtensions.Add(extension);
         if (eku != null) request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid(eku) }, false));
         if (eku == ServerAuth)
         {

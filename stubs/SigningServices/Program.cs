@@ -1,7 +1,7 @@
 // Stand-in for the remote signing services the library calls: A-Trust's seal and identification services,
 // Swisscom's All-in Signing Service (AIS) and QuoVadis' signing and PDF services. One process serves the
 // services named on the command line, each on its own 127.0.0.1 port:
-//   dotnet SigningServices.dll <folder> [seal=PORT] [ident=PORT] [ais=PORT] [quovadis=PORT] [ais-polls=N]
+//   dotnet SigningServices.dll <folder> [seal=PORT] [ident=PORT] [ais=PORT] [quovadis=PORT] [ocsp=PORT] [ais-polls=N]
 // Keys and certificates are made at start; the files and passwords a client needs are written into <folder>,
 // and <folder>/where.json names them with each service's address.
 using System.Net;
@@ -27,6 +27,7 @@ foreach (var (name, port) in options.Select(o => (o.Key, int.Parse(o.Value))))
         "ident" => ATrust.MapIdentification(app, pki, url),
         "ais" => Swisscom.Map(app, pki, url, polls),
         "quovadis" => QuoVadis.Map(app, pki, url),
+        "ocsp" => Revocation.Map(app, pki, url),
         _ => throw new ArgumentException("Unknown service " + name)
     };
     apps.Add(app);
