@@ -1,6 +1,7 @@
 // Stand-in for iText 5's pdfa add-on (PdfAStamper, PdfACopy). iTextSharp.LGPLv2.Core knows no PDF/A, so these
 // hand the writing on to its stamper and copy and keep the document's PDF/A identification: the XMP pdfaid part
 // and conformance of the level asked for, and (PdfACopy) the output intent of the copied document.
+// PdfAStamper is declared in iTextSharp.text.pdf, where Embedding.cs and Signing.cs name it with no pdfa using.
 extern alias lgpl;
 using System.IO;
 using System.Linq;
@@ -8,9 +9,10 @@ using System.Text;
 using System.Xml;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
+using itextsharp.pdfa.iTextSharp.text.pdf;
 using L = lgpl::iTextSharp.text.pdf;
 
-namespace itextsharp.pdfa.iTextSharp.text.pdf
+namespace iTextSharp.text.pdf
 {
     public class PdfAStamper : PdfStamper
     {
@@ -40,6 +42,10 @@ namespace itextsharp.pdfa.iTextSharp.text.pdf
         }
     }
 
+}
+
+namespace itextsharp.pdfa.iTextSharp.text.pdf
+{
     public class PdfACopy : PdfCopy
     {
         public PdfACopy(Document document, Stream os, PdfAConformanceLevel conformanceLevel) : base(document, os, conformanceLevel)

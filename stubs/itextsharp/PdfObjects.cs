@@ -21,6 +21,10 @@ namespace iTextSharp.text.pdf
 
         public override string ToString() => O.ToString();
 
+        public int Length => O.Length;
+
+        public bool IsDictionary() => O.IsDictionary();
+
         internal static PdfObject Wrap(L.PdfObject o)
         {
             switch (o)
@@ -47,16 +51,23 @@ namespace iTextSharp.text.pdf
         public static readonly PdfName ADOBE_PPKLITE = C(L.PdfName.AdobePpklite);
         public static readonly PdfName ANNOTS = C(L.PdfName.Annots);
         public static readonly PdfName AP = C(L.PdfName.Ap);
+        public static readonly PdfName BBOX = C(L.PdfName.Bbox);
         public static readonly PdfName CONTENTS = C(L.PdfName.Contents);
+        public static readonly PdfName CREATIONDATE = C(L.PdfName.Creationdate);
         public static readonly PdfName FT = C(L.PdfName.Ft);
         public static readonly PdfName IMAGE = C(L.PdfName.Image);
         public static readonly PdfName MARKED = C(L.PdfName.Marked);
+        public static readonly PdfName M = C(L.PdfName.M);
         public static readonly PdfName MARKINFO = C(L.PdfName.Markinfo);
         public static readonly PdfName N = C(L.PdfName.N);
+        public static readonly PdfName NAME = C(L.PdfName.Name);
+        public static readonly PdfName NM = C(L.PdfName.Nm);
+        public static readonly PdfName RC = C(L.PdfName.Rc);
         public static readonly PdfName RECT = C(L.PdfName.Rect);
         public static readonly PdfName RESOURCES = C(L.PdfName.Resources);
         public static readonly PdfName SIG = C(L.PdfName.Sig);
         public static readonly PdfName SUBTYPE = C(L.PdfName.Subtype);
+        public static readonly PdfName T = C(L.PdfName.T);
         public static readonly PdfName WIDGET = C(L.PdfName.Widget);
         public static readonly PdfName XOBJECT = C(L.PdfName.Xobject);
 
@@ -100,6 +111,10 @@ namespace iTextSharp.text.pdf
         public PdfArray GetAsArray(PdfName key) => (PdfArray)Wrap(D.GetAsArray(key.Name));
 
         public PdfDictionary GetAsDict(PdfName key) => (PdfDictionary)Wrap(D.GetAsDict(key.Name));
+
+        public PdfName GetAsName(PdfName key) => (PdfName)Wrap(D.GetAsName(key.Name));
+
+        public PdfStream GetAsStream(PdfName key) => (PdfStream)Wrap(D.GetAsStream(key.Name));
 
         public PdfString GetAsString(PdfName key) => (PdfString)Wrap(D.GetAsString(key.Name));
 
@@ -163,6 +178,10 @@ namespace iTextSharp.text.pdf
 
     public class PdfDate : PdfString
     {
+        public PdfDate() : base(new L.PdfDate())
+        {
+        }
+
         public PdfDate(DateTime d) : base(new L.PdfDate(d))
         {
         }

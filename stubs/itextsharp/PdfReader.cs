@@ -124,6 +124,14 @@ namespace iTextSharp.text.pdf
         // LGPL's SetField makes the field's appearance whenever GenerateAppearances is on (the default).
         public bool SetField(string name, string value, bool saveAppearance) => A.SetField(name, value);
 
+        public bool SetField(string name, string value) => A.SetField(name, value);
+
+        public bool SetFieldProperty(string field, string name, int value, int[] inst) => A.SetFieldProperty(field, name, value, inst);
+
+        public PushbuttonField GetNewPushbuttonFromField(string field) => A.GetNewPushbuttonFromField(field) is L.PushbuttonField button ? new PushbuttonField(button) : null;
+
+        public bool ReplacePushbuttonField(string field, PdfFormField button) => A.ReplacePushbuttonField(field, (L.PdfFormField)button.O);
+
         public bool RemoveField(string name) => A.RemoveField(name);
 
         public List<string> GetSignatureNames() => A.GetSignatureNames().ToList();

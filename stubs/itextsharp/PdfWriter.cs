@@ -259,6 +259,10 @@ namespace iTextSharp.text.pdf
         public void AddImage(Image image) => C.AddImage(image.I);
 
         public void AddTemplate(PdfTemplate template, float x, float y) => C.AddTemplate((L.PdfTemplate)template.C, x, y);
+
+        public void SetGState(PdfGState gstate) => C.SetGState(gstate.G);
+
+        public PdfAppearance CreateAppearance(float width, float height) => new PdfAppearance(C.CreateAppearance(width, height));
     }
 
     public class PdfTemplate : PdfContentByte
@@ -349,9 +353,20 @@ namespace iTextSharp.text.pdf
 
     public class PdfAnnotation : PdfDictionary
     {
+        public const int FLAGS_PRINT = L.PdfAnnotation.FLAGS_PRINT;
+        public const int FLAGS_NOZOOM = L.PdfAnnotation.FLAGS_NOZOOM;
+        public const int FLAGS_NOROTATE = L.PdfAnnotation.FLAGS_NOROTATE;
+
         internal PdfAnnotation(L.PdfAnnotation annotation) : base(annotation)
         {
         }
+
+        public static PdfAnnotation CreateText(PdfWriter writer, Rectangle rect, string title, string contents, bool open, string icon) =>
+            new PdfAnnotation(L.PdfAnnotation.CreateText(writer.W, rect.R, title, contents, open, icon));
+
+        public int Flags { set => ((L.PdfAnnotation)O).Flags = value; }
+
+        public void SetAppearance(PdfName ap, PdfTemplate template) => ((L.PdfAnnotation)O).SetAppearance(ap.Name, (L.PdfTemplate)template.C);
     }
 
     public class PdfFormField : PdfAnnotation
@@ -384,16 +399,36 @@ namespace iTextSharp.text.pdf
 
         public float BorderWidth { set => F.BorderWidth = value; }
 
-        public int Rotation { set => F.Rotation = value; }
+        public Rectangle Box
+        {
+            get => new Rectangle(F.Box);
+            set => F.Box = value.R;
+        }
+
+        public int Rotation
+        {
+            get => F.Rotation;
+            set => F.Rotation = value;
+        }
 
         public int Options { set => F.Options = value; }
     }
 
     public class PushbuttonField : BaseField
     {
+        public const int LAYOUT_ICON_ONLY = L.PushbuttonField.LAYOUT_ICON_ONLY;
+
         public PushbuttonField(PdfWriter writer, Rectangle box, string fieldName) : base(new L.PushbuttonField(writer.W, box.R, fieldName))
         {
         }
+
+        internal PushbuttonField(L.PushbuttonField field) : base(field)
+        {
+        }
+
+        public int Layout { set => ((L.PushbuttonField)F).Layout = value; }
+
+        public Image Image { set => ((L.PushbuttonField)F).Image = value.I; }
 
         public PdfFormField Field => new PdfFormField(((L.PushbuttonField)F).Field);
     }

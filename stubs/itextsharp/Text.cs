@@ -102,6 +102,16 @@ namespace iTextSharp.text
 
         public static Image GetInstance(byte[] imgb) => new Image(LT.Image.GetInstance(imgb));
 
+        // As iText 5: the image is encoded in the given format and read back from those bytes.
+        public static Image GetInstance(System.Drawing.Image image, System.Drawing.Imaging.ImageFormat format)
+        {
+            using (MemoryStream stream = new MemoryStream())
+            {
+                image.Save(stream, format);
+                return GetInstance(stream.ToArray());
+            }
+        }
+
         public float Width => I.Width;
 
         public float Height => I.Height;
@@ -140,6 +150,17 @@ namespace iTextSharp.text
         {
             F = new LT.Font(bf.F, size, style, color?.C);
         }
+
+        internal Font(LT.Font font)
+        {
+            F = font;
+        }
+
+        public BaseColor Color { set => F.Color = value.C; }
+
+        public float Size { set => F.Size = value; }
+
+        public void SetStyle(int style) => F.SetStyle(style);
     }
 
     public static class Utilities
