@@ -106,12 +106,13 @@ namespace iTextSharp.text
 
         public static Image GetInstance(byte[] imgb) => new Image(LT.Image.GetInstance(imgb));
 
+        // As iText 5: the image is encoded in the given format and read back from those bytes.
         public static Image GetInstance(System.Drawing.Image image, System.Drawing.Imaging.ImageFormat format)
         {
-            using (MemoryStream bytes = new MemoryStream())
+            using (MemoryStream stream = new MemoryStream())
             {
-                image.Save(bytes, format);
-                return GetInstance(bytes.ToArray());
+                image.Save(stream, format);
+                return GetInstance(stream.ToArray());
             }
         }
 
@@ -153,6 +154,17 @@ namespace iTextSharp.text
         {
             F = new LT.Font(bf.F, size, style, color?.C);
         }
+
+        internal Font(LT.Font font)
+        {
+            F = font;
+        }
+
+        public BaseColor Color { set => F.Color = value.C; }
+
+        public float Size { set => F.Size = value; }
+
+        public void SetStyle(int style) => F.SetStyle(style);
     }
 
     public static class Utilities
