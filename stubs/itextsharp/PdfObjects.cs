@@ -127,6 +127,10 @@ namespace iTextSharp.text.pdf
         internal PdfStream(L.PdfStream s) : base(s)
         {
         }
+
+        public PdfStream(byte[] bytes) : base(new L.PdfStream(bytes))
+        {
+        }
     }
 
     public class PRStream : PdfStream
@@ -145,6 +149,12 @@ namespace iTextSharp.text.pdf
         internal PdfArray(L.PdfArray a) : base(a)
         {
         }
+
+        public PdfArray() : base(new L.PdfArray())
+        {
+        }
+
+        public bool Add(PdfObject obj) => A.Add(obj.O);
 
         public int Size => A.Size;
 
@@ -214,5 +224,24 @@ namespace iTextSharp.text.pdf
         public string Contact { set => Sig.Contact = value; }
 
         public PdfDate Date { set => Sig.Date = (L.PdfDate)value.O; }
+    }
+
+    public class PdfIndirectReference : PdfObject
+    {
+        internal PdfIndirectReference(L.PdfIndirectReference r) : base(r)
+        {
+        }
+    }
+
+    public class PdfIndirectObject
+    {
+        private readonly L.PdfIndirectObject o;
+
+        internal PdfIndirectObject(L.PdfIndirectObject o)
+        {
+            this.o = o;
+        }
+
+        public PdfIndirectReference IndirectReference => new PdfIndirectReference(o.IndirectReference);
     }
 }

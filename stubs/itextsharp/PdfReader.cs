@@ -53,6 +53,8 @@ namespace iTextSharp.text.pdf
 
         public AcroFields AcroFields => acroFields ?? (acroFields = new AcroFields(R.AcroFields));
 
+        public PdfDictionary Catalog => new PdfDictionary(R.Catalog);
+
         public byte[] Metadata => R.Metadata;
 
         public long Permissions => R.Permissions;

@@ -6,6 +6,7 @@ extern alias lgpl;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using itextsharp.pdfa.iTextSharp.text.pdf;
 using L = lgpl::iTextSharp.text.pdf;
 using LT = lgpl::iTextSharp.text;
@@ -26,7 +27,7 @@ namespace iTextSharp.text.pdf
     public class PdfStamper : IDisposable
     {
         internal readonly L.PdfStamper S;
-        internal readonly PdfReader Reader;
+        public readonly PdfReader Reader;
         private AcroFields acroFields;
         private PdfSignatureAppearance appearance;
         private bool closed;
@@ -70,6 +71,10 @@ namespace iTextSharp.text.pdf
 
         public void SetFullCompression() => S.SetFullCompression();
 
+        // Has the changed object written again in append mode; LGPLv2.Core keeps this member to itself.
+        public void MarkUsed(PdfObject obj) => typeof(L.PdfStamperImp).GetMethod("MarkUsed", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(L.PdfObject) }, null)
+            .Invoke(S.Writer, new object[] { obj.O });
+
         public void Close()
         {
             if (!closed)
@@ -110,6 +115,8 @@ namespace iTextSharp.text.pdf
         public static PdfWriter GetInstance(Document document, Stream os) => new PdfWriter(L.PdfWriter.GetInstance(document.D, os), document);
 
         public PdfContentByte DirectContent => new PdfContentByte(W.DirectContent);
+
+        public PdfIndirectObject AddToBody(PdfObject obj, bool inObjStm) => new PdfIndirectObject(W.AddToBody(obj.O, inObjStm));
 
         public PdfDictionary ExtraCatalog => new PdfDictionary(W.ExtraCatalog);
 
