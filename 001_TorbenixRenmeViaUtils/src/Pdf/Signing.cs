@@ -122,7 +122,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                     }
 
                     LOGGER.Debug("        NOT adding LTV data to PDF since not requested.");
-                    return signedPdfAsStream.GetBuffer();
+                    return signedPdfAsStream.ToArray();
                 }
             }
             catch
@@ -191,7 +191,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
         public static byte[] PlaceSignatureUsingATrustSealQualified(byte[] pdf,
             SignatureField signatureField,
             Biometrics biometrics,
-            Configuration signatureServiceConfiguration,
+            Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust.SealQualified.Configuration signatureServiceConfiguration,
             bool preservePdfAConformity)
         {
             LOGGER.Info(
@@ -378,7 +378,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                     : CryptoStandard.CADES;
                 MakeSignature.SignDetached(signatureAppearance, externalSignature, chain, null, null, null, 0, crypto);
                 stamper.SetFullCompression();
-                return signedPdfAsStream.GetBuffer();
+                return signedPdfAsStream.ToArray();
             }
         }
 
@@ -423,7 +423,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                 pkcs7 = new PdfPKCS7(null, certificateChain, "SHA256", false);
                 authenticatedAttributeBytes = pkcs7.getAuthenticatedAttributeBytes(pdfHash, null, null, CryptoStandard.CADES);
                 stamper.Close();
-                pdf = signedPdfAsStream.GetBuffer();
+                pdf = signedPdfAsStream.ToArray();
             }
 
             // 2) Sign externally
@@ -436,7 +436,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
             }
             else
             {
-                using (var csp = certificate.GetRSAPrivateKey() as RSACng)
+                using (var csp = certificate.GetRSAPrivateKey())
                 {
                     signedBytes = csp.SignData(authenticatedAttributeBytes,
                         System.Security.Cryptography.HashAlgorithmName.SHA256,
@@ -482,7 +482,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
             }
 
             // Stamp seals signature...
-            stamper = General.GetStamper(reader, outStream, preservePdfAConformity, true);
+            stamper = General.GetSignatureStamper(reader, outStream, preservePdfAConformity);
             // Description: https://itextpdf.com/en/resources/formulas/ac-10_20-digital-signature-cms-detached-embedded-vs-pades
             var signatureAppearance = stamper.SignatureAppearance;
             signatureAppearance.SetVisibleSignature(rectangle, (int) stampPageNumber, signatureFieldName);
@@ -509,7 +509,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                     new MyExternalSignatureContainer(signature.GetEncodedPKCS7(hash, null, null, null,
                         CryptoStandard.CADES));
                 MakeSignature.SignDeferred(reader, signatureFieldName, signedPdfAsStream, sap);
-                return signedPdfAsStream.GetBuffer();
+                return signedPdfAsStream.ToArray();
             }
         }
 
@@ -544,7 +544,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                 }
 
                 LOGGER.Debug("  NOT adding LTV data to PDF since not requested.");
-                return signedPdfAsStream.GetBuffer();
+                return signedPdfAsStream.ToArray();
             }
         }
 

@@ -57,7 +57,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.SwisscomAis.OnDemand
             LOGGER.DebugFormat("Request content is: {0}", content);
 
             // Send the request using an HTTP-client requiring client certificate authentication and a valid ClaimedIdentity
-            var response = WorkflowHelper.SendSignRequest(serviceConfiguration.ClientCertificate, content);
+            var response = WorkflowHelper.SendSignRequest(serviceConfiguration.ClientCertificate, content, serviceConfiguration);
 
             // On demand signing: The document to be signed must not be overwritten now, this will happen later
             pdfBinary = documentToBeSigned;
@@ -119,7 +119,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.SwisscomAis.OnDemand
             LOGGER.DebugFormat("Request content is: {0}", content);
 
             // Send the request using an HTTP-client requiring client certificate authentication and a valid ClaimedIdentity
-            var response = WorkflowHelper.SendSignRequest(serviceConfiguration.ClientCertificate, content);
+            var response = WorkflowHelper.SendSignRequest(serviceConfiguration.ClientCertificate, content, serviceConfiguration);
 
             // On-demand signing: The documents to be signed must no be overwritten now, this will happen later
             pdfBinaries = documentsToSign;
@@ -156,8 +156,8 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.SwisscomAis.OnDemand
             try
             {
                 LOGGER.Debug("Checking availability of on-demand " + signActionType + " for pending signing process with response ID \"" + responseID + "\"...");
-                // The endpoint is fixed here and does not come from the configuration.
-                request = WorkflowHelper.InstantiateClientAndBuildRequestBase("https://ais.swisscom.com/AIS-Server/rs/v1.0/pending", serviceConfiguration.ClientCertificate, out client);
+                // The endpoint comes from the configuration.
+                request = WorkflowHelper.InstantiateClientAndBuildRequestBase(serviceConfiguration.ServiceBaseUrl + "/pending", serviceConfiguration.ClientCertificate, out client, serviceConfiguration);
                 request.AddHeader("Host", "ais.swisscom.com");
 
                 // Add the signer ClaimedIdentity as well as ResponseID sent in the batch signing request to the pending request (supplied as JSON instead of SOAP when using Swisscom AIS on-demand)
@@ -250,7 +250,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.SwisscomAis.OnDemand
             var img = new Bitmap(750, 260);
 
             // Create everything required to draw on the image
-            var graph = Graphics.FromImage(img);
+            var graph = System.Drawing.Graphics.FromImage(img);
             graph.Clear(Color.White);
             graph.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             graph.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;

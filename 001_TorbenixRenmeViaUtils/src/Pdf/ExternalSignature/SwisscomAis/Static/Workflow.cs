@@ -38,7 +38,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.SwisscomAis.Static
             var content = JsonConvert.SerializeObject(new RequestContent(new List<string>() { bytesToSign }, serviceConfiguration.ClaimedIdentityName));
 
             // Send the request using an HTTP-client requiring client certificate authentication and a valid ClaimedIdentity
-            var response = WorkflowHelper.SendSignRequest(serviceConfiguration.ClientCertificate, content);
+            var response = WorkflowHelper.SendSignRequest(serviceConfiguration.ClientCertificate, content, serviceConfiguration);
             // Only the presence of "SignatureObject" in the raw text is checked before parsing.
             if (!response.Content.Contains("SignatureObject"))
                 throw new Exception(string.Format("No signature object received from Swisscom AIS service in response content from \"{0}\"! Response content: \"{1}\". Request content was: {2}", response.ResponseUri, response.Content, content));
@@ -88,7 +88,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.SwisscomAis.Static
             var content = JsonConvert.SerializeObject(new RequestContent(bytesToSign, serviceConfiguration.ClaimedIdentityName));
 
             // Send the request using an HTTP-client requiring client certificate authentication and a valid ClaimedIdentity
-            var response = WorkflowHelper.SendSignRequest(serviceConfiguration.ClientCertificate, content);
+            var response = WorkflowHelper.SendSignRequest(serviceConfiguration.ClientCertificate, content, serviceConfiguration);
             if (!response.Content.Contains("SignatureObject"))
                 throw new Exception(string.Format("No signature object received from Swisscom AIS service in response content from \"{0}\"! Response content: \"{1}\". Request content was: {2}", response.ResponseUri, response.Content, content));
 
