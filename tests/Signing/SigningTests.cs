@@ -4,13 +4,15 @@ using System.IO;
 using System.Linq;
 using iTextSharp.text.pdf;
 using Org.BouncyCastle.Cms;
-using Torbenix.RenmeVia.Utils.Pdf;
 using Torbenix.RenmeVia.Utils.Pdf.Models.Embedding.FormFields;
 using Torbenix.Tests.Pdf;
 using Xunit;
 
 namespace Torbenix.Tests.DigitalSigning
 {
+    // Inside the namespace, so that Signing names the library's class before any test namespace of that name
+    using Torbenix.RenmeVia.Utils.Pdf;
+
     public class SigningTests
     {
         private static string[] SignatureNames(byte[] pdf)
