@@ -51,7 +51,7 @@ namespace iTextSharp.text.pdf
 
         public int NumberOfPages => R.NumberOfPages;
 
-        public AcroFields AcroFields => acroFields ?? (acroFields = new AcroFields(R.AcroFields));
+        public AcroFields AcroFields => acroFields ?? (acroFields = new AcroFields(R.AcroFields) { Document = Bytes });
 
         public PdfDictionary Catalog => new PdfDictionary(R.Catalog);
 
@@ -100,6 +100,9 @@ namespace iTextSharp.text.pdf
 
         internal readonly L.AcroFields A;
 
+        // The bytes of the read document, for the signatures LGPLv2.Core cannot read (ECDSA).
+        internal byte[] Document;
+
         internal AcroFields(L.AcroFields a)
         {
             A = a;
@@ -140,7 +143,17 @@ namespace iTextSharp.text.pdf
 
         public bool SignatureCoversWholeDocument(string name) => A.SignatureCoversWholeDocument(name);
 
-        public security.PdfPKCS7 VerifySignature(string name) => new security.PdfPKCS7(A.VerifySignature(name));
+        public security.PdfPKCS7 VerifySignature(string name)
+        {
+            try
+            {
+                return new security.PdfPKCS7(A.VerifySignature(name));
+            }
+            catch (Exception) when (Document != null && security.PdfPKCS7.ReadEcdsa(A.GetSignatureDictionary(name), Document) is security.PdfPKCS7 ecdsa)
+            {
+                return ecdsa;
+            }
+        }
 
         public PdfDictionary GetSignatureDictionary(string name) => (PdfDictionary)PdfObject.Wrap(A.GetSignatureDictionary(name));
 

@@ -165,15 +165,15 @@ namespace iTextSharp.text.pdf.security
         {
         }
 
-        public X509Certificate SigningCertificate => Bc.FromBc2(P.SigningCertificate);
+        public virtual X509Certificate SigningCertificate => Bc.FromBc2(P.SigningCertificate);
 
-        public X509Certificate[] SignCertificateChain => P.SignCertificateChain.Select(Bc.FromBc2).ToArray();
+        public virtual X509Certificate[] SignCertificateChain => P.SignCertificateChain.Select(Bc.FromBc2).ToArray();
 
-        public DateTime SignDate => P.SignDate;
+        public virtual DateTime SignDate => P.SignDate;
 
-        public BasicOcspResp Ocsp => P.Ocsp == null ? null : new BasicOcspResp(Org.BouncyCastle.Asn1.Ocsp.BasicOcspResponse.GetInstance(P.Ocsp.GetEncoded()));
+        public virtual BasicOcspResp Ocsp => P.Ocsp == null ? null : new BasicOcspResp(Org.BouncyCastle.Asn1.Ocsp.BasicOcspResponse.GetInstance(P.Ocsp.GetEncoded()));
 
-        public ICollection<X509Crl> CRLs => P.CrLs?.Cast<B2.X509Crl>().Select(c => new X509CrlParser().ReadCrl(c.GetEncoded())).ToList();
+        public virtual ICollection<X509Crl> CRLs => P.CrLs?.Cast<B2.X509Crl>().Select(c => new X509CrlParser().ReadCrl(c.GetEncoded())).ToList();
 
         public byte[] getAuthenticatedAttributeBytes(byte[] secondDigest, byte[] ocsp, ICollection<byte[]> crlBytes, CryptoStandard sigtype) =>
             P.GetAuthenticatedAttributeBytes(secondDigest, ocsp, crlBytes, Bc.ToLgpl(sigtype));
@@ -183,7 +183,72 @@ namespace iTextSharp.text.pdf.security
         public byte[] GetEncodedPKCS7(byte[] secondDigest, ITSAClient tsaClient, byte[] ocsp, ICollection<byte[]> crlBytes, CryptoStandard sigtype) =>
             P.GetEncodedPkcs7(secondDigest, null, ocsp, crlBytes, Bc.ToLgpl(sigtype));
 
-        public bool Verify() => P.Verify();
+        public virtual bool Verify() => P.Verify();
+
+        /// <summary>An ECDSA signature of a document, which LGPLv2.Core cannot read, read with BouncyCastle 1.9;
+        /// null for any other signature.</summary>
+        internal static PdfPKCS7 ReadEcdsa(L.PdfDictionary signature, byte[] document)
+        {
+            L.PdfArray range = signature.GetAsArray(L.PdfName.Byterange);
+            byte[] signed = Enumerable.Range(0, range.Size / 2)
+                .SelectMany(i => document.Skip(range.GetAsNumber(2 * i).IntValue).Take(range.GetAsNumber(2 * i + 1).IntValue)).ToArray();
+            Org.BouncyCastle.Cms.CmsSignedData cms = new Org.BouncyCastle.Cms.CmsSignedData(
+                new Org.BouncyCastle.Cms.CmsProcessableByteArray(signed), signature.GetAsString(L.PdfName.Contents).GetOriginalBytes());
+            Org.BouncyCastle.Cms.SignerInformation signer = cms.GetSignerInfos().GetSigners().Cast<Org.BouncyCastle.Cms.SignerInformation>().First();
+            return signer.EncryptionAlgOid.StartsWith("1.2.840.10045.") ? new EcdsaPKCS7(cms, signer, signature.GetAsString(L.PdfName.M) is L.PdfString m ? L.PdfDate.Decode(m.ToString()) : DateTime.MinValue) : null;
+        }
+
+        private class EcdsaPKCS7 : PdfPKCS7
+        {
+            private readonly Org.BouncyCastle.Cms.CmsSignedData cms;
+            private readonly Org.BouncyCastle.Cms.SignerInformation signer;
+            private readonly List<X509Certificate> certificates;
+
+            public EcdsaPKCS7(Org.BouncyCastle.Cms.CmsSignedData cms, Org.BouncyCastle.Cms.SignerInformation signer, DateTime signDate) : base((L.PdfPkcs7)null)
+            {
+                this.cms = cms;
+                this.signer = signer;
+                certificates = cms.GetCertificates("Collection").GetMatches(null).Cast<X509Certificate>().ToList();
+                SignDate = signDate;
+            }
+
+            public override X509Certificate SigningCertificate => certificates.Cast<X509Certificate>().FirstOrDefault(c => signer.SignerID.Match(c));
+
+            // The signer, then each issuer found among the certificates.
+            public override X509Certificate[] SignCertificateChain
+            {
+                get
+                {
+                    List<X509Certificate> chain = new List<X509Certificate> { SigningCertificate };
+                    X509Certificate issuer;
+                    while (!chain.Last().IssuerDN.Equivalent(chain.Last().SubjectDN) &&
+                           (issuer = certificates.FirstOrDefault(c => !chain.Contains(c) && c.SubjectDN.Equivalent(chain.Last().IssuerDN))) != null)
+                    {
+                        chain.Add(issuer);
+                    }
+
+                    return chain.ToArray();
+                }
+            }
+
+            public override DateTime SignDate { get; }
+
+            public override BasicOcspResp Ocsp => null;
+
+            public override ICollection<X509Crl> CRLs => cms.GetCrls("Collection").GetMatches(null).Cast<X509Crl>().ToList();
+
+            public override bool Verify()
+            {
+                try
+                {
+                    return signer.Verify(SigningCertificate);
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            }
+        }
     }
 
     public class CertificateVerifier
