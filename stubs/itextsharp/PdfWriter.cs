@@ -326,7 +326,9 @@ namespace iTextSharp.text.pdf
 
         internal PdfSignatureAppearance(L.PdfSignatureAppearance appearance)
         {
+            // iText 5 draws only the layers n0 and n2 (LGPLv2.Core also the old status layers n1, n3 and n4).
             A = appearance;
+            A.Acro6Layers = true;
         }
 
         private Image graphic;

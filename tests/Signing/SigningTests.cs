@@ -57,6 +57,7 @@ namespace Torbenix.Tests.DigitalSigning
             var twice = Signing.PlaceSignature(once, TestPki.SignerWithKey(), Field("Customer"), null, false, false);
 
             Assert.Equal(new[] { "Customer", "Customer_2" }, SignatureNames(twice));
+            Assert.Equal(2, General.ExtractAllSignatureImages(twice).Count);
             Assert.True(Signing.VerifySignatures(once));
             using (var reader = new PdfReader(twice))
             {
