@@ -51,7 +51,9 @@ namespace iTextSharp.text.pdf
 
         public int NumberOfPages => R.NumberOfPages;
 
-        public AcroFields AcroFields => acroFields ?? (acroFields = new AcroFields(R.AcroFields));
+        public AcroFields AcroFields => acroFields ?? (acroFields = new AcroFields(R.AcroFields) { Document = Bytes });
+
+        public PdfDictionary Catalog => new PdfDictionary(R.Catalog);
 
         public byte[] Metadata => R.Metadata;
 
@@ -98,6 +100,9 @@ namespace iTextSharp.text.pdf
 
         internal readonly L.AcroFields A;
 
+        // The bytes of the read document, for the signatures LGPLv2.Core cannot read (ECDSA).
+        internal byte[] Document;
+
         internal AcroFields(L.AcroFields a)
         {
             A = a;
@@ -124,9 +129,31 @@ namespace iTextSharp.text.pdf
         // LGPL's SetField makes the field's appearance whenever GenerateAppearances is on (the default).
         public bool SetField(string name, string value, bool saveAppearance) => A.SetField(name, value);
 
+        public bool SetField(string name, string value) => A.SetField(name, value);
+
+        public bool SetFieldProperty(string field, string name, int value, int[] inst) => A.SetFieldProperty(field, name, value, inst);
+
+        public PushbuttonField GetNewPushbuttonFromField(string field) => A.GetNewPushbuttonFromField(field) is L.PushbuttonField button ? new PushbuttonField(button) : null;
+
+        public bool ReplacePushbuttonField(string field, PdfFormField button) => A.ReplacePushbuttonField(field, (L.PdfFormField)button.O);
+
         public bool RemoveField(string name) => A.RemoveField(name);
 
         public List<string> GetSignatureNames() => A.GetSignatureNames().ToList();
+
+        public bool SignatureCoversWholeDocument(string name) => A.SignatureCoversWholeDocument(name);
+
+        public security.PdfPKCS7 VerifySignature(string name)
+        {
+            try
+            {
+                return new security.PdfPKCS7(A.VerifySignature(name));
+            }
+            catch (Exception) when (Document != null && security.PdfPKCS7.ReadEcdsa(A.GetSignatureDictionary(name), Document) is security.PdfPKCS7 ecdsa)
+            {
+                return ecdsa;
+            }
+        }
 
         public PdfDictionary GetSignatureDictionary(string name) => (PdfDictionary)PdfObject.Wrap(A.GetSignatureDictionary(name));
 
