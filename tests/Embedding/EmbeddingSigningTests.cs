@@ -16,6 +16,7 @@ using Torbenix.RenmeVia.Utils.Pdf.Models.Embedding.FormFields;
 using Torbenix.RenmeVia.Utils.Pdf.Models.Signing;
 using Torbenix.RenmeVia.Utils.Security;
 using Torbenix.Tests.Pdf;
+using Torbenix.Tests.Remote;
 using Xunit;
 
 namespace Torbenix.Tests.Embed
@@ -95,6 +96,31 @@ namespace Torbenix.Tests.Embed
                 // first stroke down and up again, second one level (x, y pairs)
                 Assert.True(points[0][0] < points[0][2] && points[0][2] < points[0][4] && points[0][3] > points[0][1] && points[0][1] == points[0][5]);
                 Assert.Equal(points[1][1], points[1][3]);
+            }
+        }
+
+        [Fact]
+        public void TheATrustSealConfigurationSignsThroughItsService()
+        {
+            using (var services = new SigningServices("seal"))
+            {
+                var seal = services.Where["seal"];
+                var sealConfiguration = new Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust.SealQualified.Configuration
+                {
+                    ServiceEndpoint = (string)seal["url"],
+                    AuthenticationCertificateBinary = File.ReadAllBytes((string)seal["pfx"]),
+                    AuthenticationCertificatePassword = (string)seal["password"],
+                    SealCertificateBinary = File.ReadAllBytes((string)seal["sealCertificate"]),
+                    EncryptionCertificate = new X509Certificate2(EncryptionCertificate)
+                };
+                byte[] sealedPdf = Sign(EmbeddingData.Signature(), sealConfiguration);
+                Assert.Contains("Local Qualified Seal", SigningServices.AssertSigned(sealedPdf).SubjectDN.ToString());
+
+                using (var reader = new PdfReader(sealedPdf))
+                {
+                    string name = Assert.Single(reader.AcroFields.GetSignatureNames());
+                    Assert.NotNull(reader.AcroFields.GetSignatureDictionary(name).GetAsString(new PdfName("Biometrics")));
+                }
             }
         }
 
