@@ -6,6 +6,7 @@ extern alias lgpl;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using itextsharp.pdfa.iTextSharp.text.pdf;
 using L = lgpl::iTextSharp.text.pdf;
 using LT = lgpl::iTextSharp.text;
@@ -26,7 +27,7 @@ namespace iTextSharp.text.pdf
     public class PdfStamper : IDisposable
     {
         internal readonly L.PdfStamper S;
-        internal readonly PdfReader Reader;
+        public readonly PdfReader Reader;
         private AcroFields acroFields;
         private PdfSignatureAppearance appearance;
         private bool closed;
@@ -70,6 +71,10 @@ namespace iTextSharp.text.pdf
 
         public void SetFullCompression() => S.SetFullCompression();
 
+        // Has the changed object written again in append mode; LGPLv2.Core keeps this member to itself.
+        public void MarkUsed(PdfObject obj) => typeof(L.PdfStamperImp).GetMethod("MarkUsed", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(L.PdfObject) }, null)
+            .Invoke(S.Writer, new object[] { obj.O });
+
         public void Close()
         {
             if (!closed)
@@ -110,6 +115,8 @@ namespace iTextSharp.text.pdf
         public static PdfWriter GetInstance(Document document, Stream os) => new PdfWriter(L.PdfWriter.GetInstance(document.D, os), document);
 
         public PdfContentByte DirectContent => new PdfContentByte(W.DirectContent);
+
+        public PdfIndirectObject AddToBody(PdfObject obj, bool inObjStm) => new PdfIndirectObject(W.AddToBody(obj.O, inObjStm));
 
         public PdfDictionary ExtraCatalog => new PdfDictionary(W.ExtraCatalog);
 
@@ -259,6 +266,10 @@ namespace iTextSharp.text.pdf
         public void AddImage(Image image) => C.AddImage(image.I);
 
         public void AddTemplate(PdfTemplate template, float x, float y) => C.AddTemplate((L.PdfTemplate)template.C, x, y);
+
+        public void SetGState(PdfGState gstate) => C.SetGState(gstate.G);
+
+        public PdfAppearance CreateAppearance(float width, float height) => new PdfAppearance(C.CreateAppearance(width, height));
     }
 
     public class PdfTemplate : PdfContentByte
@@ -315,10 +326,19 @@ namespace iTextSharp.text.pdf
 
         internal PdfSignatureAppearance(L.PdfSignatureAppearance appearance)
         {
+            // iText 5 draws only the layers n0 and n2 (LGPLv2.Core also the old status layers n1, n3 and n4).
             A = appearance;
+            A.Acro6Layers = true;
         }
 
-        public string Reason => A.Reason;
+        private Image graphic;
+        private RenderingMode mode;
+
+        public string Reason
+        {
+            get => A.Reason;
+            set => A.Reason = value;
+        }
 
         public string Location => A.Location;
 
@@ -327,6 +347,50 @@ namespace iTextSharp.text.pdf
         public DateTime SignDate => A.SignDate;
 
         public PdfDictionary CryptoDictionary { set => A.CryptoDictionary = value.D; }
+
+        // The certificate named in the appearance's text (LGPLv2.Core keeps it in the chain set with SetCrypto).
+        public Org.BouncyCastle.X509.X509Certificate Certificate
+        {
+            set => A.SetCrypto(null, new[] { security.Bc.ToBc2(value) }, null, A.Filter ?? L.PdfSignatureAppearance.SelfSigned);
+        }
+
+        public ISignatureEvent SignatureEvent { set => A.SignatureEvent = value == null ? null : new SignatureEventOf(value); }
+
+        // LGPLv2.Core has no graphic-only mode: there the graphic is the background image of an empty description.
+        public Image SignatureGraphic
+        {
+            set
+            {
+                graphic = value;
+                ApplyGraphic();
+            }
+        }
+
+        public RenderingMode SignatureRenderingMode
+        {
+            set
+            {
+                mode = value;
+                ApplyGraphic();
+            }
+        }
+
+        public void SetVisibleSignature(Rectangle pageRect, int page, string fieldName) => A.SetVisibleSignature(pageRect.R, page, fieldName);
+
+        private void ApplyGraphic()
+        {
+            if (mode == RenderingMode.GRAPHIC)
+            {
+                A.Render = L.PdfSignatureAppearance.SignatureRender.Description;
+                A.Image = graphic?.I;
+                A.Layer2Text = string.Empty;
+            }
+            else
+            {
+                A.Render = (L.PdfSignatureAppearance.SignatureRender)(int)mode;
+                A.SignatureGraphic = graphic?.I;
+            }
+        }
 
         public void PreClose(Dictionary<PdfName, int> exclusionSizes)
         {
@@ -345,13 +409,44 @@ namespace iTextSharp.text.pdf
         {
             void GetSignatureDictionary(PdfDictionary sig);
         }
+
+        public enum RenderingMode
+        {
+            DESCRIPTION,
+            NAME_AND_DESCRIPTION,
+            GRAPHIC_AND_DESCRIPTION,
+            GRAPHIC
+        }
+
+        private class SignatureEventOf : L.PdfSignatureAppearance.ISignatureEvent
+        {
+            private readonly ISignatureEvent signatureEvent;
+
+            public SignatureEventOf(ISignatureEvent signatureEvent)
+            {
+                this.signatureEvent = signatureEvent;
+            }
+
+            public void GetSignatureDictionary(L.PdfDictionary sig) => signatureEvent.GetSignatureDictionary(new PdfDictionary(sig));
+        }
     }
 
     public class PdfAnnotation : PdfDictionary
     {
+        public const int FLAGS_PRINT = L.PdfAnnotation.FLAGS_PRINT;
+        public const int FLAGS_NOZOOM = L.PdfAnnotation.FLAGS_NOZOOM;
+        public const int FLAGS_NOROTATE = L.PdfAnnotation.FLAGS_NOROTATE;
+
         internal PdfAnnotation(L.PdfAnnotation annotation) : base(annotation)
         {
         }
+
+        public static PdfAnnotation CreateText(PdfWriter writer, Rectangle rect, string title, string contents, bool open, string icon) =>
+            new PdfAnnotation(L.PdfAnnotation.CreateText(writer.W, rect.R, title, contents, open, icon));
+
+        public int Flags { set => ((L.PdfAnnotation)O).Flags = value; }
+
+        public void SetAppearance(PdfName ap, PdfTemplate template) => ((L.PdfAnnotation)O).SetAppearance(ap.Name, (L.PdfTemplate)template.C);
     }
 
     public class PdfFormField : PdfAnnotation
@@ -384,16 +479,36 @@ namespace iTextSharp.text.pdf
 
         public float BorderWidth { set => F.BorderWidth = value; }
 
-        public int Rotation { set => F.Rotation = value; }
+        public Rectangle Box
+        {
+            get => new Rectangle(F.Box);
+            set => F.Box = value.R;
+        }
+
+        public int Rotation
+        {
+            get => F.Rotation;
+            set => F.Rotation = value;
+        }
 
         public int Options { set => F.Options = value; }
     }
 
     public class PushbuttonField : BaseField
     {
+        public const int LAYOUT_ICON_ONLY = L.PushbuttonField.LAYOUT_ICON_ONLY;
+
         public PushbuttonField(PdfWriter writer, Rectangle box, string fieldName) : base(new L.PushbuttonField(writer.W, box.R, fieldName))
         {
         }
+
+        internal PushbuttonField(L.PushbuttonField field) : base(field)
+        {
+        }
+
+        public int Layout { set => ((L.PushbuttonField)F).Layout = value; }
+
+        public Image Image { set => ((L.PushbuttonField)F).Image = value.I; }
 
         public PdfFormField Field => new PdfFormField(((L.PushbuttonField)F).Field);
     }
