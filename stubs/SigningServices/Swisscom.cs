@@ -56,13 +56,13 @@ static class Swisscom
             }).ToArray()) } } }
     });
 
-    static string Customer(HttpContext context) => Customer(context.Connection.ClientCertificate);
-
     public static JsonObject Map(WebApplication app, Pki pki, string url, int polls)
     {
         var client = pki.Issue("CN=TorbenixTest, O=Local Signing Services", RSA.Create(2048), X509KeyUsageFlags.DigitalSignature, Pki.ClientAuth);
         var staticCertificate = pki.Issue("CN=TorbenixTest Static Seal, O=Local Signing Services", RSA.Create(2048));
         var pending = new ConcurrentDictionary<string, Pending>();
+        // Without TLS (ais-http) the caller is taken to be the one customer this service has.
+        string Caller(HttpContext context) => Customer(context.Connection.ClientCertificate ?? client);
         app.MapPost(Base + "/sign", async (HttpContext context) =>
         {
             var request = (await JsonNode.ParseAsync(context.Request.Body))?["SignRequest"];
@@ -70,17 +70,17 @@ static class Swisscom
             var identity = (string)inputs?["ClaimedIdentity"]?["Name"];
             var documents = new List<(string, byte[], HashAlgorithmName)>();
             var hashes = request?["InputDocuments"]?["DocumentHash"];
-            foreach (var document in hashes as JsonArray ?? new JsonArray(hashes?.DeepClone()))
+            foreach (var document in (hashes as JsonArray ?? new JsonArray(hashes?.DeepClone())).OfType<JsonNode>())
             {
                 var hash = Pki.Hash((string)document?["dsig.DigestMethod"]?["@Algorithm"] ?? "SHA256");
                 if (hash == null) return Fail("UnsupportedDigestAlgorithm", "Unknown digest method.");
                 documents.Add(((string)document["@ID"] ?? documents.Count.ToString(), Convert.FromBase64String((string)document["dsig.DigestValue"]), hash.Value));
             }
             if (documents.Count == 0) return Fail("MissingDocument", "No DocumentHash given.");
-            if (identity?.Split(':')[0] != Customer(context)) return Fail("InvalidClaimedIdentity", "Claimed identity does not belong to the client certificate.");
+            if (identity?.Split(':')[0] != Caller(context)) return Fail("InvalidClaimedIdentity", "Claimed identity does not belong to the client certificate.");
             var dn = (string)inputs["sc.CertificateRequest"]?["sc.DistinguishedName"];
             if (dn == null)
-                return identity == Customer(context) + ":static" ? Signed(documents, staticCertificate, pki) : Fail("InvalidClaimedIdentity", "No static key for " + identity);
+                return identity == Caller(context) + ":static" ? Signed(documents, staticCertificate, pki) : Fail("InvalidClaimedIdentity", "No static key for " + identity);
             X509Certificate2 onDemand;
             try { onDemand = pki.Issue(dn, RSA.Create(2048)); }
             catch (CryptographicException) { return Fail("InvalidDistinguishedName", "Cannot issue a certificate for " + dn); }
@@ -105,7 +105,7 @@ static class Swisscom
         });
         // Test-only: the signer declines a pending request.
         app.MapPost("/_stub/consent/{id}/cancel", (string id) => pending.TryGetValue(id, out var request) ? Results.Ok(request.Cancelled = true) : Results.NotFound());
-        var where = pki.SavePfx("ais-client.pfx", client);
+        var where = pki.SavePfx(url.StartsWith("https") ? "ais-client.pfx" : "ais-http-client.pfx", client);
         where["url"] = url + Base;
         where["cancel"] = url + "/_stub/consent/{0}/cancel";
         where["staticIdentity"] = Customer(client) + ":static";

@@ -195,7 +195,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
             bool preservePdfAConformity)
         {
             LOGGER.Info(
-                $"        Embedding signature field \"{signatureField.Label}\" on page {signatureField.PageNumber} using the ATrustSealQualified service...");
+                $"        Embedding signature field \"{signatureField?.Label}\" on page {signatureField?.PageNumber} using the ATrustSealQualified service...");
             try
             {
                 var signer = new SealQualifiedSigner(signatureServiceConfiguration);
@@ -204,7 +204,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
             catch
             {
                 LOGGER.Error(
-                    $"Embedding signature field \"{signatureField.Label}\" on page {signatureField.PageNumber} failed using the ATrustSealQualified service!");
+                    $"Embedding signature field \"{signatureField?.Label}\" on page {signatureField?.PageNumber} failed using the ATrustSealQualified service!");
                 throw;
             }
         }
