@@ -47,6 +47,21 @@ namespace iTextSharp.text.pdf.parser
         void RenderImage(ImageRenderInfo renderInfo);
     }
 
+    public class Vector
+    {
+        public const int I1 = 0;
+        public const int I2 = 1;
+
+        private readonly float[] values;
+
+        internal Vector(float x, float y)
+        {
+            values = new[] { x, y, 1f };
+        }
+
+        public float this[int index] => values[index];
+    }
+
     public class LineSegment
     {
         private readonly float x1, y1, x2, y2;
@@ -59,26 +74,48 @@ namespace iTextSharp.text.pdf.parser
             this.y2 = y2;
         }
 
+        public Vector GetStartPoint() => new Vector(x1, y1);
+
+        public Vector GetEndPoint() => new Vector(x2, y2);
+
         public RectangleJ GetBoundingRectange() => new RectangleJ(Math.Min(x1, x2), Math.Min(y1, y2), Math.Abs(x2 - x1), Math.Abs(y2 - y1));
     }
 
-    /// <summary>One word of a page's text, with its box in user space.</summary>
+    /// <summary>One word of a page's text (or one of its letters), with its box and baseline in user space.</summary>
     public class TextRenderInfo
     {
-        private readonly Word word;
+        private readonly string text;
+        private readonly UglyToad.PdfPig.Core.PdfRectangle box;
+        private readonly UglyToad.PdfPig.Core.PdfPoint baselineStart, baselineEnd;
+        private readonly System.Collections.Generic.IReadOnlyList<Letter> letters;
 
         internal TextRenderInfo(Word word)
+            : this(word.Text, word.BoundingBox, word.Letters[0].StartBaseLine, word.Letters[word.Letters.Count - 1].EndBaseLine, word.Letters)
         {
-            this.word = word;
         }
 
-        public string GetText() => word.Text;
+        private TextRenderInfo(string text, UglyToad.PdfPig.Core.PdfRectangle box, UglyToad.PdfPig.Core.PdfPoint baselineStart,
+            UglyToad.PdfPig.Core.PdfPoint baselineEnd, System.Collections.Generic.IReadOnlyList<Letter> letters)
+        {
+            this.text = text;
+            this.box = box;
+            this.baselineStart = baselineStart;
+            this.baselineEnd = baselineEnd;
+            this.letters = letters;
+        }
 
-        public LineSegment GetAscentLine() => Line((float)word.BoundingBox.Top);
+        public string GetText() => text;
 
-        public LineSegment GetDescentLine() => Line((float)word.BoundingBox.Bottom);
+        public LineSegment GetAscentLine() => Line((float)box.Top);
 
-        private LineSegment Line(float y) => new LineSegment((float)word.BoundingBox.Left, y, (float)word.BoundingBox.Right, y);
+        public LineSegment GetDescentLine() => Line((float)box.Bottom);
+
+        public LineSegment GetBaseline() => new LineSegment((float)baselineStart.X, (float)baselineStart.Y, (float)baselineEnd.X, (float)baselineEnd.Y);
+
+        public System.Collections.Generic.List<TextRenderInfo> GetCharacterRenderInfos() =>
+            letters.Select(l => new TextRenderInfo(l.Value, l.GlyphRectangle, l.StartBaseLine, l.EndBaseLine, new[] { l })).ToList();
+
+        private LineSegment Line(float y) => new LineSegment((float)box.Left, y, (float)box.Right, y);
     }
 
     public class Matrix
@@ -130,7 +167,14 @@ namespace iTextSharp.text.pdf.parser
         {
             Page page = reader.GetParsedPage(pageNumber);
             renderListener.BeginTextBlock();
-            foreach (Word word in page.GetWords())
+            // PdfPig gives the words line by line; a render listener gets them in the order the content draws them.
+            var letterIndex = new System.Collections.Generic.Dictionary<Letter, int>();
+            for (int i = 0; i < page.Letters.Count; i++)
+            {
+                letterIndex[page.Letters[i]] = i;
+            }
+
+            foreach (Word word in page.GetWords().OrderBy(w => letterIndex.TryGetValue(w.Letters[0], out int i) ? i : int.MaxValue))
             {
                 renderListener.RenderText(new TextRenderInfo(word));
             }
