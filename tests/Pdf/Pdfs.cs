@@ -147,7 +147,7 @@ namespace Torbenix.Tests.Pdf
         private static string Image(string colorSpace, string hex) =>
             Stream($"/Type /XObject /Subtype /Image /Width 2 /Height 2 /BitsPerComponent 8 /Filter /ASCIIHexDecode /ColorSpace {colorSpace}", hex);
 
-        private static string Stream(string dict, string data) => $"<< {dict} /Length {data.Length} >>\nstream\n{data}\nendstream";
+        internal static string Stream(string dict, string data) => $"<< {dict} /Length {data.Length} >>\nstream\n{data}\nendstream";
 
         internal static byte[] Raw(params string[] objects)
         {

@@ -97,13 +97,13 @@ namespace Torbenix.RenmeVia.Utils.Pdf.Models.Parsing
                                 cb.SetColorFill(new BaseColor(System.Drawing.Color.Transparent));
                                 // The written text follows the layout the placeholder parser
                                 // expects: type "S", zero offsets, width and height in
-                                // millimeters, "R" or "O" for rotation, "N", a running index and
-                                // the quoted label. Its seventh field is the one
+                                // millimeters, "N" (required), "R" or "O" for rotation, a running
+                                // index and the quoted label. Its seventh field is the one
                                 // PlaceholderSignature reads for Rotated.
                                 cb.ShowText("{" + $"{"S"},0,0," +
                                             $"{UnitsConverter.PointsToMillimeters(position.position.Width)}," +
                                             $"{UnitsConverter.PointsToMillimeters(position.position.Height)}," +
-                                            $"{(signature.Value.Item2 ? "R" : "O")},{"N"},{i++},\"{signature.Value.Item1}\"" +
+                                            $"{"N"},{(signature.Value.Item2 ? "R" : "O")},{i++},\"{signature.Value.Item1}\"" +
                                 "}");
 
                                 // End text object
