@@ -147,7 +147,7 @@ namespace iTextSharp.text.pdf
         {
             try
             {
-                return new security.PdfPKCS7(A.VerifySignature(name));
+                return new security.PdfPKCS7(A.VerifySignature(name)) { Contents = A.GetSignatureDictionary(name).GetAsString(L.PdfName.Contents).GetOriginalBytes() };
             }
             catch (Exception) when (Document != null && security.PdfPKCS7.ReadEcdsa(A.GetSignatureDictionary(name), Document) is security.PdfPKCS7 ecdsa)
             {

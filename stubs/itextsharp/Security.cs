@@ -173,7 +173,33 @@ namespace iTextSharp.text.pdf.security
 
         public virtual BasicOcspResp Ocsp => P.Ocsp == null ? null : new BasicOcspResp(Org.BouncyCastle.Asn1.Ocsp.BasicOcspResponse.GetInstance(P.Ocsp.GetEncoded()));
 
-        public virtual ICollection<X509Crl> CRLs => P.CrLs?.Cast<B2.X509Crl>().Select(c => new X509CrlParser().ReadCrl(c.GetEncoded())).ToList();
+        // LGPLv2.Core reads no CRLs from a PKCS#7 signature: those of its revocationInfoArchival attribute are read here.
+        internal byte[] Contents;
+
+        public virtual ICollection<X509Crl> CRLs =>
+            (P.CrLs?.Cast<B2.X509Crl>().Select(c => new X509CrlParser().ReadCrl(c.GetEncoded())) ?? Enumerable.Empty<X509Crl>()).Concat(ArchivedCrls()).ToList();
+
+        private IEnumerable<X509Crl> ArchivedCrls()
+        {
+            Org.BouncyCastle.Asn1.Cms.Attribute archival = Contents == null ? null : new Org.BouncyCastle.Cms.CmsSignedData(Contents).GetSignerInfos().GetSigners()
+                .Cast<Org.BouncyCastle.Cms.SignerInformation>().First().SignedAttributes?[new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.840.113583.1.1.8")];
+            if (archival == null)
+            {
+                yield break;
+            }
+
+            foreach (Org.BouncyCastle.Asn1.Asn1Encodable entry in Org.BouncyCastle.Asn1.Asn1Sequence.GetInstance(archival.AttrValues[0]))
+            {
+                Org.BouncyCastle.Asn1.Asn1TaggedObject tagged = Org.BouncyCastle.Asn1.Asn1TaggedObject.GetInstance(entry);
+                if (tagged.TagNo == 0)
+                {
+                    foreach (Org.BouncyCastle.Asn1.Asn1Encodable crl in Org.BouncyCastle.Asn1.Asn1Sequence.GetInstance(tagged.GetObject()))
+                    {
+                        yield return new X509Crl(Org.BouncyCastle.Asn1.X509.CertificateList.GetInstance(crl));
+                    }
+                }
+            }
+        }
 
         public byte[] getAuthenticatedAttributeBytes(byte[] secondDigest, byte[] ocsp, ICollection<byte[]> crlBytes, CryptoStandard sigtype) =>
             P.GetAuthenticatedAttributeBytes(secondDigest, ocsp, crlBytes, Bc.ToLgpl(sigtype));
