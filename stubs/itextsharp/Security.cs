@@ -181,8 +181,17 @@ namespace iTextSharp.text.pdf.security
 
         private IEnumerable<X509Crl> ArchivedCrls()
         {
-            Org.BouncyCastle.Asn1.Cms.Attribute archival = Contents == null ? null : new Org.BouncyCastle.Cms.CmsSignedData(Contents).GetSignerInfos().GetSigners()
-                .Cast<Org.BouncyCastle.Cms.SignerInformation>().First().SignedAttributes?[new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.840.113583.1.1.8")];
+            Org.BouncyCastle.Asn1.Cms.Attribute archival = null;
+            try
+            {
+                archival = Contents == null ? null : new Org.BouncyCastle.Cms.CmsSignedData(Contents).GetSignerInfos().GetSigners()
+                    .Cast<Org.BouncyCastle.Cms.SignerInformation>().First().SignedAttributes?[new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.840.113583.1.1.8")];
+            }
+            catch (Org.BouncyCastle.Cms.CmsException)
+            {
+                // not a CMS signature (adbe.x509.rsa_sha1)
+            }
+
             if (archival == null)
             {
                 yield break;
