@@ -25,7 +25,7 @@ foreach (var (name, port) in options.Select(o => (o.Key, int.Parse(o.Value))))
     {
         "seal" => ATrust.MapSeal(app, pki, url),
         "ident" => ATrust.MapIdentification(app, pki, url),
-        "ais" or "ais-http" => Swisscom.Map(app, pki, url, polls),
+        "ais" => Swisscom.Map(app, pki, url, polls),
         "quovadis" => QuoVadis.Map(app, pki, url),
         "ocsp" => Revocation.Map(app, pki, url),
         _ => throw new ArgumentException("Unknown service " + name)

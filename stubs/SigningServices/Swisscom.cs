@@ -61,8 +61,7 @@ static class Swisscom
         var client = pki.Issue("CN=TorbenixTest, O=Local Signing Services", RSA.Create(2048), X509KeyUsageFlags.DigitalSignature, Pki.ClientAuth);
         var staticCertificate = pki.Issue("CN=TorbenixTest Static Seal, O=Local Signing Services", RSA.Create(2048));
         var pending = new ConcurrentDictionary<string, Pending>();
-        // Without TLS (ais-http) the caller is taken to be the one customer this service has.
-        string Caller(HttpContext context) => Customer(context.Connection.ClientCertificate ?? client);
+        string Caller(HttpContext context) => Customer(context.Connection.ClientCertificate);
         app.MapPost(Base + "/sign", async (HttpContext context) =>
         {
             var request = (await JsonNode.ParseAsync(context.Request.Body))?["SignRequest"];
@@ -105,7 +104,7 @@ static class Swisscom
         });
         // Test-only: the signer declines a pending request.
         app.MapPost("/_stub/consent/{id}/cancel", (string id) => pending.TryGetValue(id, out var request) ? Results.Ok(request.Cancelled = true) : Results.NotFound());
-        var where = pki.SavePfx(url.StartsWith("https") ? "ais-client.pfx" : "ais-http-client.pfx", client);
+        var where = pki.SavePfx("ais-client.pfx", client);
         where["url"] = url + Base;
         where["cancel"] = url + "/_stub/consent/{0}/cancel";
         where["staticIdentity"] = Customer(client) + ":static";

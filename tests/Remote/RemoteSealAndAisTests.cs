@@ -27,13 +27,9 @@ namespace Torbenix.Tests.Remote
             Assert.Equal(commonName, Assert.Single(General.GetCertificateDetails(pdf)).SubjectDN.Cn);
         }
 
-        /// <summary>
-        /// AIS without TLS: Mono's HttpClient does not present the configured client certificate (it picks one from the
-        /// user's store), so the mutual TLS of "ais" cannot be run from these tests.
-        /// </summary>
         private static T Ais<T>(SigningServices services, string identity) where T : ConfigurationBase, new()
         {
-            var ais = services.Where["ais-http"];
+            var ais = services.Where["ais"];
             return new T
             {
                 ServiceBaseUrl = (string)ais["url"], ClaimedIdentityName = (string)ais[identity],
@@ -63,7 +59,7 @@ namespace Torbenix.Tests.Remote
         [Fact]
         public void SwisscomStaticSignsOneDocumentAndABatch()
         {
-            using (var services = new SigningServices("ais-http"))
+            using (var services = new SigningServices("ais"))
             {
                 var configuration = Ais<Static.Configuration>(services, "staticIdentity");
 
@@ -77,7 +73,7 @@ namespace Torbenix.Tests.Remote
         [Fact]
         public void SwisscomOnDemandIsPendingThenSignedOrCancelled()
         {
-            using (var services = new SigningServices("ais-http"))
+            using (var services = new SigningServices("ais"))
             {
                 var configuration = Ais<OnDemand.Configuration>(services, "onDemandIdentity");
                 configuration.CertificateRequest = new Static.CertificateRequest { DistinguishedName = "cn=Erika Muster, c=AT" };
@@ -99,7 +95,7 @@ namespace Torbenix.Tests.Remote
                     AssertSignedBy(OnDemand.Workflow.EmbedReceivedSignature(signatures[i], pdfs[i], fieldNames[i]), "Erika Muster");
 
                 id = OnDemand.Workflow.StartBatchSignature(ref pdfs, configuration, new[] { false, false }, out fieldNames);
-                var decline = WorkflowHelper.InstantiateClientAndBuildRequestBase(string.Format((string)services.Where["ais-http"]["cancel"], id), configuration.ClientCertificate, out var client, configuration);
+                var decline = WorkflowHelper.InstantiateClientAndBuildRequestBase(string.Format((string)services.Where["ais"]["cancel"], id), configuration.ClientCertificate, out var client, configuration);
                 Assert.True(client.Execute(decline).IsSuccessful);
                 Assert.Null(OnDemand.Workflow.CheckSignaturesAvailability(configuration, ref id, true, out cancelled));
                 Assert.True(cancelled);

@@ -2,9 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
 using System.Net.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using System.Threading.Tasks;
 using Common.Logging;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -93,10 +97,62 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.SwisscomAis
                     errors == SslPolicyErrors.None || (errors & SslPolicyErrors.RemoteCertificateNameMismatch) == 0 && IsIssuedBy(certificate, trusted);
             }
 
+            // Mono's HttpClient handlers present no client certificate and check the server only with
+            // ServicePointManager's callback; its HttpWebRequest does both per request.
+            options.ConfigureMessageHandler = _ => new WebRequestMessageHandler(options.ClientCertificates, options.RemoteCertificateValidationCallback);
+
             client = new RestClient(options);
             var request = new RestRequest(string.Empty, Method.Post);
             request.AddHeader("Accept", "application/json");
             return request;
+        }
+
+        private sealed class WebRequestMessageHandler : HttpMessageHandler
+        {
+            private readonly X509CertificateCollection _clientCertificates;
+            private readonly RemoteCertificateValidationCallback _validation;
+
+            public WebRequestMessageHandler(X509CertificateCollection clientCertificates, RemoteCertificateValidationCallback validation)
+            {
+                _clientCertificates = clientCertificates;
+                _validation = validation;
+            }
+
+            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                var web = (HttpWebRequest)WebRequest.Create(request.RequestUri);
+                web.Method = request.Method.Method;
+                web.ClientCertificates = _clientCertificates;
+                web.ServerCertificateValidationCallback = _validation;
+                web.Accept = string.Join(", ", request.Headers.Accept);
+                if (request.Content != null)
+                {
+                    web.ContentType = request.Content.Headers.ContentType?.ToString();
+                    var body = await request.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+                    using (var stream = await web.GetRequestStreamAsync().ConfigureAwait(false))
+                        await stream.WriteAsync(body, 0, body.Length, cancellationToken).ConfigureAwait(false);
+                }
+
+                HttpWebResponse response;
+                try
+                {
+                    response = (HttpWebResponse)await web.GetResponseAsync().ConfigureAwait(false);
+                }
+                catch (WebException e) when (e.Response is HttpWebResponse failed)
+                {
+                    response = failed;
+                }
+
+                using (response)
+                using (var stream = response.GetResponseStream())
+                using (var content = new MemoryStream())
+                {
+                    await stream.CopyToAsync(content).ConfigureAwait(false);
+                    var message = new HttpResponseMessage(response.StatusCode) { RequestMessage = request, Content = new ByteArrayContent(content.ToArray()) };
+                    message.Content.Headers.TryAddWithoutValidation("Content-Type", response.ContentType);
+                    return message;
+                }
+            }
         }
 
         private static bool IsIssuedBy(X509Certificate certificate, X509Certificate2 trusted)
