@@ -100,9 +100,9 @@ namespace Torbenix.Tests.Embed
         }
 
         [Fact]
-        public void TheATrustSealConfigurationSignsThroughItsService()
+        public void TheRemoteSealConfigurationsSignThroughTheirServices()
         {
-            using (var services = new SigningServices("seal"))
+            using (var services = new SigningServices("seal", "ais"))
             {
                 var seal = services.Where["seal"];
                 var sealConfiguration = new Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust.SealQualified.Configuration
@@ -113,13 +113,19 @@ namespace Torbenix.Tests.Embed
                     SealCertificateBinary = File.ReadAllBytes((string)seal["sealCertificate"]),
                     EncryptionCertificate = new X509Certificate2(EncryptionCertificate)
                 };
-                byte[] sealedPdf = Sign(EmbeddingData.Signature(), sealConfiguration);
-                Assert.Contains("Local Qualified Seal", SigningServices.AssertSigned(sealedPdf).SubjectDN.ToString());
+                var aisConfiguration = RemoteSealAndAisTests.Ais<Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.SwisscomAis.Static.Configuration>(services, "staticIdentity");
+                aisConfiguration.EncryptionCertificate = new X509Certificate2(EncryptionCertificate);
 
-                using (var reader = new PdfReader(sealedPdf))
+                foreach (var (configuration, signer) in new (SignatureServiceConfiguration, string)[] { (sealConfiguration, "Local Qualified Seal"), (aisConfiguration, "TorbenixTest Static Seal") })
                 {
-                    string name = Assert.Single(reader.AcroFields.GetSignatureNames());
-                    Assert.NotNull(reader.AcroFields.GetSignatureDictionary(name).GetAsString(new PdfName("Biometrics")));
+                    byte[] sealedPdf = Sign(EmbeddingData.Signature(), configuration);
+                    Assert.Contains(signer, SigningServices.AssertSigned(sealedPdf).SubjectDN.ToString());
+
+                    using (var reader = new PdfReader(sealedPdf))
+                    {
+                        string name = Assert.Single(reader.AcroFields.GetSignatureNames());
+                        Assert.NotNull(reader.AcroFields.GetSignatureDictionary(name).GetAsString(new PdfName("Biometrics")));
+                    }
                 }
             }
         }

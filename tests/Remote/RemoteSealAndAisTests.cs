@@ -27,7 +27,7 @@ namespace Torbenix.Tests.Remote
             Assert.Equal(commonName, Assert.Single(General.GetCertificateDetails(pdf)).SubjectDN.Cn);
         }
 
-        private static T Ais<T>(SigningServices services, string identity) where T : ConfigurationBase, new()
+        internal static T Ais<T>(SigningServices services, string identity) where T : ConfigurationBase, new()
         {
             var ais = services.Where["ais"];
             return new T
