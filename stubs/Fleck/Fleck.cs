@@ -111,8 +111,14 @@ namespace Fleck
         private class Connection : IWebSocketConnection, IWebSocketConnectionInfo
         {
             private readonly Session _session;
+            // Kept from the open: the context is gone once the socket is closed, and OnClose still reads it.
+            private readonly IPEndPoint _endPoint;
 
-            public Connection(Session session) => _session = session;
+            public Connection(Session session)
+            {
+                _session = session;
+                _endPoint = session.Context.UserEndPoint;
+            }
 
             public Action OnOpen { get; set; } = () => { };
             public Action OnClose { get; set; } = () => { };
@@ -121,9 +127,9 @@ namespace Fleck
 
             public IWebSocketConnectionInfo ConnectionInfo => this;
 
-            public string ClientIpAddress => _session.Context.UserEndPoint.Address.ToString();
+            public string ClientIpAddress => _endPoint.Address.ToString();
 
-            public int ClientPort => _session.Context.UserEndPoint.Port;
+            public int ClientPort => _endPoint.Port;
 
             public void Send(string message) => _session.SendText(message);
 

@@ -205,11 +205,11 @@ namespace iTextSharp.text.pdf
             x = xfa;
         }
 
-        // Puts the given XML as the form's data (xfa:datasets/xfa:data); the stamper writes the XFA on closing.
+        // Puts the given XML as the form's data (xfa:datasets/xfa:data, both made when missing); the stamper writes the XFA on closing.
         public void FillXfaForm(XmlNode node)
         {
-            XmlNode datasets = x.DatasetsNode ?? throw new InvalidOperationException("The document has no XFA datasets.");
             XmlDocument dom = x.DomDocument;
+            XmlNode datasets = x.DatasetsNode ?? dom.DocumentElement.AppendChild(dom.CreateElement("xfa", "datasets", DataNamespace));
             XmlNode data = datasets.ChildNodes.Cast<XmlNode>().FirstOrDefault(n => n.LocalName == "data" && n.NamespaceURI == DataNamespace);
             if (data == null)
             {

@@ -4,14 +4,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using iTextSharp.text.pdf;
-using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
-using Org.BouncyCastle.Pkcs;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 using Torbenix.RenmeVia.Utils.Pdf.Models.Embedding;
 using Torbenix.RenmeVia.Utils.Pdf.Models.Embedding.DataFields;
 using Torbenix.RenmeVia.Utils.Pdf.Models.Parsing;
@@ -90,32 +82,5 @@ namespace Torbenix.Tests.Embed
                 new OriginalSignatureStroke { XValues = new List<float> { 80, 320 }, YValues = new List<float> { 80, 80 }, TValues = new List<float> { 30, 40 }, ZValues = new List<float> { 0.25f, 0.5f } }
             }
         };
-
-        /// <summary>A self-signed RSA certificate with its key, as PKCS#12 under the given password.</summary>
-        public static byte[] Pfx(string password, out AsymmetricKeyParameter privateKey, out byte[] certificate)
-        {
-            var keyGenerator = new RsaKeyPairGenerator();
-            keyGenerator.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
-            AsymmetricCipherKeyPair keys = keyGenerator.GenerateKeyPair();
-            var name = new X509Name("CN=Torbenix Embedding Test");
-            var generator = new X509V3CertificateGenerator();
-            generator.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
-            generator.SetIssuerDN(name);
-            generator.SetSubjectDN(name);
-            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
-            generator.SetPublicKey(keys.Public);
-            generator.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(KeyUsage.DigitalSignature | KeyUsage.NonRepudiation | KeyUsage.KeyEncipherment));
-            X509Certificate cert = generator.Generate(new Asn1SignatureFactory("SHA256WithRSA", keys.Private));
-            var store = new Pkcs12StoreBuilder().Build();
-            store.SetKeyEntry("key", new AsymmetricKeyEntry(keys.Private), new[] { new X509CertificateEntry(cert) });
-            privateKey = keys.Private;
-            certificate = cert.GetEncoded();
-            using (var stream = new MemoryStream())
-            {
-                store.Save(stream, password.ToCharArray(), new SecureRandom());
-                return stream.ToArray();
-            }
-        }
     }
 }

@@ -15,6 +15,7 @@ using Torbenix.RenmeVia.Utils.Pdf.Models.Embedding.DataFields;
 using Torbenix.RenmeVia.Utils.Pdf.Models.Embedding.FormFields;
 using Torbenix.RenmeVia.Utils.Pdf.Models.Signing;
 using Torbenix.RenmeVia.Utils.Security;
+using Torbenix.Tests.DigitalSigning;
 using Torbenix.Tests.Pdf;
 using Torbenix.Tests.Remote;
 using Xunit;
@@ -24,18 +25,13 @@ namespace Torbenix.Tests.Embed
     /// <summary>AddFieldsData signing each captured signature, with the biometrics encrypted for the configuration's certificate.</summary>
     public class EmbeddingSigningTests
     {
-        private static readonly byte[] SigningPfx = EmbeddingData.Pfx("sign", out _, out _);
-        private static readonly byte[] EncryptionCertificate;
-        private static readonly AsymmetricKeyParameter EncryptionKey;
-
-        static EmbeddingSigningTests()
-        {
-            EmbeddingData.Pfx("enc", out EncryptionKey, out EncryptionCertificate);
-        }
+        private static readonly byte[] SigningPfx = TestPki.Pfx;
+        private static readonly byte[] EncryptionCertificate = TestPki.Signer.GetEncoded();
+        private static readonly AsymmetricKeyParameter EncryptionKey = TestPki.SignerKey;
 
         private static InternalSignatureServiceConfiguration Configuration() => new InternalSignatureServiceConfiguration
         {
-            SigningCertificate = Embedding.CreateCertificateObject(SigningPfx, "sign"),
+            SigningCertificate = Embedding.CreateCertificateObject(SigningPfx, TestPki.Password),
             EncryptionCertificate = new X509Certificate2(EncryptionCertificate)
         };
 
@@ -139,14 +135,14 @@ namespace Torbenix.Tests.Embed
                 new SignatureField("Kunde", 1, EmbeddingData.A4, new RectangleF(100, 600, 200, 80), null)
             };
 
-            byte[] signed = Embedding.FillPdfForm(Pdfs.Form(), EncryptionCertificate, SigningPfx, "sign", formData, false);
+            byte[] signed = Embedding.FillPdfForm(Pdfs.Form(), EncryptionCertificate, SigningPfx, TestPki.Password, formData, false);
             using (var reader = new PdfReader(signed))
             {
                 Assert.Equal("Anna Huber", reader.AcroFields.GetField("name"));
                 Assert.Single(reader.AcroFields.GetSignatureNames());
             }
 
-            byte[] flattened = Embedding.FillPdfForm(Pdfs.Form(), EncryptionCertificate, SigningPfx, "sign", formData, true);
+            byte[] flattened = Embedding.FillPdfForm(Pdfs.Form(), EncryptionCertificate, SigningPfx, TestPki.Password, formData, true);
             Assert.Empty(General.GetAcroFields(flattened));
             Assert.Contains("Anna Huber", General.ExtractTextFromPdf(flattened));
         }

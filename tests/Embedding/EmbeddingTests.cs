@@ -13,6 +13,7 @@ using Torbenix.RenmeVia.Utils.Pdf.Models.Embedding.DataFields;
 using Torbenix.RenmeVia.Utils.Pdf.Models.Embedding.FormFields;
 using Torbenix.RenmeVia.Utils.Pdf.Models.Parsing;
 using Torbenix.RenmeVia.Utils.Pdf.Models.Signing;
+using Torbenix.Tests.DigitalSigning;
 using Torbenix.Tests.Pdf;
 using Xunit;
 using TextField = Torbenix.RenmeVia.Utils.Pdf.Models.Embedding.DataFields.TextField;
@@ -188,7 +189,7 @@ namespace Torbenix.Tests.Embed
         [Fact]
         public void CreateCertificateObjectReadsPkcs12FromFileAndBytes()
         {
-            byte[] pfx = EmbeddingData.Pfx("secret", out _, out _);
+            byte[] pfx = TestPki.Pfx;
             string path = Path.GetTempFileName();
             File.WriteAllBytes(path, pfx);
             try
@@ -200,7 +201,7 @@ namespace Torbenix.Tests.Embed
                 File.Delete(path);
             }
 
-            Assert.Equal("CN=Torbenix Embedding Test", Embedding.CreateCertificateObject(pfx, "secret").Subject);
+            Assert.Contains("CN=Torbenix Test Signer", Embedding.CreateCertificateObject(pfx, "secret").Subject);
             Assert.Null(Embedding.CreateCertificateObject((byte[])null));
             Assert.ThrowsAny<CryptographicException>(() => Embedding.CreateCertificateObject(pfx, "wrong"));
         }

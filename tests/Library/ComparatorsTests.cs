@@ -12,7 +12,7 @@ namespace Torbenix.Tests.Library
         [Theory]
         [InlineData("Anna", "Huber", "anna", "HUBER", true, ComparatorUsed.MatchExact, ComparatorUsed.MatchExact)]
         [InlineData(" Anna\t", "Huber", "ANNA", "Huber", true, ComparatorUsed.NormalizeComparator, ComparatorUsed.MatchExact)]
-        [InlineData("Anna", "Müller", "ANNA", "MUELLER", true, ComparatorUsed.MatchExact, ComparatorUsed.TransliteratorComparator)]
+        [InlineData("Loïc", "Müller", "LOIC", "MUELLER", true, ComparatorUsed.TransliteratorComparator, ComparatorUsed.TransliteratorComparator)]
         [InlineData("Johann Peter", "Huber", "Peter", "Huber", true, ComparatorUsed.FirstnameonlyComparator, ComparatorUsed.MatchExact)]
         [InlineData("Eva-Maria Anna", "Huber", "Lisa Anna", "Huber", true, ComparatorUsed.FirstnameanyComparator, ComparatorUsed.MatchExact)]
         [InlineData("Anna", "Huber", "Berta", "Huber", false, ComparatorUsed.NotMatch, ComparatorUsed.MatchExact)]

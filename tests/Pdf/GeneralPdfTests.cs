@@ -54,6 +54,7 @@ namespace Torbenix.Tests.Pdf
             string written = Pdfs.Inflated(General.FillXfa(Pdfs.Xfa(), xml));
 
             Assert.Contains("<xfa:data><form1><name>Anna Huber</name></form1></xfa:data>", written);
+            Assert.Contains("<xfa:data><form1><name>Anna Huber</name></form1></xfa:data>", Pdfs.Inflated(General.FillXfa(Pdfs.Xfa(false), xml)));
         }
 
         [Fact]

@@ -26,7 +26,7 @@ namespace Torbenix.Tests.Pdf
         public void CreatePdfWithImageAndSignaturePutsBothImagesOnOneA4Page()
         {
             using (var image = new Bitmap(new MemoryStream(Pdfs.Png(40, 30, Color.Red))))
-            using (var signature = new Bitmap(new MemoryStream(Pdfs.Png(60, 20, Color.Blue))))
+            using (var signature = new Bitmap(60, 20)) // made in memory: 0 dpi under Mono
             {
                 byte[] pdf = General.CreatePdfWithImageAndSignature(image, signature);
 

@@ -109,14 +109,14 @@ namespace Torbenix.Tests.Pdf
             Image("/DeviceRGB /SMask 10 0 R", "FF0000 00FF00 0000FF FFFFFF>"),
             Image("/DeviceGray", "00 80 FF FF>"));
 
-        /// <summary>A page with an XFA form whose data holds &lt;form1&gt;&lt;name&gt;old&lt;/name&gt;&lt;/form1&gt;.</summary>
-        public static byte[] Xfa() => Raw(
+        /// <summary>A page with an XFA form whose data holds &lt;form1&gt;&lt;name&gt;old&lt;/name&gt;&lt;/form1&gt;, or with no datasets.</summary>
+        public static byte[] Xfa(bool datasets = true) => Raw(
             "<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [] /XFA 4 0 R >> >>",
             "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
             "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 200] >>",
             Stream("", "<xdp:xdp xmlns:xdp=\"http://ns.adobe.com/xdp/\"><template xmlns=\"http://www.xfa.org/schema/xfa-template/2.8/\">"
-                       + "<subform name=\"form1\"><field name=\"name\"/></subform></template><xfa:datasets xmlns:xfa=\"http://www.xfa.org/schema/xfa-data/1.0/\">"
-                       + "<xfa:data><form1><name>old</name></form1></xfa:data></xfa:datasets></xdp:xdp>"));
+                       + "<subform name=\"form1\"><field name=\"name\"/></subform></template>" + (datasets ? "<xfa:datasets xmlns:xfa=\"http://www.xfa.org/schema/xfa-data/1.0/\">"
+                       + "<xfa:data><form1><name>old</name></form1></xfa:data></xfa:datasets>" : "") + "</xdp:xdp>"));
 
         /// <summary>The text of a PDF with its Flate streams inflated, to look into the written objects.</summary>
         public static string Inflated(byte[] pdf)

@@ -27,8 +27,13 @@ namespace Torbenix.Tests.Remote
                     MobileNumber = "+436641234567", ActivationPin = "4711", EMailAddress = "erika@example.org", CountryCode = "at", PostalCode = 1010
                 }.BuildXml("http://127.0.0.1/back");
 
-                Assert.True(new Workflow((string)ident["url"], File.ReadAllBytes((string)ident["pfx"]), (string)ident["password"]).InsertIdentityRecord(xml));
-                var record = (string)Assert.Single(JArray.Parse(new WebClient().DownloadString((string)ident["records"])));
+                // Each upload gives its connection back (two per host are allowed).
+                var workflow = new Workflow((string)ident["url"], File.ReadAllBytes((string)ident["pfx"]), (string)ident["password"]);
+                for (int i = 0; i < 3; i++)
+                    Assert.True(workflow.InsertIdentityRecord(xml));
+                var records = JArray.Parse(new WebClient().DownloadString((string)ident["records"]));
+                Assert.Equal(3, records.Count);
+                var record = (string)records[0];
                 Assert.Contains("<pd:FamilyName>Muster &amp; Sohn</pd:FamilyName>", record);
                 Assert.Contains("<idr:HashValue>" + Convert.ToBase64String(System.Security.Cryptography.SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("+4366412345674711"))), record);
 

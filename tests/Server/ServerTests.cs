@@ -28,9 +28,23 @@ namespace Torbenix.Tests.Server
                 File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
             int port = TestSocketClient.FreePort();
             string config = Path.Combine(dir, Path.GetFileName(exe) + ".config");
-            File.WriteAllText(config, File.ReadAllText(config).Replace("webSocketPort=\"3000\"", "webSocketPort=\"" + port + "\""));
+            string text = File.ReadAllText(config);
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, Path.GetFileName(exe)) + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
 
-            var process = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(dir, Path.GetFileName(exe)) + "\"") { UseShellExecute = false });
+            // A malformed value is reported, and the server does not start.
+            File.WriteAllText(config, text.Replace("webSocketPort=\"3000\"", "webSocketPort=\"31x11\""));
+            using (var invalid = Process.Start(start))
+            {
+                Assert.Contains("Invalid application configuration! Server not started.", invalid.StandardOutput.ReadToEnd());
+                invalid.WaitForExit();
+                Assert.Equal(1, invalid.ExitCode);
+            }
+
+            File.WriteAllText(config, text.Replace("webSocketPort=\"3000\"", "webSocketPort=\"" + port + "\""));
+            var closed = new ManualResetEventSlim();
+            var process = Process.Start(start);
+            process.OutputDataReceived += (sender, e) => { if (e.Data?.Contains("Closing socket connection from 127.0.0.1:") == true) closed.Set(); };
+            process.BeginOutputReadLine();
             try
             {
                 TestSocketClient.WaitForListener(port);
@@ -42,6 +56,8 @@ namespace Torbenix.Tests.Server
                     Assert.False((bool)response["Success"]);
                     Assert.Equal("No handler registered for this command at the socket server!", (string)response["Message"]);
                 }
+
+                Assert.True(closed.Wait(10000), "the closing is logged with the client's address");
             }
             finally
             {

@@ -83,6 +83,7 @@ namespace Torbenix.Tests.Server
                 Assert.Equal(0, CWintabContext.FeedPacket(1, 2, 3));
 
                 client.Command("START_SIGNING", "{}");
+                client.Command("START_SIGNING", "{}"); // the next field: the open context is closed first
                 Assert.Equal("Successfully disconnected.", (string)client.Command("DISCONNECT")["Message"]);
                 Assert.Equal(0, CWintabContext.FeedPacket(1, 2, 3));
             }
@@ -128,24 +129,28 @@ namespace Torbenix.Tests.Server
         }
 
         [Fact]
-        public void ClientAliveChecksAreSentAndTheAnswerReachesTheDevice()
+        public void ClientAliveChecksAreSentAndAnAnsweringClientStaysAlive()
         {
             var log = new RecordingLogger();
             WintabController.LOGGER = log;
             int port = TestSocketClient.FreePort();
             var configuration = new WebSignatureSocketServerConfiguration
             {
-                WebSocketPort = (ushort)port, SigningDeviceType = SigningDeviceType.Wintab, ClientAliveCheckIntervalSeconds = 0.2f
+                WebSocketPort = (ushort)port, SigningDeviceType = SigningDeviceType.Wintab, ClientAliveCheckIntervalSeconds = 0.2f, ClientAliveTimeoutSeconds = 1
             };
             using (new WebSignatureSocketServer(configuration))
             using (var client = new TestSocketClient(port))
             {
                 Assert.Equal("Successfully connected.", (string)client.Command("CONNECT")["Message"]);
-                Assert.Equal("ClientAliveCheck", (string)client.Receive(2000)["Type"]);
-                Assert.Equal("ClientAliveCheck", (string)client.Receive(2000)["Type"]);
+                for (int i = 0; i < 8; i++)
+                {
+                    Assert.Equal("ClientAliveCheck", (string)client.Receive(2000)["Type"]);
+                    client.Send("ClientAliveCheck", "");
+                }
 
-                client.Send("ClientAliveCheck", "");
-                Assert.True(log.WaitFor("Empty HandleClientIsAlive method called."));
+                Assert.True(log.WaitFor("HandleClientIsAlive method called."));
+                Assert.DoesNotContain(log.Lines, line => line.Contains("Client is dead!"));
+                Assert.True(log.WaitFor("Client is dead!")); // once the answers stop
             }
         }
     }

@@ -25,6 +25,8 @@ namespace Torbenix.Tests.DigitalSigning
 
         public static BcCertificate Signer => Made.Value.Signer;
 
+        public static AsymmetricKeyParameter SignerKey => Made.Value.SignerKey.Private;
+
         /// <summary>The signer's key and certificate, with the CA certificate, as PKCS#12.</summary>
         public static byte[] Pfx => Made.Value.Pfx;
 

@@ -67,7 +67,8 @@ namespace Torbenix.RenmeVia.Utils.Configuration
       catch (Exception ex)
       {
         // Do not rethrow! Block configuration errors from crashing program execution!!
-        LOGGER.Error($@"Exception when trying to read configuration section ""{sectionPropertyName}"" from {group.Name} as {typeof(T)}:", ex);
+        // The exception goes into the text: a logger that reads all its properties fails on Mono's ConfigurationErrorsException.Errors.
+        LOGGER.Error($@"Exception when trying to read configuration section ""{sectionPropertyName}"" from {group.Name} as {typeof(T)}: {ex}");
         // A new T() carries only the defaults declared on its configuration properties, so callers
         // never receive null from this method.
         return new T();
@@ -128,7 +129,7 @@ namespace Torbenix.RenmeVia.Utils.Configuration
       catch (Exception ex)
       {
         // Do not rethrow! Block configuration errors from crashing program execution!!
-        LOGGER.Warn($@"Exception when trying to access value of configuration property ""{propertyName}"" as {typeof(T)}! Using type default value ""{(T)default}"".", ex);
+        LOGGER.Warn($@"Exception when trying to access value of configuration property ""{propertyName}"" as {typeof(T)}! Using type default value ""{(T)default}"". {ex}");
         // For reference types this is null and for value types it is zero or false, so callers
         // cannot tell a missing setting from one that holds the default.
         return (T)default;
@@ -241,7 +242,7 @@ namespace Torbenix.RenmeVia.Utils.Configuration
         catch (Exception ex)
         {
           // Do not rethrow! Block configuration errors from crashing program execution!!
-          LOGGER.Error(@"Exception when trying to read configuration section """ + sectionPropertyAttribute.Name + @"""! Section is not valid:", ex);
+          LOGGER.Error(@"Exception when trying to read configuration section """ + sectionPropertyAttribute.Name + @"""! Section is not valid: " + ex);
           // An exception marks the result invalid but, unlike the branches above, does not stop
           // the loop, so the remaining sections are still checked.
           result = false;

@@ -615,7 +615,9 @@ namespace Torbenix.RenmeVia.Utils.Pdf
             // white in the PNG.
             using (Bitmap newImage = new Bitmap(image.Width, image.Height))
             {
-                newImage.SetResolution(image.HorizontalResolution, image.VerticalResolution);
+                // Mono reports 0 dpi for bitmaps made in memory, and SetResolution refuses 0.
+                if (image.HorizontalResolution > 0 && image.VerticalResolution > 0)
+                    newImage.SetResolution(image.HorizontalResolution, image.VerticalResolution);
                 using (Graphics gfx = Graphics.FromImage(newImage))
                 {
                     gfx.Clear(Color.White);
@@ -628,7 +630,9 @@ namespace Torbenix.RenmeVia.Utils.Pdf
             byte[] signatureBytes;
             using (Bitmap newImage = new Bitmap(signature.Width, signature.Height))
             {
-                newImage.SetResolution(signature.HorizontalResolution, signature.VerticalResolution);
+                // Mono reports 0 dpi for bitmaps made in memory, and SetResolution refuses 0.
+                if (signature.HorizontalResolution > 0 && signature.VerticalResolution > 0)
+                    newImage.SetResolution(signature.HorizontalResolution, signature.VerticalResolution);
                 using (Graphics gfx = Graphics.FromImage(newImage))
                 {
                     gfx.Clear(Color.White);

@@ -49,10 +49,10 @@ namespace Torbenix.RenmeVia.Utils.Comparators.Utils
             letters.Add('Ħ', "H");
             letters.Add('ı', "I");
             letters.Add('Í', "I");
-            letters.Add('ì', "I");
+            letters.Add('Ì', "I");
             letters.Add('İ', "I");
-            letters.Add('î', "I");
-            letters.Add('ï', "I");
+            letters.Add('Î', "I");
+            letters.Add('Ï', "I");
             letters.Add('Ĭ', "I");
             letters.Add('Ī', "I");
             letters.Add('Ĩ', "I");

@@ -399,7 +399,10 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust
             // once the request stream is open.
             request.ContentLength = encryptedIdentityRecord.Length;
 
-            request.GetRequestStream().Write(encryptedIdentityRecord, 0, encryptedIdentityRecord.Length);
+            using (var requestStream = request.GetRequestStream())
+            {
+                requestStream.Write(encryptedIdentityRecord, 0, encryptedIdentityRecord.Length);
+            }
 
 
             HttpWebResponse response;
@@ -437,6 +440,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust
                 }
             }
 
+            response.Close();
 
             LOGGER.Debug("    Upload successful.");
 

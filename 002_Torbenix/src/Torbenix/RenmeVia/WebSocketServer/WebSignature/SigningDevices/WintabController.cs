@@ -274,6 +274,7 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature.SigningDevices
             // is counted.
             _bSendPenData = true;
             _nFirstPenDataMilliseconds = 0;
+            CloseCurrentContext();
             _context = OpenQueryDigitizerContext(true);
             return new CommandResponse(true, "Ready for signing.");
         }
@@ -313,7 +314,8 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature.SigningDevices
 
         void ISigningDeviceController.HandleClientIsAlive()
         {
-            LOGGER.Debug("Empty HandleClientIsAlive method called.");
+            LOGGER.Debug("HandleClientIsAlive method called.");
+            _clientAliveResponseTimer?.Stop();
         }
 
         void ISigningDeviceController.SetNewCheckboxState(string strNotificationData)
@@ -331,8 +333,8 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature.SigningDevices
         #region ISigningDeviceController-Timer-Methods
 
         /// <summary>
-        /// This runs on a timer thread. A successful send starts the response timer; nothing in
-        /// this class stops that timer.
+        /// This runs on a timer thread. A successful send starts the response timer; the client's
+        /// answer (HandleClientIsAlive) stops it.
         /// </summary>
         private void OnCheckClientAlive(System.Object source, ElapsedEventArgs e)
         {
