@@ -69,6 +69,8 @@ namespace iTextSharp.text.pdf
 
         public Rectangle GetPageSizeWithRotation(int index) => new Rectangle(R.GetPageSizeWithRotation(index));
 
+        public int GetPageRotation(int index) => R.GetPageRotation(index);
+
         public Rectangle GetCropBox(int index) => new Rectangle(R.GetCropBox(index));
 
         public PdfDictionary GetPageN(int pageNum) => new PdfDictionary(R.GetPageN(pageNum));

@@ -267,6 +267,8 @@ namespace iTextSharp.text.pdf
 
         public void AddTemplate(PdfTemplate template, float x, float y) => C.AddTemplate((L.PdfTemplate)template.C, x, y);
 
+        public void AddTemplate(PdfTemplate template, float a, float b, float c, float d, float e, float f) => C.AddTemplate((L.PdfTemplate)template.C, a, b, c, d, e, f);
+
         public void SetGState(PdfGState gstate) => C.SetGState(gstate.G);
 
         public PdfAppearance CreateAppearance(float width, float height) => new PdfAppearance(C.CreateAppearance(width, height));

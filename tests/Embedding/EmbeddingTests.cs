@@ -96,6 +96,11 @@ namespace Torbenix.Tests.Embed
             // unknown fields are left out, the document stays readable
             var data = new FieldsData { TextFields = { new TextField { UniqueIdentifier = "nowhere", Value = "x", PageNumber = 1 } } };
             Assert.Null(Field(Embedding.AddFieldsData(form, data, NoSigning, null), "nowhere"));
+
+            // no list of signatures at all, with and without signing
+            data.Signatures = null;
+            Assert.Null(Field(Embedding.AddFieldsData(form, data, NoSigning, null), "nowhere"));
+            Assert.Null(Field(Embedding.AddFieldsData(form, data, EmbeddingOptions.Default, null), "nowhere"));
         }
 
         [Fact]

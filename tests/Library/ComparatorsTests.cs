@@ -16,6 +16,8 @@ namespace Torbenix.Tests.Library
         [InlineData("Johann Peter", "Huber", "Peter", "Huber", true, ComparatorUsed.FirstnameonlyComparator, ComparatorUsed.MatchExact)]
         [InlineData("Eva-Maria Anna", "Huber", "Lisa Anna", "Huber", true, ComparatorUsed.FirstnameanyComparator, ComparatorUsed.MatchExact)]
         [InlineData("Anna", "Huber", "Berta", "Huber", false, ComparatorUsed.NotMatch, ComparatorUsed.MatchExact)]
+        [InlineData("Anna  Maria", "Huber", "Eva - Lisa", "Huber", false, ComparatorUsed.NotMatch, ComparatorUsed.MatchExact)]
+        [InlineData("Anna", null, "Berta", null, false, ComparatorUsed.NotMatch, ComparatorUsed.MatchExact)]
         public void CompareTellsWhichStageMatchedEachName(string ourFirst, string ourLast, string theirFirst, string theirLast,
             bool success, ComparatorUsed firstName, ComparatorUsed lastName)
         {

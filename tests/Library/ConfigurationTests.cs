@@ -16,7 +16,7 @@ namespace Torbenix.Tests.Library
 <configuration>
   <configSections>
     <sectionGroup name=""torbenix.renmeVia"" type=""{typeof(ApplicationSettings).AssemblyQualifiedName}"">
-      <section name=""webSignatureSocketServer"" type=""{sectionType}"" />
+      {(sectionType == null ? "" : $@"<section name=""webSignatureSocketServer"" type=""{sectionType}"" />")}
     </sectionGroup>
   </configSections>
   <torbenix.renmeVia>{section}</torbenix.renmeVia>
@@ -55,6 +55,11 @@ namespace Torbenix.Tests.Library
         public void MissingRequiredSectionFailsValidation()
         {
             var settings = Load(typeof(WebSignatureSocketServerConfiguration).AssemblyQualifiedName, "");
+            Assert.False(settings.Validate());
+            Assert.Equal(3000, settings.WebSignatureSocketServer.WebSocketPort);
+
+            // not even declared in the group
+            settings = Load(null, "");
             Assert.False(settings.Validate());
             Assert.Equal(3000, settings.WebSignatureSocketServer.WebSocketPort);
         }

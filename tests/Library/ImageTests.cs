@@ -75,6 +75,13 @@ namespace Torbenix.Tests.Library
                 Assert.Equal(Color.Red.ToArgb(), filled.GetPixel(20, 50).ToArgb());
                 Assert.Equal(Color.Blue.ToArgb(), filled.GetPixel(80, 50).ToArgb());
             }
+            // smaller than the target and not enlarged: kept whole in place
+            using (var small = (Bitmap)Halves(50, 20, Color.Red, Color.Blue).ScaleToFill(100, 100))
+            {
+                Assert.Equal(new Size(50, 20), small.Size);
+                Assert.Equal(Color.Red.ToArgb(), small.GetPixel(5, 10).ToArgb());
+                Assert.Equal(Color.Blue.ToArgb(), small.GetPixel(45, 10).ToArgb());
+            }
             using (var fitted = Halves(400, 200, Color.Red, Color.Blue).ScaleToFit(100, 100))
                 Assert.Equal(new Size(100, 50), fitted.Size);
 

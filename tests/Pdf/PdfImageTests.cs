@@ -76,6 +76,17 @@ namespace Torbenix.Tests.Pdf
                 Assert.Equal(new Size(83, 117), image.Size);
                 Assert.True(IsRed(image.GetPixel(41, 58)));
             }
+
+            // a landscape page turned a quarter clockwise: its red lower left corner shows at the top left
+            byte[] rotated = Pdfs.Raw("<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 400 300] /Rotate 90 /Contents 4 0 R >>", Pdfs.Stream("", "1 0 0 rg 0 0 100 100 re f"));
+            using (var reader = new PdfReader(rotated))
+            using (var image = (Bitmap)reader.GetPageImage(1, 72))
+            {
+                Assert.Equal(new Size(300, 400), image.Size);
+                Assert.True(IsRed(image.GetPixel(20, 20)));
+                Assert.False(IsRed(image.GetPixel(20, 380)));
+            }
         }
 
         [Fact]

@@ -179,6 +179,8 @@ namespace Torbenix.Tests.Server
                 Assert.Equal("No USB devices found to connect to!", (string)client.Command("CONNECT")["Message"]);
                 StandInPad.Answering = true;
                 client.Command("CONNECT");
+                // the scrollbar's place on the idle image is no scrollbar
+                Tap(770, 300);
                 client.SendBinary(Document);
                 Next(client, "CommandResponse");
                 Assert.Equal("Displaying scrollable document.", (string)client.Command("DISPLAY_IMAGE")["Message"]);

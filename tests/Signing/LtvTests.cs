@@ -2,11 +2,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using Common.Logging;
-using Common.Logging.Simple;
 using iTextSharp.text.pdf;
 using iTextSharp.text.pdf.security;
 using Org.BouncyCastle.Asn1;
@@ -62,6 +59,8 @@ namespace Torbenix.Tests.DigitalSigning
                 Assert.Equal(ca.GetEncoded(), DssStreams(signed, "Certs").Single());
                 using (var reader = new PdfReader(signed))
                     Assert.True(reader.AcroFields.VerifySignature(reader.AcroFields.GetSignatureNames().Single()).Verify());
+                // the validation data added after the signature does not make it invalid
+                Assert.True(Signing.VerifySignatures(signed));
             }
         }
 
@@ -96,7 +95,7 @@ namespace Torbenix.Tests.DigitalSigning
         }
 
         [Fact]
-        public void VerifySignature_ReportsTheRevokedCertificateFromTheEmbeddedCrl()
+        public void VerifySignatures_FailsTheRevokedCertificateFromTheEmbeddedCrl()
         {
             using (var services = new Services("ocsp"))
             {
@@ -117,22 +116,8 @@ namespace Torbenix.Tests.DigitalSigning
                     signed = os.ToArray();
                 }
 
-                // Signing's logger, captured for the call
-                var field = typeof(Signing).GetField("LOGGER", BindingFlags.NonPublic | BindingFlags.Static);
-                var logger = field.GetValue(null);
-                var capture = new CapturingLoggerFactoryAdapter();
-                field.SetValue(null, capture.GetLogger(typeof(Signing)));
-                try
-                {
-                    using (var reader = new PdfReader(signed))
-                        Assert.True(Signing.VerifySignature(reader.AcroFields, "Revoked").Verify());
-                }
-                finally
-                {
-                    field.SetValue(null, logger);
-                }
-
-                Assert.Contains(capture.LoggerEvents, e => e.RenderedMessage.Contains("Certificate revoked? Yes!"));
+                var log = Torbenix.Tests.Remote.RemoteSigningTests.CaptureLog(typeof(Signing), () => Assert.False(Signing.VerifySignatures(signed)));
+                Assert.Contains(log, line => line.Contains("Certificate revoked? Yes!"));
             }
         }
     }

@@ -59,6 +59,7 @@ namespace Torbenix.Tests.DigitalSigning
             Assert.Equal(new[] { "Customer", "Customer_2" }, SignatureNames(twice));
             Assert.Equal(2, General.ExtractAllSignatureImages(twice).Count);
             Assert.True(Signing.VerifySignatures(once));
+            Assert.True(Signing.VerifySignatures(twice));
             using (var reader = new PdfReader(twice))
             {
                 Assert.All(SignatureNames(twice), name => Assert.True(Signing.VerifySignature(reader.AcroFields, name).Verify()));

@@ -59,8 +59,8 @@ namespace Torbenix.RenmeVia.Utils.Configuration
         LOGGER.Debug(@"    Section has element name """ + sectionPropertyAttribute.Name + @""".");
         // The section is looked up by the element name from the attribute, not by the property
         // name, so the two may differ. If the stored section does not match T, the conversion
-        // throws and the catch supplies new T().
-        var section = (T)Convert.ChangeType(group.Sections[sectionPropertyAttribute.Name], typeof(T));
+        // throws and the catch supplies new T(); a section the group does not declare gives new T() too.
+        var section = (T)Convert.ChangeType(group.Sections[sectionPropertyAttribute.Name], typeof(T)) ?? new T();
         LOGGER.Debug("    => OK.");
         return section;
       }

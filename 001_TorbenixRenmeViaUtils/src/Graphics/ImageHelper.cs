@@ -75,16 +75,17 @@ namespace Torbenix.RenmeVia.Utils.Graphics
             string header = dataParts[0];
 
             var index = header.IndexOf(":");
-            return index <= 0 ? null : header.Substring(index + 1, header.IndexOf(";", index + 1) - index - 1);
+            var end = header.IndexOf(";", index + 1);
+            return index <= 0 ? null : header.Substring(index + 1, (end < 0 ? header.Length : end) - index - 1);
         }
 
         public static string CreateQRCode(string plainText)
         {
-            var qrGenerator = new QRCodeGenerator();
-            QRCodeData qrCodeData = qrGenerator.CreateQrCode(plainText, QRCodeGenerator.ECCLevel.Q);
+            using var qrGenerator = new QRCodeGenerator();
+            using QRCodeData qrCodeData = qrGenerator.CreateQrCode(plainText, QRCodeGenerator.ECCLevel.Q);
 
             const Base64QRCode.ImageType imageType = Base64QRCode.ImageType.Png;
-            var qrCode = new Base64QRCode(qrCodeData);
+            using var qrCode = new Base64QRCode(qrCodeData);
             string qrCodeImageAsBase64 = qrCode.GetGraphic(5);
             var mimeType = "data:image/" + imageType.ToString().ToLower() + ";base64,";
 
@@ -124,7 +125,7 @@ namespace Torbenix.RenmeVia.Utils.Graphics
 
         public static Image RemoveTransparency(Image image)
         {
-            var originalBitmap = new Bitmap(image);
+            using var originalBitmap = new Bitmap(image);
             var newBitmap = new Bitmap(originalBitmap.Size.Width, originalBitmap.Size.Height);
             using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(newBitmap))
             {

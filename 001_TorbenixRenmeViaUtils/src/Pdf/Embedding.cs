@@ -95,8 +95,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
 			if (embeddingOptions.SignDocument == true)
 			{
 				// Signing still runs even when there are only checkboxes or text fields.
-				// ProcessSignatures returns early if the Signatures list is empty, but it reads
-				// Count, so that list must not be null here.
+				// ProcessSignatures returns early if the Signatures list is null or empty.
 				pdf = ProcessSignatures(pdf, fieldsData.Signatures, embeddingOptions.EmbedBiometrics, signatureServiceConfiguration, embeddingOptions.PreservePdfAConformity);
 			}
 
@@ -169,7 +168,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
 
 		private static void EmbedSignatureImages(PdfStamper stamper, IList<Torbenix.RenmeVia.Utils.Pdf.Models.Embedding.DataFields.Signature> signatures)
 		{
-			if (signatures.Count() == 0)
+			if (signatures == null || signatures.Count() == 0)
 			{
 				LOGGER.Info("No signature images to embed.");
 				return;
@@ -196,7 +195,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
 				{
 					LOGGER.Info($"  Embedding image for signature \"{signature.Identifier}\" (GUID {signature.Guid}) into AcroField \"{fieldName}\" on page {signature.PageNumber}.");
 
-					System.Drawing.Image img = ImageHelper.GetImageFromDataUrl(signature.Image);
+					using System.Drawing.Image img = ImageHelper.GetImageFromDataUrl(signature.Image);
 					var itextImg = iTextSharp.text.Image.GetInstance(img, img.RawFormat);
 					PushbuttonField button = acroFields.GetNewPushbuttonFromField(fieldName);
 					float left = signature.Geometry.X;
@@ -817,7 +816,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
 				throw new ArgumentNullException(nameof(pdf));
 			}
 
-			if (signatures.Count == 0)
+			if (signatures == null || signatures.Count == 0)
 			{
 				LOGGER.Info($"No signature fields to process. Keeping document unchanged{(signatureServiceConfiguration == null ? ", no electronic signature is requested anyway" : $" and NOT applying the requested {signatureServiceConfiguration.ServiceName} signature")}.");
 				return pdf;

@@ -732,7 +732,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
         /// <exception cref="ArgumentNullException">If <paramref name="pdf" /> is <c>null</c>.</exception>
         public static byte[] CreatePageImageAsByteArray(byte[] pdf, int pageNumber, Size? destinationSize = null, int dpi = 300)
         {
-            Image pageImage = CreatePageImage(pdf, pageNumber, dpi);
+            using Image pageImage = CreatePageImage(pdf, pageNumber, dpi);
             byte[] result;
             using (MemoryStream mem = new MemoryStream())
             {
@@ -740,7 +740,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                 {
                     // The scaled copy is saved in the format of the original image, so the output
                     // type does not change after resizing.
-                    Image cleaned = pageImage.ScaleToFit(destinationSize.Value.Width, destinationSize.Value.Height, true);
+                    using Image cleaned = pageImage.ScaleToFit(destinationSize.Value.Width, destinationSize.Value.Height, true);
                     cleaned.Save(mem, pageImage.RawFormat);
                 }
                 else
@@ -1722,7 +1722,8 @@ namespace Torbenix.RenmeVia.Utils.Pdf
         {
             // All signatures are visited, not only the last one, so certificates from every
             // signature are returned in field order.
-            AcroFields af = new PdfReader(pdf).AcroFields;
+            using PdfReader reader = new PdfReader(pdf);
+            AcroFields af = reader.AcroFields;
             List<string> names = af.GetSignatureNames();
             List<X509Certificate> certificateList = new List<X509Certificate>();
 

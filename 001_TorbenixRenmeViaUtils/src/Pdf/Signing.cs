@@ -431,7 +431,8 @@ namespace Torbenix.RenmeVia.Utils.Pdf
             {
                 using (var csp = certificate.GetECDsaPrivateKey() as ECDsaCng)
                 {
-                    signedBytes = csp.SignData(authenticatedAttributeBytes, System.Security.Cryptography.HashAlgorithmName.SHA256);
+                    // R||S as CNG gives it, in the DER form that CMS carries
+                    signedBytes = SealQualifiedSigner.GetSignatureAsSequence(csp.SignData(authenticatedAttributeBytes, System.Security.Cryptography.HashAlgorithmName.SHA256));
                 }
             }
             else
@@ -445,7 +446,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
             }
 
             // 3) Embed signature
-            return EmbedSignature(pdf, signatureFieldName, signedBytes, pkcs7, pdfHash);
+            return EmbedSignature(pdf, signatureFieldName, signedBytes, pkcs7, pdfHash, useTpm ? "ECDSA" : "RSA");
         }
 
         private static PdfSignatureAppearance PrepareVisibleSignatureAppearance(ref string signatureFieldName, ref int?
@@ -498,13 +499,13 @@ namespace Torbenix.RenmeVia.Utils.Pdf
             return signatureAppearance;
         }
 
-        private static byte[] EmbedSignature(byte[] pdf, string signatureFieldName, byte[] signedBytes, PdfPKCS7 signature, byte[] hash)
+        private static byte[] EmbedSignature(byte[] pdf, string signatureFieldName, byte[] signedBytes, PdfPKCS7 signature, byte[] hash, string encryptionAlgorithm)
         {
             // Embed external signature into PDF
             using (var reader = new PdfReader(pdf))
             using (var signedPdfAsStream = new MemoryStream())
             {
-                signature.SetExternalDigest(signedBytes, null, "RSA");
+                signature.SetExternalDigest(signedBytes, null, encryptionAlgorithm);
                 IExternalSignatureContainer sap =
                     new MyExternalSignatureContainer(signature.GetEncodedPKCS7(hash, null, null, null,
                         CryptoStandard.CADES));
@@ -696,7 +697,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
 
         public static bool ValidateFileSignatures(byte[] file)
         {
-            var reader = new PdfReader(file);
+            using var reader = new PdfReader(file);
             var fields = reader.AcroFields;
             var names = fields.GetSignatureNames();
             if (names.Count == 0)
@@ -706,7 +707,9 @@ namespace Torbenix.RenmeVia.Utils.Pdf
 
             foreach (var name in names)
             {
-                if (!fields.SignatureCoversWholeDocument(name))
+                // Only the newest signature has to cover the whole document: later signatures follow
+                // the earlier ones, and validation data (DSS) added for LTV may follow the newest.
+                if (name == names[names.Count - 1] && !fields.SignatureCoversWholeDocument(name) && reader.Catalog.Get(new PdfName("DSS")) == null)
                 {
                     return false;
                 }
@@ -737,7 +740,16 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                 foreach (var name in fields.GetSignatureNames())
                 {
                     LOGGER.Debug("  Processing signature \"" + name + "\"...");
-                    var valid = VerifySignature(fields, name).Verify();
+                    bool valid;
+                    try
+                    {
+                        valid = VerifySignature(fields, name).Verify();
+                    }
+                    catch (GeneralSecurityException)
+                    {
+                        // The signing certificate has been revoked.
+                        valid = false;
+                    }
                     LOGGER.Debug("    Signature \"" + name + "\" is " + (valid ? "" : "in") + "valid.");
                     retVal &= valid;
                 }
@@ -815,6 +827,10 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                 }
 
                 LOGGER.Debug("    Certificate revoked? " + (revoked ? "Yes!" : "No."));
+                if (revoked)
+                {
+                    throw new GeneralSecurityException("The signing certificate has been revoked!");
+                }
             }
         }
 

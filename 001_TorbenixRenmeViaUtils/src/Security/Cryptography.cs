@@ -132,7 +132,8 @@ namespace Torbenix.RenmeVia.Utils.Security
 
         public static byte[] ComputeSHA256Hash(FileStream fileStream)
         {
-            return SHA256.Create().ComputeHash(fileStream);
+            using (var sha256 = SHA256.Create())
+                return sha256.ComputeHash(fileStream);
         }
 
         public static byte[] EncryptPublic(byte[] key, X509Certificate2 encryptionCertificate)

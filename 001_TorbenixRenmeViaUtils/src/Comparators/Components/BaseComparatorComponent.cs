@@ -66,16 +66,16 @@ namespace Torbenix.RenmeVia.Utils.Comparators.Components
         public string ClearUnicode(string input)
         {
             Dictionary<string, string> toreplace = new Dictionary<string, string>();
-            toreplace.Add("\\u{009e}", "\\u{017e}");
-            toreplace.Add("\\u{009a}", "\\u{0161}");
+            toreplace.Add("\u009e", "\u017e");
+            toreplace.Add("\u009a", "\u0161");
 
-            toreplace.Add("\\u{008c}", "\\u{0152}");
-            toreplace.Add("\\u{008e}", "\\u{017d}");
+            toreplace.Add("\u008c", "\u0152");
+            toreplace.Add("\u008e", "\u017d");
 
-            toreplace.Add("\\u{009c}", "\\u{0153}");
+            toreplace.Add("\u009c", "\u0153");
 
-            toreplace.Add("\\u{009f}", "\\u{0178}");
-            toreplace.Add("\\u{008a}", "\\u{0160}");
+            toreplace.Add("\u009f", "\u0178");
+            toreplace.Add("\u008a", "\u0160");
 
             foreach (var replace in toreplace)
             {
@@ -86,8 +86,10 @@ namespace Torbenix.RenmeVia.Utils.Comparators.Components
 
         public string Normalize(string input)
         {
-            // Throws on a null name. Upper-casing here comes before the transliteration map, which
+            // A null name stays null. Upper-casing here comes before the transliteration map, which
             // depends on upper-case keys.
+            if (input == null)
+                return null;
             input = input.Trim().ToUpper();
             // The patterns are regex escapes, so real tab, newline, carriage return and form feed
             // characters are removed anywhere in the name. Spaces are kept.

@@ -39,10 +39,10 @@ namespace Torbenix.RenmeVia.Utils.Comparators.Components
         public void FirstNameCompare()
         {
             // Hyphens count as separators, so "ANNA-MARIA" and "ANNA MARIA" both split into "ANNA"
-            // and "MARIA". The first token that appears on both sides replaces both full first
-            // names.
-            string[] FirstNameOurs_Arr = Ours.FirstName.Replace('-', ' ').Split(' ');
-            string[] FirstNameTheirs_Arr = Theirs.FirstName.Replace('-', ' ').Split(' ');
+            // and "MARIA"; runs of separators give no empty tokens. The first token that appears on
+            // both sides replaces both full first names.
+            string[] FirstNameOurs_Arr = Ours.FirstName.Replace('-', ' ').Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
+            string[] FirstNameTheirs_Arr = Theirs.FirstName.Replace('-', ' ').Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
             foreach (string FirstnameOurs in FirstNameOurs_Arr)
             {
                 foreach (string FirstnameTheirs in FirstNameTheirs_Arr)

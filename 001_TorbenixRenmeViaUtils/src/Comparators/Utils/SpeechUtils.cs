@@ -114,13 +114,13 @@ namespace Torbenix.RenmeVia.Utils.Comparators.Utils
 
 
         /// <summary>
-        /// Throws on a null string.
+        /// A null string has nothing to replace.
         /// </summary>
         public bool AreLettersNormal(string str)
         {
             foreach (var key in letters.Keys)
             {
-                if (str.Contains(key))
+                if (str != null && str.Contains(key))
                     return false;
             }
             return true;

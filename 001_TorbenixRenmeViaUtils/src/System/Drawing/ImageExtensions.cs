@@ -79,8 +79,14 @@ namespace System.Drawing
                 offsetY = (int)Math.Round((height - imgHeight * ratio) / 2);
             }
 
-            // only scale down unless explicitly overridden
-            if (ratio > 1 && !enlarge) ratio = 1; 
+            // only scale down unless explicitly overridden; unscaled, only an axis longer than the
+            // target is centred and cropped
+            if (ratio > 1 && !enlarge)
+            {
+                ratio = 1;
+                offsetX = Math.Min(0, (int)Math.Round((width - imgWidth) / 2f));
+                offsetY = Math.Min(0, (int)Math.Round((height - imgHeight) / 2f));
+            }
 
             // create resized canvas & copy the image at the right location
             var newWidth = (int)Math.Round((double)(imgWidth * ratio));

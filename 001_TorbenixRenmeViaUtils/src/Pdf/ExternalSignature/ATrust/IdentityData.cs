@@ -44,7 +44,8 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust
 
             var hashValue = MobileNumber + ActivationPin;
             var hashValueBytes = Encoding.UTF8.GetBytes(hashValue);
-            return Convert.ToBase64String(new SHA256CryptoServiceProvider().ComputeHash(hashValueBytes));
+            using (var sha256 = new SHA256CryptoServiceProvider())
+                return Convert.ToBase64String(sha256.ComputeHash(hashValueBytes));
         }
 
         private static string EscapeText(string value)
@@ -82,8 +83,8 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust
 
             xml.Append("<pd:CompactPostalAddress>");
             xml.Append("<pd:CountryCode>" + EscapeText(CountryCode?.ToUpper()) + "</pd:CountryCode>");
-            // A null postal code becomes empty on both sides, leaving just "HX".
-            xml.Append($"<pd:PostalCode>{PostalCode}HX{PostalCode}</pd:PostalCode>");
+            // A null postal code gives an empty element.
+            xml.Append($"<pd:PostalCode>{PostalCode}</pd:PostalCode>");
             xml.Append("<pd:Municipality>" + EscapeText(Municipality) + "</pd:Municipality>");
             xml.Append("<pd:DeliveryAddress>");
             xml.Append("<pd:StreetName>" + EscapeText(StreetName) + "</pd:StreetName>");

@@ -46,7 +46,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust
         /// </summary>
         public bool InsertIdentityRecord(string identityXmlString)
         {
-            LOGGER.Info("Starting A-Trust workflow with identity record " + identityXmlString + "...");
+            LOGGER.Info("Starting A-Trust workflow with identity record...");
 
 
             var identityXmlSigned = SignIdentityXml(identityXmlString);
@@ -89,7 +89,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust
 
             if (!UploadIdentityRecord(encryptedIdentityRecord))
             {
-                LOGGER.Error("Upload of identity record failed! Original XML content was: " + identityXmlString);
+                LOGGER.Error("Upload of identity record failed!");
 
                 return false;
             }
@@ -116,7 +116,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust
             }
             catch (Exception ex)
             {
-                LOGGER.Error("Could not load provided ident record string as XML: " + identityXmlString, ex);
+                LOGGER.Error("Could not load provided ident record string as XML!", ex);
 
                 return null;
             }
@@ -214,11 +214,11 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust
                 strResult = signingEngine.GetXml();
 
 
-                LOGGER.Debug($"        Signed XML obtained: {strResult}");
+                LOGGER.Debug("        Signed XML obtained.");
             }
             catch (Exception ex)
             {
-                LOGGER.Error($"Could not sign provided ident record {identityXmlString}!", ex);
+                LOGGER.Error("Could not sign provided ident record!", ex);
 
 
                 return null;
@@ -277,14 +277,14 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust
             }
             catch (Exception ex)
             {
-                LOGGER.Error("Could not convert provided ident record string into a byte array: " + identityXmlString, ex);
+                LOGGER.Error("Could not convert provided ident record string into a byte array!", ex);
 
                 return null;
             }
 
             if (identityXmlBytes == null)
             {
-                LOGGER.Error("Provided ident record string \"" + identityXmlString + "\" has no content!");
+                LOGGER.Error("Provided ident record string has no content!");
 
                 return null;
             }
@@ -391,24 +391,24 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust
             LOGGER.Debug($"    Uploading encrypted identity record to \"{strUrl}\"...");
 
 
-            var request = (HttpWebRequest)WebRequest.Create(strUrl);
-
-            request.Method = "POST";
-
-            // ContentLength must be set before GetRequestStream is called. It cannot be changed
-            // once the request stream is open.
-            request.ContentLength = encryptedIdentityRecord.Length;
-
-            using (var requestStream = request.GetRequestStream())
-            {
-                requestStream.Write(encryptedIdentityRecord, 0, encryptedIdentityRecord.Length);
-            }
-
-
             HttpWebResponse response;
 
             try
             {
+                var request = (HttpWebRequest)WebRequest.Create(strUrl);
+
+                request.Method = "POST";
+
+                // ContentLength must be set before GetRequestStream is called. It cannot be changed
+                // once the request stream is open.
+                request.ContentLength = encryptedIdentityRecord.Length;
+
+                using (var requestStream = request.GetRequestStream())
+                {
+                    requestStream.Write(encryptedIdentityRecord, 0, encryptedIdentityRecord.Length);
+                }
+
+
                 // GetResponse throws a WebException for 4xx and 5xx statuses, so those end up in
                 // the catch block. The status check below only sees other non-200 responses.
                 response = (HttpWebResponse)request.GetResponse();

@@ -169,8 +169,8 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.QuoVadis
             string token)
         {
             // The credential id comes from the last AddCredentials response. An empty serviceName
-            // (as AddCredentials passes) gives a path ending in "/credentials/{id}/".
-            var client = new RestClient($"{_authorizationEndpoint}/ssa/credentials/{_addCredentialsReponse.credentialId}/{serviceName}");
+            // (as AddCredentials passes) names the credentials collection itself.
+            var client = new RestClient(serviceName.Length == 0 ? $"{_authorizationEndpoint}/ssa/credentials" : $"{_authorizationEndpoint}/ssa/credentials/{_addCredentialsReponse.credentialId}/{serviceName}");
             return SendSimpleServiceRequest<TResponseModel>(client, body, token);
         }
 
@@ -191,9 +191,10 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.QuoVadis
             var bodyString = JsonConvert.SerializeObject(body, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
             request.AddParameter("application/json", bodyString, ParameterType.RequestBody);
 
-            // The AddCredentialsModel body holds a username and password, so it is replaced in
-            // every log line and exception message. All other bodies are logged verbatim.
-            var loggedBody = body is AddCredentialsModel ? "[credentials omitted]" : bodyString;
+            // The AddCredentialsModel body holds a username and password, the authorize and sign
+            // bodies the one-time password or the activation data, so these are replaced in every
+            // log line and exception message. All other bodies are logged verbatim.
+            var loggedBody = body is AddCredentialsModel || body is AuthorizeCredentialModel || body is SignHashesModel ? "[credentials omitted]" : bodyString;
             var response = SendServiceRequest(client, request, loggedBody);
             try
             {

@@ -298,7 +298,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.Models.Parsing
 
             // This is not a security context, hence an insecure MD5 hash function is acceptable.
 #pragma warning disable CA5351
-            var md5 = MD5.Create();
+            using var md5 = MD5.Create();
             var inputBytes = Encoding.UTF8.GetBytes(identifier);
             var hashBytes = md5.ComputeHash(inputBytes);
             var builder = new StringBuilder();

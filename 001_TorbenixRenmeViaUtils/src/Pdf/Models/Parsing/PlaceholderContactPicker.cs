@@ -99,7 +99,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.Models.Parsing
 
         // constructor
 
-        public PlaceholderText(Properties properties) : base(properties, PlaceholderType.Text, 10)
+        public PlaceholderText(Properties properties) : base(properties, PlaceholderType.Text, 13)
         {
             UseSerifFont = Parts[6] == "T";
 
@@ -154,10 +154,10 @@ namespace Torbenix.RenmeVia.Utils.Pdf.Models.Parsing
              * RTL support
              */
 
-            if (Label.Contains("[RTL:") && Label.Contains("]"))
+            if (Label.Contains("[RTL:") && Label.IndexOf("]", Label.IndexOf("[RTL:")) >= 0)
             {
                 var start = Label.IndexOf("[RTL:") + 5;
-                var end = Label.IndexOf("]");
+                var end = Label.IndexOf("]", start);
 
                 Label = new string(
                     Label.Substring(start, end - start)

@@ -36,7 +36,8 @@ namespace iTextSharp.text.pdf
                 var smask = po.Get("SMask");
                 if (smask != null)
                 {
-                    var alphaBytes = ToBitmap(smask).GetPixelBytes(System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                    using var mask = ToBitmap(smask);
+                    var alphaBytes = mask.GetPixelBytes(System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                     var rgbBytes = bitmap.GetPixelBytes(System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                     // In 32bpp ARGB memory order is B,G,R,A, so byte i+3 is alpha and the mask's
                     // byte i is its blue value, grey for a soft mask; the mask must be at least as
@@ -59,15 +60,22 @@ namespace iTextSharp.text.pdf
         public static System.Drawing.Image GetPageImage(this PdfReader readerIn, int pageNumber, int dpi = 300)
         {
             using (var ms = new MemoryStream())
-            using (var doc = new Document())
+            using (var doc = new Document(readerIn.GetPageSizeWithRotation(pageNumber), 0, 0, 0, 0))
             using (var copy = PdfWriter.GetInstance(doc, ms))
             {
                 doc.Open();
 
                 // Imported page numbers are 1-based, matching the single page then rendered as
-                // page 1.
+                // page 1. A rotated page is turned clockwise onto the new page of its shown size.
                 var page = copy.GetImportedPage(readerIn, pageNumber);
-                copy.DirectContent.AddTemplate(page, 0, 0);
+                var size = readerIn.GetPageSize(pageNumber);
+                switch (readerIn.GetPageRotation(pageNumber))
+                {
+                    case 90: copy.DirectContent.AddTemplate(page, 0, -1, 1, 0, 0, size.Width); break;
+                    case 180: copy.DirectContent.AddTemplate(page, -1, 0, 0, -1, size.Width, size.Height); break;
+                    case 270: copy.DirectContent.AddTemplate(page, 0, 1, -1, 0, size.Height, 0); break;
+                    default: copy.DirectContent.AddTemplate(page, 0, 0); break;
+                }
                 // Closing the document finishes writing the PDF into the stream before its bytes
                 // are taken.
                 doc.Close();

@@ -266,13 +266,13 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust.SealQualified
                 // request body is cut short.
                 req.ContentLength = byteArray.Length;
 
-                Stream stream = req.GetRequestStream();
-                stream.Write(byteArray, 0, byteArray.Length);
+                using (Stream stream = req.GetRequestStream())
+                    stream.Write(byteArray, 0, byteArray.Length);
 
-                HttpWebResponse httpResponse = (HttpWebResponse)req.GetResponse();
-                Stream responseStream = httpResponse.GetResponseStream();
-                StreamReader responseReader = new StreamReader(responseStream, Encoding.UTF8);
-                responseString = responseReader.ReadToEnd();
+                using (HttpWebResponse httpResponse = (HttpWebResponse)req.GetResponse())
+                using (Stream responseStream = httpResponse.GetResponseStream())
+                using (StreamReader responseReader = new StreamReader(responseStream, Encoding.UTF8))
+                    responseString = responseReader.ReadToEnd();
                 LOGGER.Debug($"  POST request to \"{urlString}\" successful.");
             }
             catch (WebException webexception)

@@ -369,7 +369,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust.SealQualified
         /// </summary>
         /// <param name="signature">Array of bytes which R||S signature is used for conversion.</param>
         /// <returns>Array of bytes containing converted R||S sequence which represents ECDSA signature on prime curves.</returns>
-        private static byte[] GetSignatureAsSequence(byte[] signature)
+        internal static byte[] GetSignatureAsSequence(byte[] signature)
         {
             // The value is split evenly, so the length must be even. For example, 64 bytes from
             // P-256 gives R = bytes 0 to 31 and S = bytes 32 to 63, each read as an unsigned

@@ -240,8 +240,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.SwisscomAis.OnDemand
         }
 
         /// <summary>
-        /// Builds a 750x260 white bitmap with four text lines and sets it as the field appearance;
-        /// the font, brush and format are not disposed here.
+        /// Builds a 750x260 white bitmap with four text lines and sets it as the field appearance.
         /// </summary>
         [SuppressMessage("ReSharper", "SpecifyACultureInStringConversionExplicitly")]
         private static void CreateStampImage(Configuration serviceConfiguration, SignatureField signatureField)
@@ -250,13 +249,13 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.SwisscomAis.OnDemand
             var img = new Bitmap(750, 260);
 
             // Create everything required to draw on the image
-            var graph = System.Drawing.Graphics.FromImage(img);
+            using var graph = System.Drawing.Graphics.FromImage(img);
             graph.Clear(Color.White);
             graph.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             graph.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
-            var font = new Font("Arial", 28.0f);
-            var brush = new SolidBrush(Color.Black);
-            var format = new StringFormat() { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center };
+            using var font = new Font("Arial", 28.0f);
+            using var brush = new SolidBrush(Color.Black);
+            using var format = new StringFormat() { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center };
 
             // Calculate the text lines to draw
             var now = DateTime.Now;

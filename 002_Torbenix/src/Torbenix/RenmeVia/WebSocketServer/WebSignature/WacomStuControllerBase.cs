@@ -780,11 +780,11 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
                                 LOGGER.Debug("    Detail image created. Drawing signature field into image...");
                                 // A translucent grey fill, alpha 100 of 255, marks the field
                                 // without hiding the page content under it.
-                                g.FillRectangle(new SolidBrush(Color.FromArgb(100, Color.LightGray)), signatureRectangle);
+                                using (var brush = new SolidBrush(Color.FromArgb(100, Color.LightGray)))
+                                    g.FillRectangle(brush, signatureRectangle);
                                 bool bSignatureRequired = data.SignatureRequired;
-                                g.DrawRectangle(
-                                    new Pen(colorSignatureFieldBorder ? (bSignatureRequired ? Color.Red : Color.LightGreen) : Color.Black, 2.0f),
-                                    signatureRectangle);
+                                using (var pen = new Pen(colorSignatureFieldBorder ? (bSignatureRequired ? Color.Red : Color.LightGreen) : Color.Black, 2.0f))
+                                    g.DrawRectangle(pen, signatureRectangle);
 
                                 LOGGER.Debug("    Saving modified detail image with signature field...");
                                 g.Save();
@@ -862,7 +862,7 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
                         {
                             // RotateFlip by 180 degrees; pen coordinates are mirrored separately
                             // in OnPenData when the same flag is set.
-                            Image imageForSigning = Image.FromStream(inStream);
+                            using Image imageForSigning = Image.FromStream(inStream);
                             imageForSigning.RotateFlip(RotateFlipType.Rotate180FlipNone);
 
                             // Save as PNG again before sending it to sign pad:

@@ -60,6 +60,7 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature.SigningDevices
             _nCurrentDocumentPageCount = 0;
             _nCurrentDocumentPageNumber = 1;
             _nCurrentVerticalScrollPosition = 0;
+            _currentDocumentPageImage?.Dispose();
             _currentDocumentPageImage = null;
             _currentStuDocumentImageBytes = null;
             _bCurrentlySigning = false;
@@ -184,7 +185,7 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature.SigningDevices
                     {
                         // The bottom strip is cleared to white so the buttons do not overlap
                         // document content.
-                        graphics.FillRectangle(new SolidBrush(Color.White), 0, _signingActionButtonsOffsetY, SignPadCapability.screenWidth, (SignPadCapability.screenHeight - _signingActionButtonsOffsetY));
+                        graphics.FillRectangle(Brushes.White, 0, _signingActionButtonsOffsetY, SignPadCapability.screenWidth, (SignPadCapability.screenHeight - _signingActionButtonsOffsetY));
 
                         AddImageElement(Resources.WebSignatureCancel, graphics, 0, _signingActionButtonsOffsetY);
                         AddImageElement(Resources.WebSignatureUndo, graphics, _signingActionButtonsOffsetX, _signingActionButtonsOffsetY);
@@ -214,7 +215,11 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature.SigningDevices
             // Pen input is dropped entirely while a button press is locked out, including strokes
             // to the client.
             if (_bCurrentlyProcessingButtonEvent)
+            {
+                // A lift during the lockout still ends the stroke.
+                _bCurrentlyWriting = penData.Pressure > 0;
                 return;
+            }
 
             bool bButtonPressed = false;
             // Buttons are only tested on the first contact sample of a stroke (not writing before,
@@ -293,10 +298,10 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature.SigningDevices
                 });
             }
 
-            // When not signing, the scrollbar strip on the right has an up half and a down half of
-            // the scrollbar image.
+            // When not signing, the scrollbar strip on the right of the displayed document has an
+            // up half and a down half of the scrollbar image.
             int nDocumentWidth = SignPadCapability.screenWidth - Resources.ScrollBar.Width;
-            if (!_bCurrentlySigning && (penDataPoint.X > nDocumentWidth))
+            if (!_bCurrentlySigning && _bCurrentlyDisplayingDocument && (penDataPoint.X > nDocumentWidth))
             {
                 if (penDataPoint.Y > 0 && penDataPoint.Y < Resources.ScrollBar.Height / 2)
                 {
@@ -420,7 +425,8 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature.SigningDevices
                 {
                     // The page is copied into a new Bitmap before cropping and converted to 24-bit
                     // RGB.
-                    using (var displayImage = new Bitmap(_currentDocumentPageImage).Clone(displayRect, PixelFormat.Format24bppRgb))
+                    using (var pageImage = new Bitmap(_currentDocumentPageImage))
+                    using (var displayImage = pageImage.Clone(displayRect, PixelFormat.Format24bppRgb))
                     {
                         finalBackgroundImage = new Bitmap(padW, padH);
                         using (Graphics graphics = Graphics.FromImage(finalBackgroundImage))

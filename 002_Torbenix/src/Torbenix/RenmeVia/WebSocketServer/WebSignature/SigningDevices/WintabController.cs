@@ -176,7 +176,7 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature.SigningDevices
                 currentMilliseconds -= _nFirstPenDataMilliseconds;
             }
             // Only packets from the context opened here are forwarded.
-            if (pkt.pkContext == (uint)_context.HCtx)
+            if (_context != null && pkt.pkContext == (uint)_context.HCtx)
             {
                 var newData = new PenData()
                 {
