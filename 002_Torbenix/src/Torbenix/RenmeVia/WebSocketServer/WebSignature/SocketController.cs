@@ -183,7 +183,7 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
             break;
           default:
             string message = string.Format("Invalid message type \"{0}\" received! Message ignored. Currently, only messages of type \"{1}\", \"{2}\" and \"{3}\" can be sent to the WebSocketServer.", (object) socketMessage.TypeString, (object) Enum.GetName(typeof (MessageType), (object) MessageType.Command), (object) Enum.GetName(typeof (MessageType), (object) MessageType.Notification), (object) Enum.GetName(typeof (MessageType), (object) MessageType.ClientAliveCheck));
-            SocketController.LOGGER.Error((object) message);
+            SocketController.LOGGER.ErrorFormat(message, Array.Empty<object>());
             SocketController.SendCommandResponse(socketUsed, new CommandResponse(false, message));
             break;
         }
