@@ -129,10 +129,10 @@ namespace Torbenix.RenmeVia.Utils.Configuration
       catch (Exception ex)
       {
         // Do not rethrow! Block configuration errors from crashing program execution!!
-        LOGGER.Warn($@"Exception when trying to access value of configuration property ""{propertyName}"" as {typeof(T)}! Using type default value ""{(T)default}"". {ex}");
+        LOGGER.Warn($@"Exception when trying to access value of configuration property ""{propertyName}"" as {typeof(T)}! Using type default value ""{default(T)}"". {ex}");
         // For reference types this is null and for value types it is zero or false, so callers
         // cannot tell a missing setting from one that holds the default.
-        return (T)default;
+        return default(T);
       }
     }
 

@@ -17,11 +17,11 @@ namespace Torbenix.RenmeVia.Utils.General
         /// <param name="checkCondition">The single-call evaluator function (to be polled).</param>
         public static void CheckAndWaitForCondition(int pollingTimeMs, int pollingTimeoutMs, Func<bool> checkCondition)
         {
-            using (var cancellationtokenSource = new CancellationTokenSource(pollingTimeoutMs))
+            using (var cancellationTokenSource = new CancellationTokenSource(pollingTimeoutMs))
             {
                 // When the timeout ends, Wait throws OperationCanceledException. Callers must
                 // catch it to tell a timeout apart from success.
-                CheckConditionChangedWithDelay(pollingTimeMs, cancellationtokenSource.Token, checkCondition).Wait(cancellationtokenSource.Token);
+                CheckConditionChangedWithDelay(pollingTimeMs, cancellationTokenSource.Token, checkCondition).Wait(cancellationTokenSource.Token);
             }
         }
 
@@ -34,14 +34,14 @@ namespace Torbenix.RenmeVia.Utils.General
         /// <returns>The polling task.</returns>
         private static async Task CheckConditionChangedWithDelay(int pollingTimeMs, CancellationToken cancellationToken, Func<bool> checkCondition)
         {
-            bool doneImageConversion = false;
+            bool conditionMet = false;
 
-            while (!cancellationToken.IsCancellationRequested && !doneImageConversion)
+            while (!cancellationToken.IsCancellationRequested && !conditionMet)
             {
                 // The first check happens only after one delay, so a condition that is already
                 // true still costs pollingTimeMs.
                 await Task.Delay(pollingTimeMs, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-                doneImageConversion = checkCondition();
+                conditionMet = checkCondition();
             }
         }
     }

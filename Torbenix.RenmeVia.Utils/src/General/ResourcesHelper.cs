@@ -25,10 +25,10 @@ namespace Torbenix.RenmeVia.Utils.General
                     return null;
                 }
 
-                byte[] ba = new byte[stream.Length];
+                byte[] data = new byte[stream.Length];
                 // One Read call is assumed to fill the whole buffer.
-                stream.Read(ba, 0, ba.Length);
-                return ba;
+                stream.Read(data, 0, data.Length);
+                return data;
             }
         }
     }

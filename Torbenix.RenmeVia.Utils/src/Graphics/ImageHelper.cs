@@ -87,9 +87,9 @@ namespace Torbenix.RenmeVia.Utils.Graphics
             const Base64QRCode.ImageType imageType = Base64QRCode.ImageType.Png;
             using var qrCode = new Base64QRCode(qrCodeData);
             string qrCodeImageAsBase64 = qrCode.GetGraphic(5);
-            var mimeType = "data:image/" + imageType.ToString().ToLower() + ";base64,";
+            var dataUrlPrefix = "data:image/" + imageType.ToString().ToLower() + ";base64,";
 
-            return mimeType + qrCodeImageAsBase64;
+            return dataUrlPrefix + qrCodeImageAsBase64;
         }
 
         public static bool ValidateBitmapContent(Bitmap imageBitmap, uint colorChangesCountThreshold,

@@ -33,8 +33,7 @@ namespace Torbenix.RenmeVia.Utils.MRZ
         /// <returns>true if the check digit is correct, false otherwise</returns>
         public static bool VerifyDocumentNumber(string documentNumber, ushort checkDigit)
         {
-            // The cast is lossless because ComputeCheckDigit always returns a value from 0 to 9.
-            return (ushort)(ComputeCheckDigit(documentNumber)) == checkDigit;
+            return ComputeCheckDigit(documentNumber) == checkDigit;
         }
 
         /// <summary>
@@ -92,34 +91,33 @@ namespace Torbenix.RenmeVia.Utils.MRZ
                 // 21-26 expiry, 27 check, 28-42 optional data with its check, and 43 the composite
                 // check.
                 string documentAndCheckDigit = mrzData.Substring(0, 10); // Field of the document on document number and check digit
-                string birthDataAndCheckDigit = mrzData.Substring(13, 7); // Field of the date of birth and check digit
-                string timeLimitAndOptionalData = mrzData.Substring(21, 22); // Field of the time limit date, its check digit and the optional data with its check digit
+                string birthDateAndCheckDigit = mrzData.Substring(13, 7); // Field of the date of birth and check digit
+                string expiryDateAndOptionalData = mrzData.Substring(21, 22); // Field of the expiry date, its check digit and the optional data with its check digit
                 
-                string documentNumberWithOutCheckDigit = mrzData.Substring(0, 9); // Document number
-                string birthDataWithOutCheckDigit = mrzData.Substring(13, 6); // Date of birth without check digit
-                string timeLimitWithOutCheckDigit = mrzData.Substring(21, 6); // Time limit date without check digit
+                string documentNumberWithoutCheckDigit = mrzData.Substring(0, 9); // Document number
+                string birthDateWithoutCheckDigit = mrzData.Substring(13, 6); // Date of birth without check digit
+                string expiryDateWithoutCheckDigit = mrzData.Substring(21, 6); // Expiry date without check digit
 
-                int computedControlDigit = ComputeCheckDigit(timeLimitWithOutCheckDigit);
-                int holderTerminalDigit;
+                int computedExpiryDateCheckDigit = ComputeCheckDigit(expiryDateWithoutCheckDigit);
                 // A '<' or a letter at a check position makes Convert.ToInt32 throw, which is
                 // reported as false.
-                holderTerminalDigit = holderTerminalDigit = Convert.ToInt32(mrzData.Substring(27, 1));
+                int expiryDateCheckDigit = Convert.ToInt32(mrzData.Substring(27, 1));
 
-                int calculatedDiagnosticDataNumber = ComputeCheckDigit(documentNumberWithOutCheckDigit);
+                int computedDocumentNumberCheckDigit = ComputeCheckDigit(documentNumberWithoutCheckDigit);
 
-                int stateCode = Convert.ToInt32(mrzData.Substring(9, 1));
+                int documentNumberCheckDigit = Convert.ToInt32(mrzData.Substring(9, 1));
 
-                int numberDigitComputed = ComputeCheckDigit(birthDataWithOutCheckDigit);
+                int computedBirthDateCheckDigit = ComputeCheckDigit(birthDateWithoutCheckDigit);
 
-                int stateCodeTerminal = Convert.ToInt32(mrzData.Substring(19, 1));
+                int birthDateCheckDigit = Convert.ToInt32(mrzData.Substring(19, 1));
 
                 // The composite covers positions 0-9, 13-19 and 21-42, with the individual check
                 // digits included.
-                int digitComputedCompleteMRZ = ComputeCheckDigit(documentAndCheckDigit + birthDataAndCheckDigit + timeLimitAndOptionalData);
+                int computedCompositeCheckDigit = ComputeCheckDigit(documentAndCheckDigit + birthDateAndCheckDigit + expiryDateAndOptionalData);
 
-                int calculatedCheckDigit = Convert.ToInt32(mrzData.Substring(43, 1));
+                int compositeCheckDigit = Convert.ToInt32(mrzData.Substring(43, 1));
 
-                return computedControlDigit == holderTerminalDigit && calculatedDiagnosticDataNumber == stateCode && numberDigitComputed == stateCodeTerminal && digitComputedCompleteMRZ == calculatedCheckDigit;
+                return computedExpiryDateCheckDigit == expiryDateCheckDigit && computedDocumentNumberCheckDigit == documentNumberCheckDigit && computedBirthDateCheckDigit == birthDateCheckDigit && computedCompositeCheckDigit == compositeCheckDigit;
             }
             catch (Exception ex)
             {
@@ -144,24 +142,24 @@ namespace Torbenix.RenmeVia.Utils.MRZ
 
                 // Index 14 is the document number check; birth is at 30-35 with its check at 36;
                 // expiry is at 38-43 with its check at 44; the composite check is at 59.
-                int controlDigitEnDentitiesNo = Convert.ToInt32(completeMRZ.Substring(14, 1));
+                int documentNumberCheckDigit = Convert.ToInt32(completeMRZ.Substring(14, 1));
                 // Number is starting after 5 characters: document type + country
-                int dNumber = ComputeCheckDigit(completeMRZ.Substring(5, 9));
+                int computedDocumentNumberCheckDigit = ComputeCheckDigit(completeMRZ.Substring(5, 9));
 
-                int controlDigitHolderTerminal = Convert.ToInt32(completeMRZ.Substring(36, 1));
-                int dBirth = ComputeCheckDigit(completeMRZ.Substring(30, 6));
+                int birthDateCheckDigit = Convert.ToInt32(completeMRZ.Substring(36, 1));
+                int computedBirthDateCheckDigit = ComputeCheckDigit(completeMRZ.Substring(30, 6));
 
-                int controlDigitTerminal = Convert.ToInt32(completeMRZ.Substring(44, 1));
-                int dExpiration = ComputeCheckDigit(completeMRZ.Substring(38, 6));
+                int expiryDateCheckDigit = Convert.ToInt32(completeMRZ.Substring(44, 1));
+                int computedExpiryDateCheckDigit = ComputeCheckDigit(completeMRZ.Substring(38, 6));
 
-                int digitCompleteMRZ = Convert.ToInt32(completeMRZ.Substring(59, 1));
+                int compositeCheckDigit = Convert.ToInt32(completeMRZ.Substring(59, 1));
                 // Joining next fields: from index 5 to 36 (included), from 38 to 44 (included) and from 48 to 58 (included)
-                string toConcatenate = (completeMRZ.Substring(5, 32));
-                toConcatenate += (completeMRZ.Substring(38, 7));
-                toConcatenate += (completeMRZ.Substring(48, 11));
-                int check = ComputeCheckDigit(toConcatenate);
+                string compositeData = (completeMRZ.Substring(5, 32));
+                compositeData += (completeMRZ.Substring(38, 7));
+                compositeData += (completeMRZ.Substring(48, 11));
+                int computedCompositeCheckDigit = ComputeCheckDigit(compositeData);
 
-                return dNumber == controlDigitEnDentitiesNo && dBirth == controlDigitHolderTerminal && dExpiration == controlDigitTerminal && check == digitCompleteMRZ;
+                return computedDocumentNumberCheckDigit == documentNumberCheckDigit && computedBirthDateCheckDigit == birthDateCheckDigit && computedExpiryDateCheckDigit == expiryDateCheckDigit && computedCompositeCheckDigit == compositeCheckDigit;
             }
             catch (Exception e)
             {

@@ -105,11 +105,11 @@ namespace Torbenix.RenmeVia.Utils.Security
             }
         }
 
-        private static string CryptSymmetrically(string data, bool encrypt, DeriveBytes passwordBytes,
+        private static string CryptSymmetrically(string data, bool encrypt, DeriveBytes keyGenerator,
             SymmetricAlgorithm engine)
         {
-            engine.Key = passwordBytes.GetBytes(32);
-            engine.IV = passwordBytes.GetBytes(16);
+            engine.Key = keyGenerator.GetBytes(32);
+            engine.IV = keyGenerator.GetBytes(16);
 
             var transform = encrypt ? engine.CreateEncryptor() : engine.CreateDecryptor();
 
