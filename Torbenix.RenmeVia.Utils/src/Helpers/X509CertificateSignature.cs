@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using iTextSharp.text.pdf.security;
 using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.X9;
 using Org.BouncyCastle.Math;
 
 namespace Torbenix.RenmeVia.Utils.Helpers
@@ -27,7 +28,7 @@ namespace Torbenix.RenmeVia.Utils.Helpers
 
             // "SHA-256" and "SHA256" both name SHA-256
             _hashAlgorithm = hashAlgorithm.Replace("-", "").ToUpperInvariant();
-            _encryptionAlgorithm = certificate.PublicKey.Oid.Value == "1.2.840.10045.2.1" ? "ECDSA" : "RSA";
+            _encryptionAlgorithm = certificate.PublicKey.Oid.Value == X9ObjectIdentifiers.IdECPublicKey.Id ? "ECDSA" : "RSA";
         }
 
         public byte[] Sign(byte[] message)

@@ -38,9 +38,9 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust
 
             var signedInfo = "<SignedInfo xmlns=\"" + SignedXml.XmlDsigNamespaceUrl + "\">"
                 + "<CanonicalizationMethod Algorithm=\"" + SignedXml.XmlDsigExcC14NTransformUrl + "\" />"
-                + "<SignatureMethod Algorithm=\"http://www.w3.org/2001/04/xmldsig-more#rsa-sha256\" />"
+                + "<SignatureMethod Algorithm=\"" + SignedXml.XmlDsigRSASHA256Url + "\" />"
                 + "<Reference URI=\"\"><Transforms><Transform Algorithm=\"" + SignedXml.XmlDsigEnvelopedSignatureTransformUrl + "\" /></Transforms>"
-                + "<DigestMethod Algorithm=\"http://www.w3.org/2001/04/xmlenc#sha256\" /><DigestValue>" + digest + "</DigestValue></Reference>"
+                + "<DigestMethod Algorithm=\"" + SignedXml.XmlDsigSHA256Url + "\" /><DigestValue>" + digest + "</DigestValue></Reference>"
                 + "</SignedInfo>";
             var signature = new XmlDocument { PreserveWhitespace = true };
             signature.LoadXml("<Signature xmlns=\"" + SignedXml.XmlDsigNamespaceUrl + "\">" + signedInfo + "<SignatureValue />"

@@ -4,7 +4,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using Common.Logging;
-using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Encodings;
 using Org.BouncyCastle.Crypto.Engines;
@@ -107,7 +107,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust
 
             var signingEngine = new SigningEngine();
             AsymmetricKeyEntry certificateKey;
-            X509Certificate certificateWithChain;
+            X509Certificate signingCertificate;
             string strResult;
 
             try
@@ -150,7 +150,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust
 
                 certificateKey = store.GetKey(certificateAlias);
 
-                certificateWithChain = store.GetCertificate(certificateAlias).Certificate;
+                signingCertificate = store.GetCertificate(certificateAlias).Certificate;
 
 
                 LOGGER.Debug("        Certificate key and entry loaded.");
@@ -170,7 +170,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust
                 return null;
             }
 
-            if (certificateWithChain == null)
+            if (signingCertificate == null)
             {
                 LOGGER.Error("Provided signging certificate contains no certificate entry!");
 
@@ -181,17 +181,17 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust
             try
             {
                 // add signature elements
-                var signaturElementsBytes = signingEngine.AddSignatureElements(certificateWithChain);
+                var signatureElementsBytes = signingEngine.AddSignatureElements(signingCertificate);
 
                 LOGGER.Debug("        Signature elements added to XML.");
 
 
                 // create signature over signature element bytes
-                var signer = SignerUtilities.GetSigner(new DerObjectIdentifier("1.2.840.113549.1.1.11"));
+                var signer = SignerUtilities.GetSigner(PkcsObjectIdentifiers.Sha256WithRsaEncryption);
 
                 signer.Init(true, certificateKey.Key);
 
-                signer.BlockUpdate(signaturElementsBytes, 0, signaturElementsBytes.Length);
+                signer.BlockUpdate(signatureElementsBytes, 0, signatureElementsBytes.Length);
 
 
                 LOGGER.Debug("        Signer successfully initialized.");

@@ -22,7 +22,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.QuoVadis
         private string _clientToken = string.Empty;
         private string _userToken = string.Empty;
         private AddCredentialsModel _currentCredentials = new AddCredentialsModel();
-        private AddCredentialsResponseModel _addCredentialsReponse = new AddCredentialsResponseModel();
+        private AddCredentialsResponseModel _addCredentialsResponse = new AddCredentialsResponseModel();
 
         public QuoVadisSignature(string pdfServiceEndpoint, string authorizationEndpoint,
             string clientID, string clientSecret)
@@ -47,7 +47,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.QuoVadis
             // call and the password is the one sent in it. Before then both are null and Encode
             // sends them as empty strings.
             _userToken = SendTokenRequest($"grant_type=password" +
-                                          $"&username={Encode(_addCredentialsReponse.userId)}" +
+                                          $"&username={Encode(_addCredentialsResponse.userId)}" +
                                           $"&password={Encode(_currentCredentials.password)}" +
                                           $"&client_id={Encode(_clientID)}" +
                                           $"&client_secret={Encode(_clientSecret)}" +
@@ -59,9 +59,9 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.QuoVadis
             // Kept so GetUserToken can reuse the password later; this instance then holds the
             // plain password until the next AddCredentials.
             _currentCredentials = addCredentialsModel;
-            _addCredentialsReponse =
+            _addCredentialsResponse =
                 SendCredentialsRequest<AddCredentialsResponseModel>(string.Empty, addCredentialsModel, _clientToken);
-            return _addCredentialsReponse;
+            return _addCredentialsResponse;
         }
 
         public RegisterDocumentResponseModel RegisterDocument(RegisterDocumentModel registerDocumentModel)
@@ -170,7 +170,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.QuoVadis
         {
             // The credential id comes from the last AddCredentials response. An empty serviceName
             // (as AddCredentials passes) names the credentials collection itself.
-            var client = new RestClient(serviceName.Length == 0 ? $"{_authorizationEndpoint}/ssa/credentials" : $"{_authorizationEndpoint}/ssa/credentials/{_addCredentialsReponse.credentialId}/{serviceName}");
+            var client = new RestClient(serviceName.Length == 0 ? $"{_authorizationEndpoint}/ssa/credentials" : $"{_authorizationEndpoint}/ssa/credentials/{_addCredentialsResponse.credentialId}/{serviceName}");
             return SendSimpleServiceRequest<TResponseModel>(client, body, token);
         }
 
@@ -231,7 +231,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.QuoVadis
         }
 
         private static bool WasRequestSuccessful(RestResponse response)
-            => ((int) response.StatusCode) >= (int) 200 & ((int) response.StatusCode) <= (int) 299;
+            => ((int) response.StatusCode) >= 200 & ((int) response.StatusCode) <= 299;
 
         private static string Encode(string value)
             => value == null ? string.Empty : Uri.EscapeDataString(value);

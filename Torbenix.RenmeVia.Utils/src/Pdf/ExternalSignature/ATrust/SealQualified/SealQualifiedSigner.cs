@@ -173,8 +173,8 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust.SealQualified
             }
             // calculate a hash to-be-signed
             Sha256Digest digest = new Sha256Digest();
-            // The service receives SHA-256 of the CAdES authenticated attributes. Verification at
-            // line 448 rehashes the same bytes with SHA256withECDSA.
+            // The service receives SHA-256 of the CAdES authenticated attributes. Verification in
+            // VerifySignature rehashes the same bytes with SHA256withECDSA.
             digest.BlockUpdate(bytesToBeSigned, 0, bytesToBeSigned.Length);
             byte[] hashToBeSigned = new byte[digest.GetDigestSize()];
             _ = digest.DoFinal(hashToBeSigned, 0);
@@ -207,12 +207,12 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust.SealQualified
         /// <summary>
         /// Verifies the ECDSA signature of a given hash using a specified public key (seal certificate).
         /// </summary>
-        /// <param name="DataToSign">Original data which the signature relates to</param>
+        /// <param name="dataToSign">Original data which the signature relates to</param>
         /// <param name="signature">Signature data</param>
         /// <exception cref="ArgumentNullException">If the specified source hash value to be signed is null.</exception>
         /// <exception cref="ArgumentException">If the specified source hash value to be signed is invalid.</exception>
         /// <exception cref="Exception">If the verification fails.</exception>
-        private void VerifySignature(byte[] DataToSign, byte[] signature)
+        private void VerifySignature(byte[] dataToSign, byte[] signature)
         {
             LOGGER.Debug("  Verifying obtained signature bytes...");
 
@@ -232,7 +232,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.ATrust.SealQualified
                 // The seal certificate key must be an EC key; an RSA key makes Init throw, and the
                 // error is logged and rethrown.
                 signer.Init(false, certificate.GetPublicKey());
-                signer.BlockUpdate(DataToSign, 0, DataToSign.Length);
+                signer.BlockUpdate(dataToSign, 0, dataToSign.Length);
             }
             catch
             {

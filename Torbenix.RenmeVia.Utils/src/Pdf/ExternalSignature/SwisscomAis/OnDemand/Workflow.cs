@@ -319,7 +319,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.ExternalSignature.SwisscomAis.OnDemand
                 dynamic contentParsed = Newtonsoft.Json.Linq.JObject.Parse(responseJson);
                 // Throws if the response has no SignResponse.Result.ResultMinor; this branch is
                 // only reached when no response ID was found.
-                var resultMinor = ((string)(((dynamic)contentParsed.SignResponse).Result.ResultMinor));
+                var resultMinor = (string)contentParsed.SignResponse.Result.ResultMinor;
                 if (resultMinor.Contains("resultminor"))
                     responseMessage = resultMinor.Substring(resultMinor.LastIndexOf("resultminor/") + 12);
                 else
