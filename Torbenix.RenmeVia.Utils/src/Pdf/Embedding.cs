@@ -168,7 +168,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
 
 		private static void EmbedSignatureImages(PdfStamper stamper, IList<Torbenix.RenmeVia.Utils.Pdf.Models.Embedding.DataFields.Signature> signatures)
 		{
-			if (signatures == null || signatures.Count() == 0)
+			if (signatures == null || signatures.Count == 0)
 			{
 				LOGGER.Info("No signature images to embed.");
 				return;
@@ -426,9 +426,9 @@ namespace Torbenix.RenmeVia.Utils.Pdf
 			LOGGER.Debug($"Processing the {checkboxes.Count} checkbox(es)...");
 
 			AcroFields acroFields = stamper.AcroFields;
-			iTextSharp.text.Font DEFAULT_FONT = FontFactory.GetFont("Arial");
-			DEFAULT_FONT.Color = new BaseColor(Color.Black);
-			DEFAULT_FONT.SetStyle(iTextSharp.text.Font.BOLD);
+			iTextSharp.text.Font crossFont = FontFactory.GetFont("Arial");
+			crossFont.Color = new BaseColor(Color.Black);
+			crossFont.SetStyle(iTextSharp.text.Font.BOLD);
 
 			foreach (Checkbox checkbox in checkboxes)
 			{
@@ -443,8 +443,8 @@ namespace Torbenix.RenmeVia.Utils.Pdf
 						// size. Example: a height of 12 gives a size of 11.9 and an offset of
 						// about 1.84.
 						float checkboxRectHeight = checkbox.Geometry.Height - 0.1f;
-						DEFAULT_FONT.Size = checkboxRectHeight;
-						Phrase phrase = new Phrase("X", DEFAULT_FONT);
+						crossFont.Size = checkboxRectHeight;
+						Phrase phrase = new Phrase("X", crossFont);
 						PdfContentByte cb = stamper.GetOverContent(checkbox.PageNumber);
 						float offset = 0.155f * checkboxRectHeight;
 						ColumnText ct = new ColumnText(cb);
@@ -573,19 +573,19 @@ namespace Torbenix.RenmeVia.Utils.Pdf
 					LOGGER.Debug($"  Processing page {currentPage} of {pdfReader.NumberOfPages}...");
 
 					Rectangle pageSize = pdfReader.GetPageSize(currentPage);
-					PdfArray pdfArray = pdfReader.GetPageN(currentPage).GetAsArray(PdfName.ANNOTS);
-					if (pdfArray == null || pdfArray.Length == 0)
+					PdfArray annotations = pdfReader.GetPageN(currentPage).GetAsArray(PdfName.ANNOTS);
+					if (annotations == null || annotations.Length == 0)
 					{
 						LOGGER.Debug($"    Page {currentPage} doesn't contain any comments.");
 						continue;
 					}
 
-					for (int i = 0; i < pdfArray.Size; ++i)
+					for (int i = 0; i < annotations.Size; ++i)
 					{
-						LOGGER.Debug($"    Processing annotation #{i + 1} of {pdfArray.Size}...");
+						LOGGER.Debug($"    Processing annotation #{i + 1} of {annotations.Size}...");
 						try
 						{
-							PdfDictionary annotation = pdfArray.GetAsDict(i);
+							PdfDictionary annotation = annotations.GetAsDict(i);
 
 							PdfName annotationName = annotation.GetAsName(PdfName.NAME);
 							// Only annotations whose Name is "Comment", ignoring case, are
@@ -734,9 +734,9 @@ namespace Torbenix.RenmeVia.Utils.Pdf
 				{
 					pdf = Signing.PlaceSignatureUsingSwisscomAisStatic(pdf, signatureField, biometrics, swisscomAisConfig, preservePdfAConformity);
 				}
-				else if (signatureServiceConfiguration is Torbenix.RenmeVia.Utils.Pdf.Models.Signing.InternalSignatureServiceConfiguration qesServiceConfig)
+				else if (signatureServiceConfiguration is Torbenix.RenmeVia.Utils.Pdf.Models.Signing.InternalSignatureServiceConfiguration internalServiceConfig)
 				{
-					pdf = Signing.PlaceSignature(pdf, qesServiceConfig.SigningCertificate, signatureField, biometrics, qesServiceConfig.AddLtvData, preservePdfAConformity);
+					pdf = Signing.PlaceSignature(pdf, internalServiceConfig.SigningCertificate, signatureField, biometrics, internalServiceConfig.AddLtvData, preservePdfAConformity);
 				}
 				else
 				{
@@ -932,7 +932,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
 			return new Biometrics(biometricsDevice, encryptedBioData, encryptedSessionKey, signature.PlaceholderPosition);
 		}
 
-		private static Microsoft.Ink.Ink ConvertSignatureDataToInkObject(IList<SignatureStroke> Strokes)
+		private static Microsoft.Ink.Ink ConvertSignatureDataToInkObject(IList<SignatureStroke> strokes)
 		{
 			Microsoft.Ink.Ink shrinkedInkStrokes = new Microsoft.Ink.Ink();
 			Microsoft.Ink.Ink retVal = new Microsoft.Ink.Ink();
@@ -941,15 +941,15 @@ namespace Torbenix.RenmeVia.Utils.Pdf
 			try
 			{
 				//Get information about Strokes of Ink object
-				for (int i = 0; i < Strokes.Count; i++)
+				for (int i = 0; i < strokes.Count; i++)
 				{
-					Point[] newPoints = new Point[Strokes[i].Points.Count];
-					for (int j = 0; j < Strokes[i].Points.Count; j++)
+					Point[] newPoints = new Point[strokes[i].Points.Count];
+					for (int j = 0; j < strokes[i].Points.Count; j++)
 					{
-						float x = Strokes[i].Points[j].X;
-						float y = Strokes[i].Points[j].Y;
-						double p = Strokes[i].Points[j].Z;
-						double t = Strokes[i].Points[j].T;
+						float x = strokes[i].Points[j].X;
+						float y = strokes[i].Points[j].Y;
+						double p = strokes[i].Points[j].Z;
+						double t = strokes[i].Points[j].T;
 						// Ink coordinates are integers in HIMETRIC units, so the stroke points are
 						// converted from PDF points before the Point is built.
 						newPoints[j] = new Point(Torbenix.RenmeVia.Utils.General.UnitsConverter.PointsToHimetrics(x), Torbenix.RenmeVia.Utils.General.UnitsConverter.PointsToHimetrics(y));
@@ -960,8 +960,8 @@ namespace Torbenix.RenmeVia.Utils.Pdf
 					shrinkedInkStrokes.CreateStroke(newPoints);
 					// The time and pressure lists are cleared after every stroke, so the index
 					// here runs over the points of the current stroke only. This index has to
-					// match the stroke index i used on Strokes[i].
-					for (int dataPointPressureCounter = 0; dataPointPressureCounter < Strokes[i].Points.Count; dataPointPressureCounter++)
+					// match the stroke index i used on strokes[i].
+					for (int dataPointPressureCounter = 0; dataPointPressureCounter < strokes[i].Points.Count; dataPointPressureCounter++)
 					{
 						shrinkedInkStrokes.Strokes[i].ExtendedProperties.Add(Guid.NewGuid(), timeArray[dataPointPressureCounter]);
 						// Each point gets two extended properties, time first and pressure second,
@@ -991,11 +991,11 @@ namespace Torbenix.RenmeVia.Utils.Pdf
 			};
 
 			shrinkedInkStrokes.Strokes.ModifyDrawingAttributes(sigDrawingAttributes);
-			System.Drawing.Rectangle inkBoundingBox1 = shrinkedInkStrokes.Strokes.GetBoundingBox();
+			System.Drawing.Rectangle inkBoundingBox = shrinkedInkStrokes.Strokes.GetBoundingBox();
 			// The strokes are copied into a fresh Ink object at their own bounding box, so their
 			// position and size stay the same. Only the copy, with the drawing attributes already
 			// applied, is returned.
-			retVal.AddStrokesAtRectangle(shrinkedInkStrokes.Strokes, inkBoundingBox1);
+			retVal.AddStrokesAtRectangle(shrinkedInkStrokes.Strokes, inkBoundingBox);
 			return retVal;
 		}
 

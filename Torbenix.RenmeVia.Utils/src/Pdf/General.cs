@@ -461,7 +461,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                         // A PDF/A stamper requires an embedded font, so the font choice depends on
                         // the stamper type.
                         BaseFont font = FontHelper.CreateITextBaseFontInstance(false, stamper is PdfAStamper);
-                        LOGGER.Info($"  Adding the following text at (x/y) = ({50},{50}) on newly appended page {newPageNumber}: \"{textContent}\"");
+                        LOGGER.Info($"  Adding the following text at (x/y) = (50,50) on newly appended page {newPageNumber}: \"{textContent}\"");
                         PdfContentByte pdfContentByte = stamper.GetOverContent(newPageNumber);
                         pdfContentByte.BeginText();
                         pdfContentByte.SetFontAndSize(font, 8f);
@@ -1378,8 +1378,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                     {
                         bool pdfAStamper = stamper is PdfAStamper;
 
-                        int currentPageNumber;
-                        for (currentPageNumber = 1; currentPageNumber <= reader.NumberOfPages; currentPageNumber++)
+                        for (int currentPageNumber = 1; currentPageNumber <= reader.NumberOfPages; currentPageNumber++)
                         {
                             // The size includes rotation, so on a rotated page the height used for
                             // flipping Y is the height as the page is displayed.
@@ -1398,19 +1397,19 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                                 float lly = currentPageSizeWithRotation.Height - (field.PositionPointsWithOffset.Y + field.SizePoints.Height);
                                 float urx = llx + field.SizePoints.Width;
                                 float ury = lly + field.SizePoints.Height;
-                                Rectangle rectangle1 = new Rectangle(llx, lly, urx, ury, currentPageSizeWithRotation.Rotation);
+                                Rectangle fieldRectangle = new Rectangle(llx, lly, urx, ury, currentPageSizeWithRotation.Rotation);
                                 // The name is built from the local page number, so it is the same
                                 // whether or not the document is later combined with others.
                                 string fieldName = Placeholder.ComputeUniqueIdentifier(field.PositionPoints, field.PageNumber - pageOffset, field.Label);
 
-                                PushbuttonField pushbuttonField = new PushbuttonField(stamper.Writer, rectangle1, fieldName) { Font = FontHelper.CreateDefaultITextBaseFontInstance(pdfAStamper), Rotation = currentPageSizeWithRotation.Rotation };
-                                LOGGER.Debug($"      Inserting new image AcroField named \"{pushbuttonField.FieldName}\" for placeholder {field.Value} on (relative) document page {currentPageNumber} at position ({rectangle1.Left}/{rectangle1.Top}) with preliminary size ({rectangle1.Width}/{rectangle1.Height}).");
+                                PushbuttonField pushbuttonField = new PushbuttonField(stamper.Writer, fieldRectangle, fieldName) { Font = FontHelper.CreateDefaultITextBaseFontInstance(pdfAStamper), Rotation = currentPageSizeWithRotation.Rotation };
+                                LOGGER.Debug($"      Inserting new image AcroField named \"{pushbuttonField.FieldName}\" for placeholder {field.Value} on (relative) document page {currentPageNumber} at position ({fieldRectangle.Left}/{fieldRectangle.Top}) with preliminary size ({fieldRectangle.Width}/{fieldRectangle.Height}).");
 
-                                PdfFormField field1 = pushbuttonField.Field;
+                                PdfFormField formField = pushbuttonField.Field;
                                 // All generated fields are read-only, so a viewer cannot edit
                                 // them; this library fills them in.
-                                field1.SetFieldFlags(PdfFormField.FF_READ_ONLY);
-                                stamper.AddAnnotation(field1, currentPageNumber);
+                                formField.SetFieldFlags(PdfFormField.FF_READ_ONLY);
+                                stamper.AddAnnotation(formField, currentPageNumber);
                             }
 
                             #endregion
@@ -1423,14 +1422,14 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                                 float lly = currentPageSizeWithRotation.Height - (field.PositionPointsWithOffset.Y + field.SizePoints.Height);
                                 float urx = llx + field.SizePoints.Width;
                                 float ury = lly + field.SizePoints.Height;
-                                Rectangle rectangle1 = new Rectangle(llx, lly, urx, ury, currentPageSizeWithRotation.Rotation);
+                                Rectangle fieldRectangle = new Rectangle(llx, lly, urx, ury, currentPageSizeWithRotation.Rotation);
 
-                                RadioCheckField radioCheckField = new RadioCheckField(stamper.Writer, rectangle1, field.Identifier, "Yes") { Font = FontHelper.CreateDefaultITextBaseFontInstance(pdfAStamper), CheckType = RadioCheckField.TYPE_CROSS, Checked = field.Checked, Rotation = currentPageSizeWithRotation.Rotation };
-                                LOGGER.Debug($"      Inserting new checkbox AcroField named \"{radioCheckField.FieldName}\" for placeholder {field.Value} on (relative) document page {currentPageNumber} at position ({rectangle1.Left}/{rectangle1.Top}) with size ({rectangle1.Width}/{rectangle1.Height}).");
+                                RadioCheckField radioCheckField = new RadioCheckField(stamper.Writer, fieldRectangle, field.Identifier, "Yes") { Font = FontHelper.CreateDefaultITextBaseFontInstance(pdfAStamper), CheckType = RadioCheckField.TYPE_CROSS, Checked = field.Checked, Rotation = currentPageSizeWithRotation.Rotation };
+                                LOGGER.Debug($"      Inserting new checkbox AcroField named \"{radioCheckField.FieldName}\" for placeholder {field.Value} on (relative) document page {currentPageNumber} at position ({fieldRectangle.Left}/{fieldRectangle.Top}) with size ({fieldRectangle.Width}/{fieldRectangle.Height}).");
 
-                                PdfFormField field1 = radioCheckField.CheckField;
-                                field1.SetFieldFlags(PdfFormField.FF_READ_ONLY);
-                                stamper.AddAnnotation(field1, currentPageNumber);
+                                PdfFormField formField = radioCheckField.CheckField;
+                                formField.SetFieldFlags(PdfFormField.FF_READ_ONLY);
+                                stamper.AddAnnotation(formField, currentPageNumber);
                             }
 
                             #endregion
@@ -1446,17 +1445,17 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                                 // Unlike the other field kinds, this rectangle is built without
                                 // page rotation, and the text field does not get a Rotation
                                 // setting.
-                                Rectangle rectangle1 = new Rectangle(llx, lly, urx, ury);
+                                Rectangle fieldRectangle = new Rectangle(llx, lly, urx, ury);
 
-                                TextField textField = new TextField(stamper.Writer, rectangle1, field.ComputeUniqueIdentifier(pageOffset))
+                                TextField textField = new TextField(stamper.Writer, fieldRectangle, field.ComputeUniqueIdentifier(pageOffset))
                                     {
                                         Font = FontHelper.CreateITextBaseFontInstance(field.UseSerifFont, pdfAStamper), FontSize = field.FontSize, Options = BaseField.MULTILINE
                                     };
-                                LOGGER.Debug($"      Inserting new text AcroField named \"{textField.FieldName}\" for placeholder {field.Value} on document page {currentPageNumber} at position ({rectangle1.Left}/{rectangle1.Top}) with size ({rectangle1.Width}/{rectangle1.Height}).");
+                                LOGGER.Debug($"      Inserting new text AcroField named \"{textField.FieldName}\" for placeholder {field.Value} on document page {currentPageNumber} at position ({fieldRectangle.Left}/{fieldRectangle.Top}) with size ({fieldRectangle.Width}/{fieldRectangle.Height}).");
 
-                                PdfFormField field1 = textField.GetTextField();
-                                field1.SetFieldFlags(PdfFormField.FF_READ_ONLY);
-                                stamper.AddAnnotation(field1, currentPageNumber);
+                                PdfFormField formField = textField.GetTextField();
+                                formField.SetFieldFlags(PdfFormField.FF_READ_ONLY);
+                                stamper.AddAnnotation(formField, currentPageNumber);
                             }
 
                             #endregion
@@ -1472,17 +1471,17 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                                 float lly = currentPageSizeWithRotation.Height - (field.PositionPointsWithOffset.Y + field.FontSize + 1);
                                 float urx = llx + field.SizePoints.Width;
                                 float ury = lly + field.FontSize + 1;
-                                Rectangle rectangle1 = new Rectangle(llx, lly, urx, ury, currentPageSizeWithRotation.Rotation);
+                                Rectangle fieldRectangle = new Rectangle(llx, lly, urx, ury, currentPageSizeWithRotation.Rotation);
 
-                                TextField textField = new TextField(stamper.Writer, rectangle1, field.ComputeUniqueIdentifier(pageOffset))
+                                TextField textField = new TextField(stamper.Writer, fieldRectangle, field.ComputeUniqueIdentifier(pageOffset))
                                     {
                                         Font = FontHelper.CreateITextBaseFontInstance(field.UseSerifFont, pdfAStamper), FontSize = field.FontSize, BorderWidth = 0f, Rotation = currentPageSizeWithRotation.Rotation
                                     };
-                                LOGGER.Debug($"      Inserting new text AcroField named \"{textField.FieldName}\" for placeholder {field.Value} on document page {currentPageNumber} at position ({rectangle1.Left}/{rectangle1.Top}) with size ({rectangle1.Width}/{rectangle1.Height}).");
+                                LOGGER.Debug($"      Inserting new text AcroField named \"{textField.FieldName}\" for placeholder {field.Value} on document page {currentPageNumber} at position ({fieldRectangle.Left}/{fieldRectangle.Top}) with size ({fieldRectangle.Width}/{fieldRectangle.Height}).");
 
-                                PdfFormField field1 = textField.GetTextField();
-                                field1.SetFieldFlags(PdfFormField.FF_READ_ONLY);
-                                stamper.AddAnnotation(field1, currentPageNumber);
+                                PdfFormField formField = textField.GetTextField();
+                                formField.SetFieldFlags(PdfFormField.FF_READ_ONLY);
+                                stamper.AddAnnotation(formField, currentPageNumber);
                             }
 
                             #endregion
@@ -1614,7 +1613,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                         {
                             // The image is read only from this fixed appearance path. Signatures
                             // whose appearance is built differently are skipped with an info log.
-                            PdfObject img1 = iTextSharp.text.pdf.ItextExtensions.Get(widgetDict, "AP/N/Resources/XObject/FRM/Resources/XObject/n2/Resources/XObject/img1");
+                            PdfObject img1 = widgetDict.Get("AP/N/Resources/XObject/FRM/Resources/XObject/n2/Resources/XObject/img1");
 
                             if (img1 == null)
                             {
@@ -1640,7 +1639,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                             }
 
                             LOGGER.Debug($"A signature image found on lower left corner position {left}/{llBottomUpAligned} of page {i}.");
-                            images.Add(new SignatureImage(i, new PointF(left, llBottomUpAligned), iTextSharp.text.pdf.ItextExtensions.ToBitmap(img1)));
+                            images.Add(new SignatureImage(i, new PointF(left, llBottomUpAligned), img1.ToBitmap()));
                         }
                     }
                 }
@@ -1703,8 +1702,8 @@ namespace Torbenix.RenmeVia.Utils.Pdf
         {
             List<X509CertificateDetails> certificates = new List<X509CertificateDetails>();
 
-            IList<X509Certificate> lastCertificates = GetPdfSignatureCertificates(pdf);
-            foreach (X509Certificate certificate in lastCertificates)
+            IList<X509Certificate> signatureCertificates = GetPdfSignatureCertificates(pdf);
+            foreach (X509Certificate certificate in signatureCertificates)
             {
                 certificates.Add(new X509CertificateDetails(certificate));
             }

@@ -47,7 +47,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                     strategy.PageNumber = pageNo;
 
                     // Search for signature characters.
-                    parser.ProcessContent<SignaturesTextExtractionStrategy>(pageNo, strategy);
+                    parser.ProcessContent(pageNo, strategy);
                 }
 
                 return strategy.Signatures;
@@ -68,7 +68,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
 
             LOGGER.Info("Parsing the document placeholders...");
 
-            List<Placeholder> pdfDocumentDataDtos = new List<Placeholder>();
+            List<Placeholder> placeholders = new List<Placeholder>();
 
             // open the reader
             using (var reader = new PdfReader(pdf))
@@ -93,7 +93,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                     // Build list of parsing identifiers for all defined placeholders
                     IEnumerable<string> placeholderParsingIdentifiers = PlaceholderTypes.All.Select(type => Placeholder.DetermineParsingIdentifier(type));
 
-                    var advancedPlaceholderStrategy = parser.ProcessContent<AdvancedPlaceholderStrategy>(pageNo, new AdvancedPlaceholderStrategy(placeholderParsingIdentifiers));
+                    var advancedPlaceholderStrategy = parser.ProcessContent(pageNo, new AdvancedPlaceholderStrategy(placeholderParsingIdentifiers));
                     string logStatement = string.Format("  {0} placeholder(s) with identifier {1} found on page {2}.",
                         advancedPlaceholderStrategy.PlaceholdersFound.Count, string.Join(" or ", placeholderParsingIdentifiers.Select(i => "\"" + i + "\"")), pageNo);
                     if (advancedPlaceholderStrategy.PlaceholdersFound.Count > 0)
@@ -120,7 +120,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                             CheckIfSignatureAlreadyEmbedded(signaturePlaceholder, alreadyEmbeddedSignaturesPlaceholderPositions);
                         }
 
-                        pdfDocumentDataDtos.Add(placeholder);
+                        placeholders.Add(placeholder);
                     }
                 }
             }
@@ -130,9 +130,9 @@ namespace Torbenix.RenmeVia.Utils.Pdf
             // Sequence number comes first, and placeholders without one (non-complex types) sort
             // as 0, ahead of any numbered ones. Within equal keys the order is page, then top-down
             // Y (already inverted from PDF bottom-up), then X, which gives reading order.
-            pdfDocumentDataDtos = pdfDocumentDataDtos.OrderBy(ph => (ph as ComplexPlaceholder)?.SequenceNumber ?? 0).ThenBy(ph => ph.PageNumber).ThenBy(ph => ph.PositionPointsWithOffset.Y).ThenBy(ph => ph.PositionPointsWithOffset.X).ToList();
+            placeholders = placeholders.OrderBy(ph => (ph as ComplexPlaceholder)?.SequenceNumber ?? 0).ThenBy(ph => ph.PageNumber).ThenBy(ph => ph.PositionPointsWithOffset.Y).ThenBy(ph => ph.PositionPointsWithOffset.X).ToList();
 
-            return pdfDocumentDataDtos;
+            return placeholders;
         }
 
         /// <summary>
@@ -173,18 +173,18 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                         for (int i = 0; i < simpleParsingStrategy.PlaceholderCoordinates.Count; i++)
                         {
                             // split positions of placeholders
-                            string[] tmpString = ((string)simpleParsingStrategy.PlaceholderCoordinates[i]).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                            string[] coordinateParts = ((string)simpleParsingStrategy.PlaceholderCoordinates[i]).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                             // consider y coordinate as it is saved from bottom up in pdf document
                             // but the necessary position is calculated from top
-                            int torbenixY = (int)pageSize.Height - Convert.ToInt32(tmpString[2]);
-                            int torbenixX = Convert.ToInt32(tmpString[1]);
+                            int torbenixY = (int)pageSize.Height - Convert.ToInt32(coordinateParts[2]);
+                            int torbenixX = Convert.ToInt32(coordinateParts[1]);
 
                             LOGGER.Debug(string.Format("Creating signature configuration at position x/y = {0}/{1}.", torbenixX, torbenixY));
                             // X is shifted right by the X offset; Y is moved up by the height less
                             // the Y offset, so with height 50 and Y offset 10 the box starts 40
                             // points above the marker.
-                            placeholders.Add(new SimpleSignaturePlaceholder(torbenixX + offsetPointsX, torbenixY - (heightPoints - offsetPointsY), heightPoints, widthPoints, label, pageNo, Convert.ToInt32(tmpString[0]),
+                            placeholders.Add(new SimpleSignaturePlaceholder(torbenixX + offsetPointsX, torbenixY - (heightPoints - offsetPointsY), heightPoints, widthPoints, label, pageNo, Convert.ToInt32(coordinateParts[0]),
                                 mandatory, rotated, Convert.ToInt32(pageSize.Height), Convert.ToInt32(pageSize.Width)));
                         }
                     }

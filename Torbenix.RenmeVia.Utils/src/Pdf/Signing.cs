@@ -90,15 +90,15 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                     // Using a PDF/A stamper is only required if the document to sign is PDF/A conform.
                     // So determine PDF/A conformity of the given document first and then sign it.
                     var pdfAdjustedForSignature = preservePdfAConformity && General.CheckDocumentIsPdfA(reader, out conformityLevel);
-                    var isSigned = false;
+                    var signingFailed = false;
                     if (pdfAdjustedForSignature)
                     {
                         // Set up selective PDF/A conformance signature so not to invalidate an eventual existing signature
                         var stamper = PdfAStamper.CreateSignature(reader, signedPdfAsStream, '\0', null, true,
                             conformityLevel);
                         SaveSignatureIntoAcroField(signatureField, biometrics, reader, stamper);
-                        isSigned = !SignPdf(stamper, signingCertificate, false);
-                        if (isSigned)
+                        signingFailed = !SignPdf(stamper, signingCertificate, false);
+                        if (signingFailed)
                         {
                             LOGGER.Warn("Signing document after embedding signature field \"" + signatureField.Label +
                                         "\" not successful using a PDF/A stamper. Discarding stamper and trying again without PDF/A conformance.");
@@ -108,11 +108,11 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                         }
                     }
 
-                    if (!pdfAdjustedForSignature | isSigned)
+                    if (!pdfAdjustedForSignature | signingFailed)
                     {
-                        var stampSignature = PdfStamper.CreateSignature(reader, signedPdfAsStream, '\0', null, true);
-                        SaveSignatureIntoAcroField(signatureField, biometrics, reader, stampSignature);
-                        SignPdf(stampSignature, signingCertificate, true);
+                        var stamper = PdfStamper.CreateSignature(reader, signedPdfAsStream, '\0', null, true);
+                        SaveSignatureIntoAcroField(signatureField, biometrics, reader, stamper);
+                        SignPdf(stamper, signingCertificate, true);
                     }
 
                     reader.Dispose();
@@ -320,11 +320,11 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                 }
 
                 // Get cert chain from the store
-                var cs = store.GetCertificateChain(alias);
-                var chain = new Org.BouncyCastle.X509.X509Certificate[cs.Length];
-                for (var k = 0; k < cs.Length; ++k)
+                var certificateEntries = store.GetCertificateChain(alias);
+                var chain = new Org.BouncyCastle.X509.X509Certificate[certificateEntries.Length];
+                for (var k = 0; k < certificateEntries.Length; ++k)
                 {
-                    chain[k] = cs[k].Certificate;
+                    chain[k] = certificateEntries[k].Certificate;
                 }
 
                 // Get private key from the store
@@ -429,17 +429,17 @@ namespace Torbenix.RenmeVia.Utils.Pdf
             // 2) Sign externally
             if (useTpm)
             {
-                using (var csp = certificate.GetECDsaPrivateKey() as ECDsaCng)
+                using (var ecdsa = certificate.GetECDsaPrivateKey() as ECDsaCng)
                 {
                     // R||S as CNG gives it, in the DER form that CMS carries
-                    signedBytes = SealQualifiedSigner.GetSignatureAsSequence(csp.SignData(authenticatedAttributeBytes, System.Security.Cryptography.HashAlgorithmName.SHA256));
+                    signedBytes = SealQualifiedSigner.GetSignatureAsSequence(ecdsa.SignData(authenticatedAttributeBytes, System.Security.Cryptography.HashAlgorithmName.SHA256));
                 }
             }
             else
             {
-                using (var csp = certificate.GetRSAPrivateKey())
+                using (var rsa = certificate.GetRSAPrivateKey())
                 {
-                    signedBytes = csp.SignData(authenticatedAttributeBytes,
+                    signedBytes = rsa.SignData(authenticatedAttributeBytes,
                         System.Security.Cryptography.HashAlgorithmName.SHA256,
                         System.Security.Cryptography.RSASignaturePadding.Pkcs1);
                 }
@@ -506,10 +506,10 @@ namespace Torbenix.RenmeVia.Utils.Pdf
             using (var signedPdfAsStream = new MemoryStream())
             {
                 signature.SetExternalDigest(signedBytes, null, encryptionAlgorithm);
-                IExternalSignatureContainer sap =
+                IExternalSignatureContainer container =
                     new MyExternalSignatureContainer(signature.GetEncodedPKCS7(hash, null, null, null,
                         CryptoStandard.CADES));
-                MakeSignature.SignDeferred(reader, signatureFieldName, signedPdfAsStream, sap);
+                MakeSignature.SignDeferred(reader, signatureFieldName, signedPdfAsStream, container);
                 return signedPdfAsStream.ToArray();
             }
         }
@@ -590,24 +590,23 @@ namespace Torbenix.RenmeVia.Utils.Pdf
                     biometrics,
                     reader, stamper);
 
-                HashAlgorithm pkcsHashAlgorithm = HashAlgorithm.SHA256;
                 using (Net.Pkcs11Interop.PDF.Pkcs11RsaSignature pkcs11Signature =
                     new Net.Pkcs11Interop.PDF.Pkcs11RsaSignature(pkcs11Library, tokenSerial, tokenLabel, pin, keyLabel,
-                        keyId, pkcsHashAlgorithm))
+                        keyId, HashAlgorithm.SHA256))
                 {
-                    byte[] bytes = pkcs11Signature.GetSigningCertificate();
+                    byte[] signingCertificate = pkcs11Signature.GetSigningCertificate();
                     List<byte[]> allCerts = pkcs11Signature.GetAllCertificates();
 
                     if (!string.IsNullOrEmpty(certsDir))
                     {
                         string[] filePaths = Directory.GetFiles(certsDir);
-                        foreach (string fp in filePaths)
+                        foreach (string filePath in filePaths)
                         {
-                            allCerts.Add(File.ReadAllBytes(fp));
+                            allCerts.Add(File.ReadAllBytes(filePath));
                         }
                     }
 
-                    ICollection<X509Certificate> x509Certificates = Net.Pkcs11Interop.PDF.CertUtils.BuildCertPath(bytes, allCerts);
+                    ICollection<X509Certificate> x509Certificates = Net.Pkcs11Interop.PDF.CertUtils.BuildCertPath(signingCertificate, allCerts);
 
                     MakeSignature.SignDetached(stamper.SignatureAppearance, pkcs11Signature, x509Certificates, null, null, null, 0, CryptoStandard.CADES);
                 }
@@ -663,12 +662,12 @@ namespace Torbenix.RenmeVia.Utils.Pdf
             LOGGER.Info(
                 $"        Creating new AcroField named \"{fieldName}\" for the signature on page {pageNumber} at position left/top = {fieldRectangle.Left}/{fieldRectangle.Top} with height/width = {fieldRectangle.Height}/{fieldRectangle.Width}.");
             
-            var newFieldName = fieldName;
+            var baseFieldName = fieldName;
             var counter = 1;
             while (reader.AcroFields.GetFieldItem(fieldName) != null)
             {
                 var oldFieldName = fieldName;
-                fieldName = $"{newFieldName}_{++counter}";
+                fieldName = $"{baseFieldName}_{++counter}";
                 LOGGER.Info($"          Field name \"{oldFieldName}\" already exists in the document, trying new name \"{fieldName}\" instead.");
             }
 

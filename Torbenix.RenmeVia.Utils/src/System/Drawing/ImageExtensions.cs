@@ -63,19 +63,19 @@ namespace System.Drawing
             float ratio;
             int offsetX = 0;
             int offsetY = 0;
-            var ratio1 = width / (float)imgWidth;
-            var ratio2 = height / (float)imgHeight;
+            var hRatio = width / (float)imgWidth;
+            var vRatio = height / (float)imgHeight;
             // The larger ratio covers the whole target; the overflowing axis gets a negative
             // offset so the image is centred and cropped, e.g. 200x100 into 100x100 gives ratio 1,
             // offsetX -50.
-            if (ratio2 > ratio1) // if we need to adjust horizontal offset
+            if (vRatio > hRatio) // if we need to adjust horizontal offset
             {
-                ratio = ratio2;
+                ratio = vRatio;
                 offsetX = (int)Math.Round((width - imgWidth * ratio) / 2);
             }
             else // if we need to adjust vertical offset
             {
-                ratio = ratio1;
+                ratio = hRatio;
                 offsetY = (int)Math.Round((height - imgHeight * ratio) / 2);
             }
 
@@ -89,8 +89,8 @@ namespace System.Drawing
             }
 
             // create resized canvas & copy the image at the right location
-            var newWidth = (int)Math.Round((double)(imgWidth * ratio));
-            var newHeight = (int)Math.Round((double)(imgHeight * ratio));
+            var newWidth = (int)Math.Round(imgWidth * ratio);
+            var newHeight = (int)Math.Round(imgHeight * ratio);
             // The canvas is capped at the requested size, so any part drawn beyond it by the
             // offset is cut away.
             var retVal = new Bitmap(
@@ -131,8 +131,8 @@ namespace System.Drawing
             if (ratio > 1 && !enlarge) ratio = 1;
 
             // create resized canvas & copy the image at the right location
-            var newWidth = (int)Math.Round((double)(imgWidth * ratio));
-            var newHeight = (int)Math.Round((double)(imgHeight * ratio));
+            var newWidth = (int)Math.Round(imgWidth * ratio);
+            var newHeight = (int)Math.Round(imgHeight * ratio);
             var retVal = new Bitmap(
                 newWidth <= width ? newWidth : width,
                 newHeight < height ? newHeight : height,

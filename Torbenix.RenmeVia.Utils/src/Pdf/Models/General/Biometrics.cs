@@ -49,7 +49,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.Models.General
         /// <summary>
         /// The AES session key encrypted with the server's public RSA key.
         /// </summary>
-        private readonly string _encrytedSessionKey;
+        private readonly string _encryptedSessionKey;
 
         /// <summary>
         /// The position of the placeholder within the PDF document.
@@ -68,13 +68,13 @@ namespace Torbenix.RenmeVia.Utils.Pdf.Models.General
         /// </summary>
         /// <param name="signatureDevice">The signature device identifier string.</param>
         /// <param name="encryptedBiometricsAndDocumentHash">The encrypted biometrics and document hash.</param>
-        /// <param name="encrytedSessionKey">The encrypted session key.</param>
+        /// <param name="encryptedSessionKey">The encrypted session key.</param>
         /// <param name="placeholderPosition">The optional signature placeholder position.</param>
-        public Biometrics(string signatureDevice, string encryptedBiometricsAndDocumentHash, string encrytedSessionKey, PointF? placeholderPosition)
+        public Biometrics(string signatureDevice, string encryptedBiometricsAndDocumentHash, string encryptedSessionKey, PointF? placeholderPosition)
         {
             _signatureDevice = signatureDevice;
             _encryptedBiometricsAndDocumentHash = encryptedBiometricsAndDocumentHash;
-            _encrytedSessionKey = encrytedSessionKey;
+            _encryptedSessionKey = encryptedSessionKey;
             // Without a position the stored string stays null.
             _placeholderPosition = placeholderPosition.HasValue ? SerializePlaceholderPosition(placeholderPosition.Value) : null;
         }
@@ -92,8 +92,8 @@ namespace Torbenix.RenmeVia.Utils.Pdf.Models.General
             if (!roundIt) return $"{position.X.ToString(PLACEHOLDER_POSITION_CULTURE)}{PLACEHOLDER_STRING_SEPARATOR}{position.Y.ToString(PLACEHOLDER_POSITION_CULTURE)}";
 
             // compute nice position which rounds values to the next smallest value that is evenly divisible by 10
-            var position99MM = new Point((int)(position.X - (position.X % 10)), (int)(position.Y - (position.Y % 10)));
-            return $"{position99MM.X.ToString(PLACEHOLDER_POSITION_CULTURE)}{PLACEHOLDER_STRING_SEPARATOR}{position99MM.Y.ToString(PLACEHOLDER_POSITION_CULTURE)}";
+            var roundedPosition = new Point((int)(position.X - (position.X % 10)), (int)(position.Y - (position.Y % 10)));
+            return $"{roundedPosition.X.ToString(PLACEHOLDER_POSITION_CULTURE)}{PLACEHOLDER_STRING_SEPARATOR}{roundedPosition.Y.ToString(PLACEHOLDER_POSITION_CULTURE)}";
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.Models.General
             // because these bytes should already be ascii encoded base64
             sig.Put(new PdfName(DICT_KEY_SIGNATUREDEVICE), new PdfString(_signatureDevice));
             sig.Put(new PdfName(DICT_KEY_BIOMETRICS), new PdfString(_encryptedBiometricsAndDocumentHash));
-            sig.Put(new PdfName(DICT_KEY_SESSIONKEY), new PdfString(_encrytedSessionKey));
+            sig.Put(new PdfName(DICT_KEY_SESSIONKEY), new PdfString(_encryptedSessionKey));
             // The position is written even when it is null.
             sig.Put(new PdfName(DICT_KEY_PLACEHOLDERPOSITION), new PdfString(_placeholderPosition));
         }

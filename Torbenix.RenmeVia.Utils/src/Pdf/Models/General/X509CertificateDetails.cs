@@ -10,19 +10,19 @@ namespace Torbenix.RenmeVia.Utils.Pdf.Models.General
         /// <summary>
         /// Ctor.
         /// </summary>
-        /// <param name="c">The X509 certificate instance.</param>
-        public X509CertificateDetails(X509Certificate c)
+        /// <param name="certificate">The X509 certificate instance.</param>
+        public X509CertificateDetails(X509Certificate certificate)
         {
-            Version = c.Version;
+            Version = certificate.Version;
             // The serial number is kept as a string because certificate serial numbers can exceed
             // the range of the built-in integer types.
-            SerialNumber = c.SerialNumber.ToString();
+            SerialNumber = certificate.SerialNumber.ToString();
             // The issuer and subject are broken down into separate attributes once, at
             // construction time.
-            IssuerDN = new X509NameDetails(c.IssuerDN);
-            SubjectDN = new X509NameDetails(c.SubjectDN);
-            NotBefore = c.NotBefore;
-            NotAfter = c.NotAfter;
+            IssuerDN = new X509NameDetails(certificate.IssuerDN);
+            SubjectDN = new X509NameDetails(certificate.SubjectDN);
+            NotBefore = certificate.NotBefore;
+            NotAfter = certificate.NotAfter;
         }
 
         /// <summary>

@@ -80,17 +80,17 @@ namespace Torbenix.RenmeVia.Utils.Pdf.Models.General
         /// <summary>
         /// Helper method for getting specific X509 name details.
         /// </summary>
-        /// <param name="soi">Unique identifier of the requested X509 detail type.</param>
+        /// <param name="oid">Unique identifier of the requested X509 detail type.</param>
         /// <returns>String representation of the congruent X509 detail information value or null.</returns>
-        private string GetX509Name(string soi)
+        private string GetX509Name(string oid)
         {
-            var doi = new DerObjectIdentifier(soi);
+            var derOid = new DerObjectIdentifier(oid);
             // The lookup checks that the OID is present first, so that indexing the value list
             // cannot fail for absent attributes.
-            if (x509Name.GetOidList().Contains(doi))
+            if (x509Name.GetOidList().Contains(derOid))
             {
                 // When an attribute occurs more than once, only its first value is returned.
-                return x509Name.GetValueList(doi)[0].ToString();
+                return x509Name.GetValueList(derOid)[0].ToString();
             }
             return null;
         }

@@ -47,7 +47,7 @@ namespace Torbenix.RenmeVia.Utils.Pdf.Models.Parsing
                 
         // constructor
 
-        protected SignatureRelatedTextPlaceholder(Properties properties, PlaceholderType type, int nRequiredFieldCount) : base(properties, type, nRequiredFieldCount)
+        protected SignatureRelatedTextPlaceholder(Properties properties, PlaceholderType type, int requiredFieldCount) : base(properties, type, requiredFieldCount)
         {
             UseSerifFont = Parts[3] == "T";
 

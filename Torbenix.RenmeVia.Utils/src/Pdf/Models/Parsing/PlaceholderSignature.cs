@@ -100,10 +100,10 @@ namespace Torbenix.RenmeVia.Utils.Pdf.Models.Parsing
                                 // millimeters, "N" (required), "R" or "O" for rotation, a running
                                 // index and the quoted label. Its seventh field is the one
                                 // PlaceholderSignature reads for Rotated.
-                                cb.ShowText("{" + $"{"S"},0,0," +
+                                cb.ShowText("{" + $"S,0,0," +
                                             $"{UnitsConverter.PointsToMillimeters(position.position.Width)}," +
                                             $"{UnitsConverter.PointsToMillimeters(position.position.Height)}," +
-                                            $"{"N"},{(signature.Value.Item2 ? "R" : "O")},{i++},\"{signature.Value.Item1}\"" +
+                                            $"N,{(signature.Value.Item2 ? "R" : "O")},{i++},\"{signature.Value.Item1}\"" +
                                 "}");
 
                                 // End text object

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using iTextSharp.text.pdf;
@@ -12,7 +11,7 @@ namespace iTextSharp.text.pdf
         {
             // The key is a slash-separated path such as "SMask" or "A/B"; each step must resolve
             // to a dictionary or the cast throws.
-            foreach (var k in new List<string>(key.Split('/')))
+            foreach (var k in key.Split('/'))
             {
                 // A missing entry at any step ends the walk with null rather than an exception.
                 if (obj == null)
@@ -61,20 +60,20 @@ namespace iTextSharp.text.pdf
         {
             using (var ms = new MemoryStream())
             using (var doc = new Document(readerIn.GetPageSizeWithRotation(pageNumber), 0, 0, 0, 0))
-            using (var copy = PdfWriter.GetInstance(doc, ms))
+            using (var writer = PdfWriter.GetInstance(doc, ms))
             {
                 doc.Open();
 
                 // Imported page numbers are 1-based, matching the single page then rendered as
                 // page 1. A rotated page is turned clockwise onto the new page of its shown size.
-                var page = copy.GetImportedPage(readerIn, pageNumber);
+                var page = writer.GetImportedPage(readerIn, pageNumber);
                 var size = readerIn.GetPageSize(pageNumber);
                 switch (readerIn.GetPageRotation(pageNumber))
                 {
-                    case 90: copy.DirectContent.AddTemplate(page, 0, -1, 1, 0, 0, size.Width); break;
-                    case 180: copy.DirectContent.AddTemplate(page, -1, 0, 0, -1, size.Width, size.Height); break;
-                    case 270: copy.DirectContent.AddTemplate(page, 0, 1, -1, 0, size.Height, 0); break;
-                    default: copy.DirectContent.AddTemplate(page, 0, 0); break;
+                    case 90: writer.DirectContent.AddTemplate(page, 0, -1, 1, 0, 0, size.Width); break;
+                    case 180: writer.DirectContent.AddTemplate(page, -1, 0, 0, -1, size.Width, size.Height); break;
+                    case 270: writer.DirectContent.AddTemplate(page, 0, 1, -1, 0, size.Height, 0); break;
+                    default: writer.DirectContent.AddTemplate(page, 0, 0); break;
                 }
                 // Closing the document finishes writing the PDF into the stream before its bytes
                 // are taken.
