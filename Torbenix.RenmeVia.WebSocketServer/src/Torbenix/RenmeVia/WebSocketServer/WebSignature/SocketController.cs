@@ -19,76 +19,76 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
 
     public SocketController(IPAddress ipAddress, int nPort, WebSignatureSocketServer server, X509Certificate2 certificate = null)
     {
-      FleckLog.LogAction = (Action<Fleck.LogLevel, string, Exception>) ((level, message, ex) =>
+      FleckLog.LogAction = (level, message, ex) =>
       {
         message = "[FleckLog]: " + message;
         switch (level)
         {
           case Fleck.LogLevel.Debug:
-            SocketController.LOGGER.Trace((object) message, ex);
+            SocketController.LOGGER.Trace(message, ex);
             break;
           case Fleck.LogLevel.Warn:
-            SocketController.LOGGER.Warn((object) message, ex);
+            SocketController.LOGGER.Warn(message, ex);
             break;
           case Fleck.LogLevel.Error:
-            SocketController.LOGGER.Error((object) message, ex);
+            SocketController.LOGGER.Error(message, ex);
             break;
           default:
-            SocketController.LOGGER.Info((object) message, ex);
+            SocketController.LOGGER.Info(message, ex);
             break;
         }
-      });
+      };
       this._server = server != null ? server : throw new ArgumentNullException("server");
-      string str = "ws";
+      string strScheme = "ws";
       if (certificate != null)
-        str += "s";
-      string uri = str + "://" + ipAddress.ToString() + ":" + nPort.ToString();
-      SocketController.LOGGER.Info((object) ("Trying to create new web socket using " + uri + "..."));
+        strScheme += "s";
+      string uri = strScheme + "://" + ipAddress.ToString() + ":" + nPort.ToString();
+      SocketController.LOGGER.Info("Trying to create new web socket using " + uri + "...");
       this._socket = new Fleck.WebSocketServer(uri, true)
       {
         Certificate = certificate,
         EnabledSslProtocols = SslProtocols.Tls11 | SslProtocols.Tls12
       };
-      SocketController.LOGGER.Debug((object) "Configuring web socket...");
-      this._socket.Start((Action<IWebSocketConnection>) (connection =>
+      SocketController.LOGGER.Debug("Configuring web socket...");
+      this._socket.Start(connection =>
       {
-        connection.OnOpen = (Action) (() => SocketController.LOGGER.Info((object) ("Opening socket connection from " + SocketController.GetClientSocketInfo(connection) + ".")));
-        connection.OnClose = (Action) (() => SocketController.LOGGER.Info((object) ("Closing socket connection from " + SocketController.GetClientSocketInfo(connection) + ".")));
-        connection.OnMessage = (Action<string>) (message => this.HandleIncomingMessage(message, connection));
-        connection.OnBinary = (Action<byte[]>) (binary => this.HandleIncomingBinary(binary, connection));
+        connection.OnOpen = () => SocketController.LOGGER.Info("Opening socket connection from " + SocketController.GetClientSocketInfo(connection) + ".");
+        connection.OnClose = () => SocketController.LOGGER.Info("Closing socket connection from " + SocketController.GetClientSocketInfo(connection) + ".");
+        connection.OnMessage = message => this.HandleIncomingMessage(message, connection);
+        connection.OnBinary = binary => this.HandleIncomingBinary(binary, connection);
         this._connection = connection;
-      }));
-      SocketController.LOGGER.Info((object) "Web socket successfully created and configured.");
+      });
+      SocketController.LOGGER.Info("Web socket successfully created and configured.");
     }
 
     public void Dispose()
     {
       if (this._socket == null)
         return;
-      SocketController.LOGGER.Debug((object) "Disposing of web socket.");
+      SocketController.LOGGER.Debug("Disposing of web socket.");
       this._socket.ListenerSocket.Close();
       this._socket.Dispose();
-      this._socket = (Fleck.WebSocketServer) null;
+      this._socket = null;
     }
 
     public bool SendMessage(SocketMessage message, bool bDoUncriticalLogging = true)
     {
       if (bDoUncriticalLogging)
-        SocketController.LOGGER.Info((object) "~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~ OUTGOING MESSAGE ~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~");
-      string message1 = string.Empty;
+        SocketController.LOGGER.Info("~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~ OUTGOING MESSAGE ~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~");
+      string strSerializedMessage = string.Empty;
       try
       {
         if (bDoUncriticalLogging)
-          SocketController.LOGGER.Debug((object) "Got message to send. Serializing it...");
-        message1 = JsonConvert.SerializeObject((object) message);
+          SocketController.LOGGER.Debug("Got message to send. Serializing it...");
+        strSerializedMessage = JsonConvert.SerializeObject(message);
       }
       catch (Exception ex)
       {
         SocketController.LOGGER.ErrorFormat("Exception when serializing message for sending to client on {0}.!\r\nMessage was \"{1}\" (Type: {2})!", ex, new object[3]
         {
-          (object) SocketController.GetClientSocketInfo(this._connection),
-          (object) (message == null ? "null" : message.Message),
-          (object) (message == null ? "null" : message.TypeString)
+          SocketController.GetClientSocketInfo(this._connection),
+          message == null ? "null" : message.Message,
+          message == null ? "null" : message.TypeString
         });
         return false;
       }
@@ -97,46 +97,46 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
         try
         {
           if (bDoUncriticalLogging)
-            SocketController.LOGGER.Info((object) ("Sending message \"" + message1 + "\" to web socket client on " + SocketController.GetClientSocketInfo(this._connection) + "..."));
-          this._connection.Send(message1);
+            SocketController.LOGGER.Info("Sending message \"" + strSerializedMessage + "\" to web socket client on " + SocketController.GetClientSocketInfo(this._connection) + "...");
+          this._connection.Send(strSerializedMessage);
           if (bDoUncriticalLogging)
-            SocketController.LOGGER.Info((object) "Message successfully sent to client.");
+            SocketController.LOGGER.Info("Message successfully sent to client.");
           return true;
         }
         catch (Exception ex)
         {
-          SocketController.LOGGER.Error((object) ("Exception when sending message to client on " + SocketController.GetClientSocketInfo(this._connection) + "!\r\nMessage was \"" + message1 + "\"!"), ex);
+          SocketController.LOGGER.Error("Exception when sending message to client on " + SocketController.GetClientSocketInfo(this._connection) + "!\r\nMessage was \"" + strSerializedMessage + "\"!", ex);
         }
       }
       else
-        SocketController.LOGGER.Error((object) ("Message not sent to client, since socket has not been opened! (Message: " + message1 + ")"));
+        SocketController.LOGGER.Error("Message not sent to client, since socket has not been opened! (Message: " + strSerializedMessage + ")");
       return false;
     }
 
     public bool SendBinary(byte[] binary)
     {
-      SocketController.LOGGER.Info((object) "~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~ OUTGOING BINARY ~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~");
+      SocketController.LOGGER.Info("~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~ OUTGOING BINARY ~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~~");
       if (binary == null)
       {
-        SocketController.LOGGER.Error((object) "Trying to send null binary data to web socket! Ignoring send request.");
+        SocketController.LOGGER.Error("Trying to send null binary data to web socket! Ignoring send request.");
         return false;
       }
       if (this._connection == null)
       {
-        SocketController.LOGGER.Error((object) "Binary data not sent to client, since socket has not been opened!");
+        SocketController.LOGGER.Error("Binary data not sent to client, since socket has not been opened!");
       }
       else
       {
         try
         {
-          SocketController.LOGGER.Info((object) string.Format("Sending binary data of length {0} to web socket client on {1}...", (object) binary.Length, (object) SocketController.GetClientSocketInfo(this._connection)));
+          SocketController.LOGGER.Info(string.Format("Sending binary data of length {0} to web socket client on {1}...", binary.Length, SocketController.GetClientSocketInfo(this._connection)));
           this._connection.Send(binary);
-          SocketController.LOGGER.Info((object) "Binary data successfully sent to client.");
+          SocketController.LOGGER.Info("Binary data successfully sent to client.");
           return true;
         }
         catch (Exception ex)
         {
-          SocketController.LOGGER.Error((object) ("Exception when sending binary data to client on " + SocketController.GetClientSocketInfo(this._connection) + "!"), ex);
+          SocketController.LOGGER.Error("Exception when sending binary data to client on " + SocketController.GetClientSocketInfo(this._connection) + "!", ex);
         }
       }
       return false;
@@ -144,19 +144,19 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
 
     private void HandleIncomingMessage(string strMessage, IWebSocketConnection socketUsed)
     {
-      SocketController.LOGGER.Info((object) "---------------------------------------------- INCOMING MESSAGE ----------------------------------------------");
-      SocketController.LOGGER.Debug((object) ("Incoming message from client on " + SocketController.GetClientSocketInfo(socketUsed) + ": " + strMessage));
-      SocketMessage socketMessage = (SocketMessage) null;
+      SocketController.LOGGER.Info("---------------------------------------------- INCOMING MESSAGE ----------------------------------------------");
+      SocketController.LOGGER.Debug("Incoming message from client on " + SocketController.GetClientSocketInfo(socketUsed) + ": " + strMessage);
+      SocketMessage socketMessage = null;
       string assemblyQualifiedName = typeof (SocketMessage).AssemblyQualifiedName;
       try
       {
         socketMessage = JsonConvert.DeserializeObject<SocketMessage>(strMessage);
         if (socketMessage == null)
-          SocketController.LOGGER.Error((object) ("Deserializing incoming message \"" + strMessage + "\" as JSON representation of " + assemblyQualifiedName + " resulted in null object! Message ignored."));
+          SocketController.LOGGER.Error("Deserializing incoming message \"" + strMessage + "\" as JSON representation of " + assemblyQualifiedName + " resulted in null object! Message ignored.");
       }
       catch (Exception ex)
       {
-        SocketController.LOGGER.Error((object) ("Exception when interpreting received message \"" + strMessage + "\" as JSON representation of " + assemblyQualifiedName + "! Message ignored."), ex);
+        SocketController.LOGGER.Error("Exception when interpreting received message \"" + strMessage + "\" as JSON representation of " + assemblyQualifiedName + "! Message ignored.", ex);
       }
       if (socketMessage == null)
       {
@@ -167,13 +167,13 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
         switch (socketMessage.Type)
         {
           case MessageType.ClientAliveCheck:
-            SocketController.LOGGER.Info((object) "Client alive check response received. Notifying SigningDeviceController.");
+            SocketController.LOGGER.Info("Client alive check response received. Notifying SigningDeviceController.");
             if (this.IsSigningDeviceControllerAvailable())
             {
               this._server.SigningDevice.HandleClientIsAlive();
               break;
             }
-            SocketController.LOGGER.Warn((object) "SigningDeviceController not available! Not propagating client alive check response!");
+            SocketController.LOGGER.Warn("SigningDeviceController not available! Not propagating client alive check response!");
             break;
           case MessageType.Command:
             this.HandleIncomingCommand(socketMessage, socketUsed);
@@ -182,7 +182,7 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
             this.HandleIncomingNotification(socketMessage, socketUsed);
             break;
           default:
-            string message = string.Format("Invalid message type \"{0}\" received! Message ignored. Currently, only messages of type \"{1}\", \"{2}\" and \"{3}\" can be sent to the WebSocketServer.", (object) socketMessage.TypeString, (object) Enum.GetName(typeof (MessageType), (object) MessageType.Command), (object) Enum.GetName(typeof (MessageType), (object) MessageType.Notification), (object) Enum.GetName(typeof (MessageType), (object) MessageType.ClientAliveCheck));
+            string message = string.Format("Invalid message type \"{0}\" received! Message ignored. Currently, only messages of type \"{1}\", \"{2}\" and \"{3}\" can be sent to the WebSocketServer.", socketMessage.TypeString, Enum.GetName(typeof (MessageType), MessageType.Command), Enum.GetName(typeof (MessageType), MessageType.Notification), Enum.GetName(typeof (MessageType), MessageType.ClientAliveCheck));
             SocketController.LOGGER.ErrorFormat(message, Array.Empty<object>());
             SocketController.SendCommandResponse(socketUsed, new CommandResponse(false, message));
             break;
@@ -192,63 +192,63 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
 
     private void HandleIncomingCommand(SocketMessage message, IWebSocketConnection socketUsed)
     {
-      Command result;
-      if (!Enum.TryParse<Command>(message.Message, out result))
+      Command command;
+      if (!Enum.TryParse<Command>(message.Message, out command))
       {
-        SocketController.LOGGER.Error((object) ("Invalid command received: \"" + message.Message + "\"! Ignoring it."));
+        SocketController.LOGGER.Error("Invalid command received: \"" + message.Message + "\"! Ignoring it.");
         SocketController.SendCommandResponse(socketUsed, new CommandResponse(false, "INVALID COMMAND \"" + message.Message + "\"!"));
       }
       else
       {
-        CommandResponse commandResponse = (CommandResponse) null;
-        if ((int) result > 10)
+        CommandResponse commandResponse = null;
+        if (command > Command.SIGNING_DEVICE_COMMAND_BASE)
         {
-          SocketController.LOGGER.Info((object) string.Format("{0} command received. Trying to handle it by signing device...", (object) result));
-          switch (result)
+          SocketController.LOGGER.Info(string.Format("{0} command received. Trying to handle it by signing device...", command));
+          switch (command)
           {
             case Command.CONNECT:
               if (this._server.Configuration.SigningDeviceType == WebSignature.Configuration.SigningDeviceType.Dynamic)
               {
-                SocketController.LOGGER.Info((object) "  We have a dynamic signing device type setting. Checking actual device type to use...");
-                WebSignature.Configuration.SigningDeviceType result1;
-                if (string.IsNullOrEmpty(message.Data) || !Enum.TryParse<WebSignature.Configuration.SigningDeviceType>(message.Data, out result1))
+                SocketController.LOGGER.Info("  We have a dynamic signing device type setting. Checking actual device type to use...");
+                WebSignature.Configuration.SigningDeviceType signingDeviceType;
+                if (string.IsNullOrEmpty(message.Data) || !Enum.TryParse<WebSignature.Configuration.SigningDeviceType>(message.Data, out signingDeviceType))
                 {
-                  SocketController.LOGGER.Error((object) ("Cannot parse \"" + message.Data + "\" as valid signing device type! Valid type is required since SigningDeviceType is set as Dynamic in application settings!"));
+                  SocketController.LOGGER.Error("Cannot parse \"" + message.Data + "\" as valid signing device type! Valid type is required since SigningDeviceType is set as Dynamic in application settings!");
                   commandResponse = new CommandResponse(false, "Signing device type must be specified in connect command when having dynamic signing device type as application setting!");
                   break;
                 }
-                this._server.InstantiateSigningDeviceController(result1);
+                this._server.InstantiateSigningDeviceController(signingDeviceType);
               }
-              commandResponse = this.HandleSigningDeviceCommand((Func<CommandResponse>) (() => this._server.SigningDevice.Connect()));
+              commandResponse = this.HandleSigningDeviceCommand(() => this._server.SigningDevice.Connect());
               break;
             case Command.START_SIGNING:
-              commandResponse = this.HandleSigningDeviceCommand((Func<CommandResponse>) (() => this._server.SigningDevice.StartSigning(message.Data)));
+              commandResponse = this.HandleSigningDeviceCommand(() => this._server.SigningDevice.StartSigning(message.Data));
               break;
             case Command.CANCEL_SIGNING:
-              commandResponse = this.HandleSigningDeviceCommand((Func<CommandResponse>) (() => this._server.SigningDevice.CancelSigning()));
+              commandResponse = this.HandleSigningDeviceCommand(() => this._server.SigningDevice.CancelSigning());
               break;
             case Command.UNDO_SIGNATURE:
-              commandResponse = this.HandleSigningDeviceCommand((Func<CommandResponse>) (() => this._server.SigningDevice.UndoSignature()));
+              commandResponse = this.HandleSigningDeviceCommand(() => this._server.SigningDevice.UndoSignature());
               break;
             case Command.COMMIT_SIGNATURE:
-              commandResponse = this.HandleSigningDeviceCommand((Func<CommandResponse>) (() => this._server.SigningDevice.CommitSignature()));
+              commandResponse = this.HandleSigningDeviceCommand(() => this._server.SigningDevice.CommitSignature());
               break;
             case Command.DISPLAY_IMAGE:
-              commandResponse = this.HandleSigningDeviceCommand((Func<CommandResponse>) (() => this._server.SigningDevice.DisplayImage(message.Data)));
+              commandResponse = this.HandleSigningDeviceCommand(() => this._server.SigningDevice.DisplayImage(message.Data));
               break;
             case Command.DISCONNECT:
-              commandResponse = this.HandleSigningDeviceCommand((Func<CommandResponse>) (() => this._server.SigningDevice.Disconnect()));
+              commandResponse = this.HandleSigningDeviceCommand(() => this._server.SigningDevice.Disconnect());
               break;
             default:
-              SocketController.LOGGER.Error((object) string.Format("Unhandled command received: \"{0}\"! Ignoring it.", (object) result));
-              commandResponse = new CommandResponse(false, string.Format("Command \"{0}\" not handled by server!", (object) result));
+              SocketController.LOGGER.Error(string.Format("Unhandled command received: \"{0}\"! Ignoring it.", command));
+              commandResponse = new CommandResponse(false, string.Format("Command \"{0}\" not handled by server!", command));
               break;
           }
         }
         else
         {
-          SocketController.LOGGER.Info((object) string.Format("{0} command received. Trying to handle it by core module...", (object) result));
-          switch (result)
+          SocketController.LOGGER.Info(string.Format("{0} command received. Trying to handle it by core module...", command));
+          switch (command)
           {
             case Command.GET_PDFJS_BASE_DIRECTORY:
               commandResponse = this._server.GetPdfjsBaseDirectory();
@@ -284,11 +284,11 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
         }
         if (commandResponse == null)
         {
-          SocketController.LOGGER.Info((object) "Command returned no response.");
+          SocketController.LOGGER.Info("Command returned no response.");
         }
         else
         {
-          commandResponse.Command = result.ToString();
+          commandResponse.Command = command.ToString();
           SocketController.SendCommandResponse(socketUsed, commandResponse);
         }
       }
@@ -296,23 +296,23 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
 
     private void HandleIncomingNotification(SocketMessage message, IWebSocketConnection socketUsed)
     {
-      Notification result;
-      if (!Enum.TryParse<Notification>(message.Message, out result))
+      Notification notification;
+      if (!Enum.TryParse<Notification>(message.Message, out notification))
       {
-        SocketController.LOGGER.Error((object) ("Invalid notification received: \"" + message.Message + "\"! Ignoring it."));
+        SocketController.LOGGER.Error("Invalid notification received: \"" + message.Message + "\"! Ignoring it.");
       }
       else
       {
-        switch (result)
+        switch (notification)
         {
           case Notification.CHANGED_CHECKBOX_STATE:
-            this.HandleSigningDeviceNotification((Action) (() => this._server.SigningDevice.SetNewCheckboxState(message.Data)));
+            this.HandleSigningDeviceNotification(() => this._server.SigningDevice.SetNewCheckboxState(message.Data));
             break;
           case Notification.CHANGED_TEXTFIELD_VALUE:
-            this.HandleSigningDeviceNotification((Action) (() => this._server.SigningDevice.SetNewTextFieldValue(message.Data)));
+            this.HandleSigningDeviceNotification(() => this._server.SigningDevice.SetNewTextFieldValue(message.Data));
             break;
           default:
-            SocketController.LOGGER.Error((object) string.Format("Unhandled notification received: \"{0}\"! Ignoring it.", (object) result));
+            SocketController.LOGGER.Error(string.Format("Unhandled notification received: \"{0}\"! Ignoring it.", notification));
             break;
         }
       }
@@ -320,12 +320,12 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
 
     private void HandleIncomingBinary(byte[] binary, IWebSocketConnection socketUsed)
     {
-      SocketController.LOGGER.Info((object) "---------------------------------------------- INCOMING BINARY ----------------------------------------------");
-      SocketController.LOGGER.Debug((object) ("Incoming binary data from client on " + SocketController.GetClientSocketInfo(socketUsed) + ". Propagating to SigningDeviceController as PDF document..."));
-      CommandResponse commandResponse = this.HandleSigningDeviceCommand((Func<CommandResponse>) (() => this._server.SigningDevice.PutDocument(binary)));
+      SocketController.LOGGER.Info("---------------------------------------------- INCOMING BINARY ----------------------------------------------");
+      SocketController.LOGGER.Debug("Incoming binary data from client on " + SocketController.GetClientSocketInfo(socketUsed) + ". Propagating to SigningDeviceController as PDF document...");
+      CommandResponse commandResponse = this.HandleSigningDeviceCommand(() => this._server.SigningDevice.PutDocument(binary));
       if (commandResponse == null)
       {
-        SocketController.LOGGER.Info((object) "Command returned no response.");
+        SocketController.LOGGER.Info("Command returned no response.");
       }
       else
       {
@@ -344,24 +344,24 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
       if (this.IsSigningDeviceControllerAvailable())
         notificationHandler();
       else
-        SocketController.LOGGER.Warn((object) "Not handling a signing device notification, since no signing device controller is available!");
+        SocketController.LOGGER.Warn("Not handling a signing device notification, since no signing device controller is available!");
     }
 
     private static string GetClientSocketInfo(IWebSocketConnection socket)
     {
-      return socket != null && socket.ConnectionInfo != null ? string.Format("{0}:{1}", (object) socket.ConnectionInfo.ClientIpAddress, (object) socket.ConnectionInfo.ClientPort) : "unknown socket";
+      return socket != null && socket.ConnectionInfo != null ? string.Format("{0}:{1}", socket.ConnectionInfo.ClientIpAddress, socket.ConnectionInfo.ClientPort) : "unknown socket";
     }
 
     private bool IsSigningDeviceControllerAvailable()
     {
       if (this._server == null)
       {
-        SocketController.LOGGER.Error((object) "Application object not set in FleckSocket instance!");
+        SocketController.LOGGER.Error("Application object not set in FleckSocket instance!");
         return false;
       }
       if (this._server.SigningDevice != null)
         return true;
-      SocketController.LOGGER.Debug((object) "SigningDeviceController object not set in FleckSocket's application instance. Maybe a dynamic signing device.");
+      SocketController.LOGGER.Debug("SigningDeviceController object not set in FleckSocket's application instance. Maybe a dynamic signing device.");
       return false;
     }
 
@@ -370,22 +370,22 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
       string message = string.Empty;
       try
       {
-        SocketController.LOGGER.Debug((object) "Serializing command response...");
-        message = JsonConvert.SerializeObject((object) commandResponse);
+        SocketController.LOGGER.Debug("Serializing command response...");
+        message = JsonConvert.SerializeObject(commandResponse);
       }
       catch (Exception ex)
       {
-        SocketController.LOGGER.Error((object) string.Format("Exception when serializing the following command response:\r\nSuccess = {0}, Message = \"{1}\", Data = \"{2}\"!", (object) commandResponse.Success, (object) commandResponse.Message, (object) commandResponse.Data), ex);
+        SocketController.LOGGER.Error(string.Format("Exception when serializing the following command response:\r\nSuccess = {0}, Message = \"{1}\", Data = \"{2}\"!", commandResponse.Success, commandResponse.Message, commandResponse.Data), ex);
       }
       try
       {
-        SocketController.LOGGER.Info((object) ("Command response is \"" + message + "\". Sending it back to client on " + SocketController.GetClientSocketInfo(socketUsed) + "..."));
+        SocketController.LOGGER.Info("Command response is \"" + message + "\". Sending it back to client on " + SocketController.GetClientSocketInfo(socketUsed) + "...");
         socketUsed.Send(message);
-        SocketController.LOGGER.Info((object) "Command response successfully sent back to client.");
+        SocketController.LOGGER.Info("Command response successfully sent back to client.");
       }
       catch (Exception ex)
       {
-        SocketController.LOGGER.Error((object) ("Exception when sending command response back to client on " + SocketController.GetClientSocketInfo(socketUsed) + ".!\r\nCommand response is \"" + message + "\"!"), ex);
+        SocketController.LOGGER.Error("Exception when sending command response back to client on " + SocketController.GetClientSocketInfo(socketUsed) + ".!\r\nCommand response is \"" + message + "\"!", ex);
       }
     }
   }

@@ -24,66 +24,66 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
       string strCommandData = null,
       [CallerMemberName] string strCallerMethod = "")
     {
-      if (handler == (Delegate) null)
+      if (handler == null)
       {
-        SocketMessageHandler.LOGGER.Warn((object) ("No command handler registered for \"" + strCallerMethod + "\"! Ignoring command!"));
+        SocketMessageHandler.LOGGER.Warn("No command handler registered for \"" + strCallerMethod + "\"! Ignoring command!");
         return new CommandResponse(false, "No handler registered for this command at the socket server!");
       }
-      SocketMessageHandler.LOGGER.Debug((object) string.Format("A {0} for \"{1}\" is registered. Calling it...", (object) ((object) handler).GetType(), (object) strCallerMethod));
+      SocketMessageHandler.LOGGER.Debug(string.Format("A {0} for \"{1}\" is registered. Calling it...", handler.GetType(), strCallerMethod));
       try
       {
         switch (handler)
         {
           case SocketMessageHandler.SimpleCommandHandler _:
-            string strData1 = ((SocketMessageHandler.SimpleCommandHandler) handler)();
-            SocketMessageHandler.LOGGER.Debug((object) ("SimpleCommandHandler returned: " + strData1));
-            return new CommandResponse(true, strData1);
+            string strSimpleMessage = ((SocketMessageHandler.SimpleCommandHandler) handler)();
+            SocketMessageHandler.LOGGER.Debug("SimpleCommandHandler returned: " + strSimpleMessage);
+            return new CommandResponse(true, strSimpleMessage);
           case SocketMessageHandler.QueryCommandHandler _:
-            string str1 = ((SocketMessageHandler.QueryCommandHandler) handler)(out strData1);
-            SocketMessageHandler.LOGGER.Debug((object) ("QueryCommandHandler returned: \"" + str1 + "\" and a data string of " + (strData1 == null ? "null" : "length " + strData1.Length.ToString()) + "."));
-            return new CommandResponse(true, str1, strData1);
+            string strQueryMessage = ((SocketMessageHandler.QueryCommandHandler) handler)(out string strData);
+            SocketMessageHandler.LOGGER.Debug("QueryCommandHandler returned: \"" + strQueryMessage + "\" and a data string of " + (strData == null ? "null" : "length " + strData.Length.ToString()) + ".");
+            return new CommandResponse(true, strQueryMessage, strData);
           case SocketMessageHandler.QueryCommandHandlerWithArguments _:
-            string str2 = ((SocketMessageHandler.QueryCommandHandlerWithArguments) handler)(strCommandData, out strData1);
-            SocketMessageHandler.LOGGER.Debug((object) ("QueryCommandHandlerWithArguments returned: \"" + str2 + "\" and a data string of " + (strData1 == null ? "null" : "length " + strData1.Length.ToString()) + "."));
-            return new CommandResponse(true, str2, strData1);
+            string strQueryWithArgumentsMessage = ((SocketMessageHandler.QueryCommandHandlerWithArguments) handler)(strCommandData, out strData);
+            SocketMessageHandler.LOGGER.Debug("QueryCommandHandlerWithArguments returned: \"" + strQueryWithArgumentsMessage + "\" and a data string of " + (strData == null ? "null" : "length " + strData.Length.ToString()) + ".");
+            return new CommandResponse(true, strQueryWithArgumentsMessage, strData);
           case SocketMessageHandler.SaveCommandHandler _:
-            string strData2 = ((SocketMessageHandler.SaveCommandHandler) handler)(strCommandData);
-            SocketMessageHandler.LOGGER.Debug((object) ("SaveCommandHandler returned: " + strData2));
-            return new CommandResponse(true, strData2);
+            string strSaveMessage = ((SocketMessageHandler.SaveCommandHandler) handler)(strCommandData);
+            SocketMessageHandler.LOGGER.Debug("SaveCommandHandler returned: " + strSaveMessage);
+            return new CommandResponse(true, strSaveMessage);
           default:
-            SocketMessageHandler.LOGGER.Error((object) string.Format("Unsupported command handler {0} for \"{1}\"!", (object) ((object) handler).GetType(), (object) strCallerMethod));
+            SocketMessageHandler.LOGGER.Error(string.Format("Unsupported command handler {0} for \"{1}\"!", handler.GetType(), strCallerMethod));
             return new CommandResponse(false, "Unsupported command handler type registered!");
         }
       }
       catch (Exception ex)
       {
-        SocketMessageHandler.LOGGER.Error((object) string.Format("{0} for \"{1}\" threw an exception!", (object) ((object) handler).GetType(), (object) strCallerMethod), ex);
+        SocketMessageHandler.LOGGER.Error(string.Format("{0} for \"{1}\" threw an exception!", handler.GetType(), strCallerMethod), ex);
         return new CommandResponse(false, ex.Message);
       }
     }
 
     internal void HandleSocketNotification(Delegate handler, string strNotificationData, [CallerMemberName] string strCallerMethod = "")
     {
-      if (handler == (Delegate) null)
+      if (handler == null)
       {
-        SocketMessageHandler.LOGGER.Warn((object) ("No notification handler registered for \"" + strCallerMethod + "\"! Ignoring notification!"));
+        SocketMessageHandler.LOGGER.Warn("No notification handler registered for \"" + strCallerMethod + "\"! Ignoring notification!");
       }
       else
       {
-        SocketMessageHandler.LOGGER.Debug((object) string.Format("A {0} for \"{1}\" is registered. Calling it...", (object) ((object) handler).GetType(), (object) strCallerMethod));
+        SocketMessageHandler.LOGGER.Debug(string.Format("A {0} for \"{1}\" is registered. Calling it...", handler.GetType(), strCallerMethod));
         try
         {
           if (handler is SocketMessageHandler.NotificationHandler)
           {
             ((SocketMessageHandler.NotificationHandler) handler)(strNotificationData);
-            SocketMessageHandler.LOGGER.Debug((object) "NotificationHandler successfully executed.");
+            SocketMessageHandler.LOGGER.Debug("NotificationHandler successfully executed.");
           }
           else
-            SocketMessageHandler.LOGGER.Error((object) string.Format("Unsupported notification handler {0} for \"{1}\"!", (object) ((object) handler).GetType(), (object) strCallerMethod));
+            SocketMessageHandler.LOGGER.Error(string.Format("Unsupported notification handler {0} for \"{1}\"!", handler.GetType(), strCallerMethod));
         }
         catch (Exception ex)
         {
-          SocketMessageHandler.LOGGER.Error((object) string.Format("{0} for \"{1}\" threw an exception!", (object) ((object) handler).GetType(), (object) strCallerMethod), ex);
+          SocketMessageHandler.LOGGER.Error(string.Format("{0} for \"{1}\" threw an exception!", handler.GetType(), strCallerMethod), ex);
           throw;
         }
       }
