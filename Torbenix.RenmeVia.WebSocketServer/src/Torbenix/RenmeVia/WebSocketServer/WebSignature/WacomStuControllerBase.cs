@@ -7,6 +7,7 @@ using System.Linq;
 using System.Timers;
 using Common.Logging;
 using Newtonsoft.Json;
+using Torbenix.RenmeVia.Utils.General;
 using Torbenix.RenmeVia.Utils.Pdf;
 using Torbenix.RenmeVia.WebSocketServer.WebSignature.Configuration;
 using Torbenix.RenmeVia.WebSocketServer.WebSignature.Datas;
@@ -748,8 +749,8 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
                 imagePixels = null;
 
                 // Create page image with sign pad horizontal resolution first:
-                int nDpiXResult = (int)(SignPadCapability.screenWidth / _displayPoints.Width * 72.0f);
-                int nDpiYResult = (int)(SignPadCapability.screenHeight / _displayPoints.Height * 72.0f);
+                int nDpiXResult = (int)(SignPadCapability.screenWidth / _displayPoints.Width * UnitsConverter.POINTS_PER_INCH);
+                int nDpiYResult = (int)(SignPadCapability.screenHeight / _displayPoints.Height * UnitsConverter.POINTS_PER_INCH);
                 using (Image pageImage = CreateImageFromDocumentPage(data.PageNumber, nDpiXResult, nDpiYResult))
                 {
                     if (pageImage == null)
@@ -993,7 +994,7 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
                 }
 
                 // Calculate milliseconds from pen data start:
-                long nMilliSecondsTicks = DateTime.Now.Ticks / 10000;
+                long nMilliSecondsTicks = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                 if (_nFirstPenDataMilliseconds == 0)
                 {
                     _nFirstPenDataMilliseconds = nMilliSecondsTicks;
@@ -1056,13 +1057,13 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
                 _server.WebSocket.SendMessage(new SocketMessage(MessageType.PenData, "", penDataString), false);
             }
             
-            private void OnPenDataEncrypted(wgssSTU.IPenDataEncrypted penData)
+            private void OnPenDataEncrypted(wgssSTU.IPenDataEncrypted penDataEncrypted)
             {
                 LOGGER.Trace("Two encrypted pen data objects received.");
                 // Each encrypted report carries two samples; they are processed in order so the
                 // time stamps stay ascending.
-                OnPenData(penData.penData1);
-                OnPenData(penData.penData2);
+                OnPenData(penDataEncrypted.penData1);
+                OnPenData(penDataEncrypted.penData2);
             }
 
             /// <summary>
@@ -1166,7 +1167,7 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
                 SizeF pageSizePoints = General.GetPageSize(CurrentDocument, nPageNumber);
 
                 // one point is 1/72 inch!
-                int nDpi = (int)((float)nTargetWidthPixels / pageSizePoints.Width * 72.0f);
+                int nDpi = (int)(nTargetWidthPixels / pageSizePoints.Width * UnitsConverter.POINTS_PER_INCH);
 
                 return CreateImageFromDocumentPage(nPageNumber, nDpi, nDpi);
             }
@@ -1254,8 +1255,8 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature
                 pageDetailPixels = new Rectangle(
                     Convert.ToInt32(data.ImageOffsetPointsX * dPageImagePointWidthRatio),
                     Convert.ToInt32(data.ImageOffsetPointsY * dPageImagePointHeightRatio),
-                    (int)SignPadCapability.screenWidth,
-                    (int)SignPadCapability.screenHeight);
+                    SignPadCapability.screenWidth,
+                    SignPadCapability.screenHeight);
                 LOGGER.Debug(string.Format("        Document detail coordinates on page image calculated as (x: {0}, y: {1}, width: {2}, height: {3}) pixels. Now looking for overhangs at the page borders...",
                     pageDetailPixels.X, pageDetailPixels.Y,
                     pageDetailPixels.Width, pageDetailPixels.Height));

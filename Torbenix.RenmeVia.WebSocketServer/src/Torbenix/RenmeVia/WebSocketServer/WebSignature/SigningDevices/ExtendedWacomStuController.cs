@@ -441,16 +441,16 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature.SigningDevices
                             AddImageElement(scrollBarImage, graphics, documentW, 0);
                             AddImageElement(Resources.WebSignatureSign, graphics, 0, documentH);
 
-                            byte[] displayDataImageBase64 = null;
+                            byte[] displayImageBytes = null;
                             using (MemoryStream displayDataImageStream = new MemoryStream())
                             {
                                 finalBackgroundImage.Save(displayDataImageStream, ImageFormat.Png);
-                                displayDataImageBase64 = displayDataImageStream.ToArray();
+                                displayImageBytes = displayDataImageStream.ToArray();
                             }
                             // These cached bytes let StopSigning show the same view again after a
                             // signature ends.
-                            _currentStuDocumentImageBytes = displayDataImageBase64;
-                            ShowImageOnSignPad(displayDataImageBase64);
+                            _currentStuDocumentImageBytes = displayImageBytes;
+                            ShowImageOnSignPad(displayImageBytes);
                         }
                     }
                 }

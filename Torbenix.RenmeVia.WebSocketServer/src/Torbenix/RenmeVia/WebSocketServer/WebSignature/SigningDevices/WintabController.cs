@@ -180,7 +180,7 @@ namespace Torbenix.RenmeVia.WebSocketServer.WebSignature.SigningDevices
             {
                 var newData = new PenData()
                 {
-                    Pressure = (float)pkt.pkNormalPressure,
+                    Pressure = pkt.pkNormalPressure,
                     Pen = true,
                     Writing = true,
                     X = pkt.pkX,
